@@ -111,7 +111,7 @@ public class SessionStorage
         {
             case "Windows":
                 // Windows: AppData/Roaming/ObvaRex
-                baseDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ObvaRex");
+                baseDir = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), "ObvaRex");
                 break;
             case "Linux":
             case "FreeBSD":
@@ -119,12 +119,12 @@ public class SessionStorage
             case "OpenBSD":
             case "BSD":
                 // Linux/BSD: local application data folder
-                baseDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "obvarex");
+                baseDir = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "obvarex");
                 break;
             case "macOS":
             case "OSX":
                 // macOS: application data folder
-                baseDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ObvaRex");
+                baseDir = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), "ObvaRex");
                 break;
             case "Android":
                 // Android: app-private user data directory
@@ -183,7 +183,7 @@ public class SessionStorage
 
         // Generate new 256-bit AES key
         var newKey = new byte[32];
-        using (var rng = RandomNumberGenerator.Create())
+        using (var rng = System.Security.Cryptography.RandomNumberGenerator.Create())
         {
             rng.GetBytes(newKey);
         }

@@ -1,0 +1,213 @@
+// The host: a plain stand-in for the Godot engine's runtime. Run from the project root, it reads
+// project.godot, creates the autoloads under /root, opens the main scene (or the scene path given on
+// its command line), steps frames at a fixed 1/60 s in real time and reads typed commands on standard
+// input, one a line:
+//   wait SECONDS | press PATH | toggle PATH on|off | text PATH TEXT | submit PATH | value PATH NUMBER
+//   select PATH INDEX | key NAME [down|up] | tree [PATH] | quit
+// Scenes are not written: a res:// scene path opens the project class named like the file (case and
+// `_` ignored), and SceneTable names the few whose root is named otherwise.
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading;
+using Godot;
+
+public static class Host
+{
+    /// <summary>Scenes whose root is not the class named like the file.</summary>
+    private static readonly Dictionary<string, string> SceneTable = new()
+    {
+        ["res://main.tscn"] = "MainMenu",
+        ["res://objs/TreeGenerator.tscn"] = "Vegetation",
+    };
+
+    private static readonly Dictionary<string, Type> Classes = typeof(MainMenu).Assembly.GetTypes()
+        .Where(t => typeof(Node).IsAssignableFrom(t) && !t.IsAbstract)
+        .GroupBy(t => ClassKey(t.Name)).ToDictionary(g => g.Key, g => g.First());
+
+    private static string ClassKey(string name) => name.Replace("_", "").ToLowerInvariant();
+
+    /// <summary>The root node of a scene path, or null where no scene of that name exists.</summary>
+    public static Node MakeScene(string path)
+    {
+        string name = SceneTable.TryGetValue(path, out var n) ? n : Path.GetFileNameWithoutExtension(path);
+        if (!Classes.TryGetValue(ClassKey(name), out var type)) return null;
+        var node = (Node)Activator.CreateInstance(type);
+        node.Name = type.Name;
+        node.SceneFilePath = path;
+        return node;
+    }
+
+    public static int Main(string[] args)
+    {
+        int dash = Array.IndexOf(args, "--");
+        string[] engineArgs = dash < 0 ? args : args[..dash];
+        OS.CmdlineArgs = engineArgs;
+        OS.CmdlineUserArgs = dash < 0 ? Array.Empty<string>() : args[(dash + 1)..];
+
+        string projectFile = Path.Combine(ProjectSettings.ResourceDir, "project.godot");
+        if (!File.Exists(projectFile)) { Console.Error.WriteLine("host: no project.godot here or above"); return 1; }
+        var project = File.ReadAllLines(projectFile);
+
+        MainLoopQueue.InstallOnThisThread();
+        Node.CreateMissingNodes = true;
+        SceneTree.SceneFactory = MakeScene;
+        var tree = new SceneTree();
+
+        foreach (var (name, path) in Section(project, "autoload"))
+        {
+            string p = path.Trim('"').TrimStart('*');
+            Node node = p.EndsWith(".cs") && Classes.TryGetValue(ClassKey(Path.GetFileNameWithoutExtension(p)), out var t)
+                ? (Node)Activator.CreateInstance(t) : MakeScene(p);
+            if (node == null) { GD.PrintErr($"ERROR: Failed to instantiate an autoload: {p}"); continue; }
+            node.Name = name;
+            tree.AddToRoot(node);
+        }
+
+        string scene = engineArgs.FirstOrDefault(a => a.StartsWith("res://"))
+            ?? Section(project, "application").Where(kv => kv.key == "run/main_scene").Select(kv => kv.value.Trim('"')).FirstOrDefault();
+        if (scene == null || tree.ChangeSceneToFile(scene) != Error.Ok) { GD.PrintErr($"ERROR: Can't open the main scene '{scene}'."); return 1; }
+
+        var commands = new BlockingCollection<string>();
+        new Thread(() =>
+        {
+            string line;
+            while ((line = Console.In.ReadLine()) != null) commands.Add(line);
+            commands.CompleteAdding();
+        }) { IsBackground = true }.Start();
+
+        const double dt = 1.0 / 60.0;
+        var clock = Stopwatch.StartNew();
+        long frame = 0;
+        double waitUntil = 0;
+        while (!tree.QuitRequested)
+        {
+            if (tree.Time >= waitUntil)
+            {
+                if (commands.TryTake(out var cmd))
+                {
+                    try { waitUntil = Run(tree, cmd.Trim(), waitUntil); }
+                    catch (Exception e) { GD.PrintErr($"host: {cmd}: {e.GetType().Name}: {e.Message}\n{e.StackTrace}"); }
+                    MainLoopQueue.Flush();
+                    continue;
+                }
+                if (commands.IsCompleted) break;
+            }
+            tree.Step(dt);
+            frame++;
+            double ahead = frame * dt - clock.Elapsed.TotalSeconds;
+            if (ahead > 0) Thread.Sleep(TimeSpan.FromSeconds(ahead));
+        }
+        tree.Root.Free();
+        return tree.ExitCode;
+    }
+
+    private static IEnumerable<(string key, string value)> Section(string[] lines, string section)
+    {
+        bool inside = false;
+        foreach (var raw in lines)
+        {
+            string line = raw.Trim();
+            if (line.StartsWith("[")) { inside = line == $"[{section}]"; continue; }
+            int eq = line.IndexOf('=');
+            if (inside && eq > 0) yield return (line[..eq].Trim(), line[(eq + 1)..].Trim());
+        }
+    }
+
+    private static Node Find(SceneTree tree, string path)
+    {
+        var from = path.StartsWith("/") ? tree.Root : tree.CurrentScene ?? tree.Root;
+        var node = from.GetNodeOrNull(path);
+        if (node == null) throw new ArgumentException($"no node at '{path}'");
+        return node;
+    }
+
+    /// <summary>Runs one typed command; returns the game time until which to step frames before the next.</summary>
+    private static double Run(SceneTree tree, string line, double waitUntil)
+    {
+        if (line.Length == 0 || line.StartsWith("#")) return waitUntil;
+        var m = Regex.Match(line, @"^(\S+)(?:\s+(\S+))?(?:\s+(.*))?$");
+        string cmd = m.Groups[1].Value, path = m.Groups[2].Value, rest = m.Groups[3].Value;
+        switch (cmd)
+        {
+            case "wait":
+                return tree.Time + double.Parse(path, CultureInfo.InvariantCulture);
+            case "quit":
+                tree.Quit();
+                break;
+            case "press":
+                ((BaseButton)Find(tree, path)).Click();
+                break;
+            case "toggle":
+                ((BaseButton)Find(tree, path)).ButtonPressed = rest.Trim() == "on";
+                break;
+            case "text":
+                switch (Find(tree, path)) { case LineEdit le: le.Type(rest); break; case TextEdit te: te.Type(rest); break; }
+                break;
+            case "submit":
+                ((LineEdit)Find(tree, path)).Submit();
+                break;
+            case "value":
+                ((Godot.Range)Find(tree, path)).Value = double.Parse(rest, CultureInfo.InvariantCulture);
+                break;
+            case "select":
+                int index = int.Parse(rest, CultureInfo.InvariantCulture);
+                switch (Find(tree, path))
+                {
+                    case OptionButton ob: ob.Choose(index); break;
+                    case PopupMenu pm: pm.Choose(index); break;
+                    case ItemList il: il.Choose(index); break;
+                    case TabContainer tc: tc.CurrentTab = index; break;
+                }
+                break;
+            case "key":
+                SendKey(tree, path, rest.Trim());
+                break;
+            case "tree":
+                foreach (var n in (path.Length > 0 ? Find(tree, path) : tree.Root).SelfAndDescendantsPublic()) Console.Out.WriteLine(Describe(n));
+                break;
+            default:
+                throw new ArgumentException($"unknown command '{cmd}'");
+        }
+        return waitUntil;
+    }
+
+    private static void SendKey(SceneTree tree, string name, string state)
+    {
+        if (!Enum.TryParse<Key>(name, true, out var key))
+            key = name.ToLowerInvariant() switch { "esc" => Key.Escape, "return" => Key.Enter, _ => throw new ArgumentException($"unknown key '{name}'") };
+        if (state != "up") tree.PushInput(new InputEventKey { Keycode = key, PhysicalKeycode = key, Pressed = true });
+        if (state != "down") tree.PushInput(new InputEventKey { Keycode = key, PhysicalKeycode = key, Pressed = false });
+    }
+
+    private static IEnumerable<Node> SelfAndDescendantsPublic(this Node n)
+    {
+        yield return n;
+        foreach (var c in n.GetChildren()) foreach (var d in c.SelfAndDescendantsPublic()) yield return d;
+    }
+
+    /// <summary>A node's path, type, visibility and its text or value: how a user reads the screen here.</summary>
+    private static string Describe(Node n)
+    {
+        string s = $"{n.GetPath()} ({n.GetType().Name})";
+        bool? visible = n switch { CanvasItem c => c.IsVisibleInTree(), Node3D s3 => s3.IsVisibleInTree(), Window w => w.Visible, _ => null };
+        if (visible == false) s += " hidden";
+        string text = n switch
+        {
+            Button b => b.Text, Label l => l.Text, LineEdit le => le.Text, TextEdit te => te.Text, RichTextLabel r => r.Text, Label3D l3 => l3.Text,
+            AcceptDialog d => d.DialogText, _ => null,
+        };
+        if (!string.IsNullOrEmpty(text)) s += " text=\"" + text.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\n", "\\n") + "\"";
+        if (n is Godot.Range r2) s += " value=" + r2.Value.ToString(CultureInfo.InvariantCulture);
+        if (n is BaseButton bb && bb.ToggleMode) s += bb.ButtonPressed ? " on" : " off";
+        if (n is BaseButton bd && bd.Disabled) s += " disabled";
+        if (n is Node3D n3 && n is not Camera3D) s += " at " + n3.GlobalPosition;
+        if (n is Camera3D cam) s += (cam.Current ? " current" : "") + " at " + cam.GlobalPosition;
+        return s;
+    }
+}
