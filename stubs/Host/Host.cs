@@ -87,7 +87,7 @@ public static class Host
         double waitUntil = 0;
         while (!tree.QuitRequested)
         {
-            if (tree.Time >= waitUntil)
+            if (tree.Time >= waitUntil && tree.FrameCount > 0)
             {
                 if (commands.TryTake(out var cmd))
                 {
