@@ -30,7 +30,8 @@ public partial class LoginManager : Node
 
     public LoginManager(string baseUrl)
     {
-        BaseUrl = baseUrl.TrimEnd('/');
+        // AUTH_BASE_URL points every screen's sign-in at another service (the stand-in on this machine).
+        BaseUrl = (System.Environment.GetEnvironmentVariable("AUTH_BASE_URL") ?? baseUrl).TrimEnd('/');
         LoadSavedSession();
     }
 

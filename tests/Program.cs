@@ -16,7 +16,7 @@ public static class Program
 
     public sealed record Result(string Out, string Err, int Code);
 
-    public static Result Run(string commands, string args = "", string userDir = null, int timeoutSeconds = 60)
+    public static Result Run(string commands, string args = "", string userDir = null, int timeoutSeconds = 60, Dictionary<string, string> env = null)
     {
         userDir ??= NewUserDir();
         var psi = new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Host.dll")}\" {args}")
@@ -24,7 +24,8 @@ public static class Program
             WorkingDirectory = Root, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
         };
         psi.Environment["GODOT_USER_DIR"] = userDir;
-        psi.Environment["XDG_DATA_HOME"] = Path.Combine(userDir, "xdg");
+        psi.Environment["XDG_DATA_HOME"] = Directory.CreateDirectory(Path.Combine(userDir, "xdg")).FullName;
+        foreach (var (k, v) in env ?? new()) psi.Environment[k] = v;
         using var p = Process.Start(psi)!;
         var stdout = p.StandardOutput.ReadToEndAsync();
         var stderr = p.StandardError.ReadToEndAsync();

@@ -298,13 +298,15 @@ namespace Godot
         public override int GetHashCode() => _delegate?.GetHashCode() ?? HashCode.Combine(Target, Method);
     }
 
-    /// <summary>The queue of work that runs on the main thread between frames: deferred calls, and the
-    /// continuations that the SynchronizationContext brings back from other threads.</summary>
+    /// <summary>The work that runs on the main thread between frames: deferred calls, then the `await`
+    /// continuations that the SynchronizationContext brings back from other threads (the engine
+    /// flushes its message queue during the frame and runs C# continuations at the frame's end).</summary>
     public static class MainLoopQueue
     {
-        private static readonly ConcurrentQueue<Action> Queue = new();
+        private static readonly ConcurrentQueue<Action> Deferred = new();
+        private static readonly ConcurrentQueue<Action> Continuations = new();
         public static int MainThreadId { get; private set; } = System.Environment.CurrentManagedThreadId;
-        public static void Defer(Action a) => Queue.Enqueue(a);
+        public static void Defer(Action a) => Deferred.Enqueue(a);
 
         /// <summary>Called by the host on the main thread: installs the context that brings `await`
         /// continuations back to the frame loop.</summary>
@@ -317,8 +319,13 @@ namespace Godot
         /// <summary>Runs what is queued now (work queued while running waits for the next call).</summary>
         public static void Flush()
         {
-            int n = Queue.Count;
-            for (int i = 0; i < n && Queue.TryDequeue(out var a); i++)
+            Run(Deferred);
+            Run(Continuations);
+        }
+        private static void Run(ConcurrentQueue<Action> queue)
+        {
+            int n = queue.Count;
+            for (int i = 0; i < n && queue.TryDequeue(out var a); i++)
             {
                 try { a(); }
                 catch (Exception e) { GD.PrintErr($"ERROR: {e.GetType().Name}: {e.Message}\n{e.StackTrace}"); }
@@ -327,12 +334,12 @@ namespace Godot
 
         private sealed class MainThreadContext : SynchronizationContext
         {
-            public override void Post(SendOrPostCallback d, object state) => Queue.Enqueue(() => d(state));
+            public override void Post(SendOrPostCallback d, object state) => Continuations.Enqueue(() => d(state));
             public override void Send(SendOrPostCallback d, object state)
             {
                 if (System.Environment.CurrentManagedThreadId == MainThreadId) { d(state); return; }
                 using var done = new ManualResetEventSlim();
-                Queue.Enqueue(() => { try { d(state); } finally { done.Set(); } });
+                Continuations.Enqueue(() => { try { d(state); } finally { done.Set(); } });
                 done.Wait();
             }
             public override SynchronizationContext CreateCopy() => this;
