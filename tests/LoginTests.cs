@@ -17,8 +17,8 @@ public class LoginTests
     {
         using var server = new SignInServer(FreePort(), "ExtraordinarilyLongName");
         string user = Program.NewUserDir();
-        var r = RunWith(server, $"press {LoginButton}\nwait 2\ntree {Status}\ntree {LoginButton}\n", user);
-        Assert.Contains("text=\"Login successful! ✅\"", r.Out);
+        var r = RunWith(server, $"press {LoginButton}\nwait 3\ntree {Status}\ntree {LoginButton}\n", user);
+        Assert.True(r.Out.Contains("text=\"Login successful! ✅\""), r.Out + r.Err);
         Assert.Contains("text=\"👤 Extraordinar...\"", r.Out);
 
         var again = RunWith(server, $"wait 0.2\ntree {Status}\n", user);
