@@ -1,7 +1,6 @@
 using Godot;
 using System;
 using System.Collections.Generic;
-using ObvaRex;
 
 public partial class Home : Node3D
 {

@@ -1,7 +1,5 @@
 using Godot;
 using Godot.Collections;
-using Game;
-using Dync;
 using System.Collections.Generic;
 
 public partial class Home : Node3D
@@ -53,8 +51,6 @@ public partial class Home : Node3D
 	private bool _playGamesInitialized = false;
 	private bool _playGamesInitAttempted = false;
 	
-	// AI UI controls
-	private SpinBox _tcpInput;
 	
 	// Scene state
 	private bool _isPaused = true;

@@ -184,7 +184,7 @@ public partial class Home : Node3D
 		
 		// Create and load scene with COMPONENT FLAGS ON to see models, lights, and scripts
 		_viewerSceneGenerator = new SceneGenerator(GetTree(), this);
-		_viewerSceneGenerator.SetComponentFlags(loadVisuals: true, loadLights: true, loadScripts: true);
+		_viewerSceneGenerator.SetComponentFlags(allowCameras: true, allowLights: true, allowPhysics: true);
 		GD.Print("[Home] 🎬 Loading target scene JSON...");
 		// Loaded objects are added under this node, which is why FindSceneCamera only has to
 		// search its children and grandchildren.

@@ -592,7 +592,7 @@ public partial class PlanetManager : Node3D
                     );
                     
                     // Инициализируем планету, передавая её ячейку сетки для фиксированной генерации контента
-                    p.Initialize(planetData.Seed.ToString(), isQuadSphereMode: true, gridCell, _gridSpacing);
+                    p.Initialize(planetData.Seed.ToString(), isActive: true, gridCell, _gridSpacing);
                 }
             }
         }
@@ -640,7 +640,7 @@ public partial class PlanetManager : Node3D
                 Mathf.FloorToInt(planetData.Position.Y / _verticalSpacing),
                 Mathf.FloorToInt(planetData.Position.Z / _gridSpacing)
             );
-            planet.Initialize(planetData.Seed.ToString(), isQuadSphereMode: true, gridCell, _gridSpacing);
+            planet.Initialize(planetData.Seed.ToString(), isActive: true, gridCell, _gridSpacing);
         }
         
         return instance;

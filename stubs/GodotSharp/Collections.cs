@@ -56,7 +56,7 @@ namespace Godot.Collections
 
     public sealed class Dictionary : IDictionary<Variant, Variant>
     {
-        private readonly Dictionary<Variant, Variant> _items = new();
+        private readonly System.Collections.Generic.Dictionary<Variant, Variant> _items = new();
         public Variant this[Variant key]
         {
             get => _items.TryGetValue(key, out var v) ? v : throw new KeyNotFoundException($"Key not found: {key}");

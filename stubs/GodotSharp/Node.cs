@@ -308,10 +308,17 @@ namespace Godot
                 if (next == null)
                 {
                     bool leaf = i == segs.Length - 1;
-                    Type type = leaf ? leafType : cur is Control or CanvasLayer or Window ? typeof(Control) : cur is Node3D ? typeof(Node3D) : typeof(Node);
+                    // Intermediate nodes are of the leaf's kind (a Control's layout is Controls), else of their parent's.
+                    Type type = leaf ? leafType
+                        : typeof(Control).IsAssignableFrom(leafType) ? typeof(Control)
+                        : typeof(Node3D).IsAssignableFrom(leafType) ? typeof(Node3D)
+                        : cur is Control or CanvasLayer or Window ? typeof(Control) : cur is Node3D ? typeof(Node3D) : typeof(Node);
                     if (type.IsAbstract || type.IsInterface || type == typeof(Node) && cur is Control) type = cur is Node3D ? typeof(Node3D) : cur is Control ? typeof(Control) : typeof(Node);
                     next = (Node)Activator.CreateInstance(type);
                     next._name = name;
+                    next._madeByStandIn = true;
+                    // A scene's range (a port box, a slider) takes the values its screen offers.
+                    if (next is Range range) range.AllowGreater = true;
                     next.UniqueNameInOwner = unique;
                     next.Owner = owner ?? (cur.Owner ?? cur);
                     (owner ?? cur).AddChild(next);
@@ -328,9 +335,33 @@ namespace Godot
             if (n == null) GD.PrintErr($"ERROR: Node not found: \"{path}\" (relative to \"{GetPath()}\").");
             return n;
         }
+        internal bool _madeByStandIn;
+
+        /// <summary>A node the stand-in made for a layout, asked for later as another type, becomes that
+        /// type (keeping its name, place and children), as the scene would have held it.</summary>
+        private static Node Retype(Node n, Type wanted)
+        {
+            if (n == null || wanted.IsInstanceOfType(n) || !n._madeByStandIn || wanted.IsAbstract || !typeof(Node).IsAssignableFrom(wanted)) return n;
+            var parent = n._parent;
+            var fresh = (Node)Activator.CreateInstance(wanted);
+            fresh._madeByStandIn = true;
+            fresh.Owner = n.Owner;
+            int index = n.GetIndex();
+            var children = n._children.ToList();
+            foreach (var c in children) n.RemoveChild(c);
+            parent.RemoveChild(n);
+            fresh._name = n._name;
+            parent.AddChild(fresh);
+            parent.MoveChild(fresh, index);
+            foreach (var c in children) fresh.AddChild(c);
+            n.Free();
+            return fresh;
+        }
+
         public T GetNode<T>(NodePath path) where T : class
         {
             var n = Resolve(path);
+            if (CreateMissingNodes) n = Retype(n, typeof(T));
             if (n == null && CreateMissingNodes && !((string)path).StartsWith("/")) n = CreateAlong(path, typeof(T));
             if (n == null) { GD.PrintErr($"ERROR: Node not found: \"{path}\" (relative to \"{GetPath()}\")."); throw new InvalidCastException($"Node not found: {path}"); }
             return (T)(object)n;
@@ -339,6 +370,7 @@ namespace Godot
         public T GetNodeOrNull<T>(NodePath path) where T : class
         {
             var n = Resolve(path);
+            if (CreateMissingNodes && typeof(Control).IsAssignableFrom(typeof(T))) n = Retype(n, typeof(T));
             if (n == null && CreateMissingNodes && typeof(Control).IsAssignableFrom(typeof(T)) && !((string)path).StartsWith("/")) n = CreateAlong(path, typeof(T));
             return n as T;
         }

@@ -11,8 +11,9 @@ namespace Godot
     {
         public static SceneTree Instance { get; private set; }
 
-        /// <summary>Set by the host: makes the root node of a scene path, or null where there is none.</summary>
-        public static Func<string, Node> SceneFactory { get; set; }
+        /// <summary>Set by the host: makes the root node of a scene path for the type the code asks for
+        /// (null when the scene is opened as the current scene), or null where there is no such scene.</summary>
+        public static Func<string, Type, Node> SceneFactory { get; set; }
 
         public new class SignalName : GodotObject.SignalName
         {
@@ -65,9 +66,14 @@ namespace Godot
         // ── Scenes ───────────────────────────────────────────────────────────
         public Error ChangeSceneToFile(string path)
         {
-            var packed = ResourceLoader.Load<PackedScene>(path);
-            if (packed == null) return Error.CantOpen;
-            return ChangeSceneToPacked(packed);
+            if (SceneFactory?.Invoke(path, null) is not { } probe)
+            {
+                GD.PrintErr($"ERROR: Cannot open file '{path}'.");
+                GD.PrintErr($"ERROR: Failed loading resource: {path}.");
+                return Error.CantOpen;
+            }
+            probe.Free();
+            return ChangeSceneToPacked(new PackedScene { ResourcePath = path, IsMainScene = true });
         }
         public Error ChangeSceneToPacked(PackedScene scene)
         {
@@ -203,13 +209,15 @@ namespace Godot
     public partial class PackedScene : Resource
     {
         public enum GenEditState { Disabled, Instance, Main, MainInherited }
-        public Node Instantiate(GenEditState editState = GenEditState.Disabled)
+        internal bool IsMainScene;
+        public Node Instantiate(GenEditState editState = GenEditState.Disabled) => Make(typeof(Node));
+        public T Instantiate<T>(GenEditState editState = GenEditState.Disabled) where T : class => (T)(object)Make(typeof(T));
+        private Node Make(Type asked)
         {
-            var n = SceneTree.SceneFactory?.Invoke(ResourcePath);
+            var n = SceneTree.SceneFactory?.Invoke(ResourcePath, IsMainScene ? null : asked);
             if (n != null && string.IsNullOrEmpty(n.SceneFilePath)) n.SceneFilePath = ResourcePath;
             return n;
         }
-        public T Instantiate<T>(GenEditState editState = GenEditState.Disabled) where T : class => (T)(object)Instantiate(editState);
         public bool CanInstantiate() => true;
     }
 
@@ -218,9 +226,10 @@ namespace Godot
         public enum CacheMode { Ignore, Reuse, Replace }
         private static readonly Dictionary<string, Resource> Cache = new();
 
+        /// <summary>Scene files were never part of the project, so every scene path exists; what it
+        /// holds is the host's business (SceneTree.SceneFactory).</summary>
         public static bool Exists(string path, string typeHint = "")
-            => path.EndsWith(".tscn") || path.EndsWith(".scn") ? SceneTree.SceneFactory?.Invoke(path) is { } n && Discard(n) : File.Exists(ProjectSettings.GlobalizePath(path));
-        private static bool Discard(Node n) { n.Free(); return true; }
+            => path.EndsWith(".tscn") || path.EndsWith(".scn") || File.Exists(ProjectSettings.GlobalizePath(path));
 
         public static T Load<T>(string path, string typeHint = null, CacheMode cacheMode = CacheMode.Reuse) where T : class => Load(path, typeof(T)) as T;
         public static Resource Load(string path, string typeHint = null, CacheMode cacheMode = CacheMode.Reuse) => Load(path, typeof(Resource));
@@ -233,7 +242,7 @@ namespace Godot
             string ext = Path.GetExtension(path).ToLowerInvariant();
             if (ext == ".tscn" || ext == ".scn")
             {
-                if (Exists(path)) res = new PackedScene { ResourcePath = path };
+                res = new PackedScene { ResourcePath = path };
             }
             else if (ext == ".json" || ext == ".txt" || ext == ".cfg")
             {

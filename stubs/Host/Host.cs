@@ -19,11 +19,14 @@ using Godot;
 
 public static class Host
 {
-    /// <summary>Scenes whose root is not the class named like the file.</summary>
+    /// <summary>Scenes whose root is not the class named like the file ("" for a scene that holds no
+    /// project class), and the named children a job needs that a scene's root carries.</summary>
     private static readonly Dictionary<string, string> SceneTable = new()
     {
         ["res://main.tscn"] = "MainMenu",
         ["res://objs/TreeGenerator.tscn"] = "Vegetation",
+        ["res://scenes/bubble.tscn"] = "",
+        ["res://scenes/organic.tscn"] = "OrganicBlob",
     };
 
     private static readonly Dictionary<string, Type> Classes = typeof(MainMenu).Assembly.GetTypes()
@@ -32,13 +35,24 @@ public static class Host
 
     private static string ClassKey(string name) => name.Replace("_", "").ToLowerInvariant();
 
-    /// <summary>The root node of a scene path, or null where no scene of that name exists.</summary>
-    public static Node MakeScene(string path)
+    /// <summary>The root node of a scene path, for the type the code asks for (null: opened as the
+    /// current scene). A scene whose class is a plain Node under a body root gets the body of the type
+    /// asked, with the script as its child; a scene with no class (art) is a blank node of the type
+    /// asked; a current scene with no class does not exist.</summary>
+    public static Node MakeScene(string path, Type asked)
     {
         string name = SceneTable.TryGetValue(path, out var n) ? n : Path.GetFileNameWithoutExtension(path);
-        if (!Classes.TryGetValue(ClassKey(name), out var type)) return null;
-        var node = (Node)Activator.CreateInstance(type);
-        node.Name = type.Name;
+        Classes.TryGetValue(ClassKey(name), out var type);
+        if (type == null && asked == null) return null;
+        Node node;
+        if (type == null || (asked != null && !asked.IsAssignableFrom(type) && !asked.IsAbstract))
+        {
+            var rootType = asked == null || asked == typeof(Node) || asked.IsAbstract ? typeof(Node3D) : asked;
+            node = (Node)Activator.CreateInstance(rootType);
+            if (type != null) node.AddChild((Node)Activator.CreateInstance(type));
+        }
+        else node = (Node)Activator.CreateInstance(type);
+        node.Name = type?.Name ?? Path.GetFileNameWithoutExtension(path);
         node.SceneFilePath = path;
         return node;
     }
@@ -63,7 +77,7 @@ public static class Host
         {
             string p = path.Trim('"').TrimStart('*');
             Node node = p.EndsWith(".cs") && Classes.TryGetValue(ClassKey(Path.GetFileNameWithoutExtension(p)), out var t)
-                ? (Node)Activator.CreateInstance(t) : MakeScene(p);
+                ? (Node)Activator.CreateInstance(t) : MakeScene(p, null);
             if (node == null) { GD.PrintErr($"ERROR: Failed to instantiate an autoload: {p}"); continue; }
             node.Name = name;
             tree.AddToRoot(node);
