@@ -67,4 +67,26 @@ public class HomeTests
         Assert.Contains("TCP Port updated: 9123", r.Out);
         Assert.Contains("\"lod_tower\":true", File.ReadAllText(Path.Combine(user, "settings.json")));
     }
+
+    private const string Embodied = "UI/ContentArea/MainMenuPanel/MarginContainer/VBox/MenuGrid/EmbodiedAIPanel/MarginContainer/VBox/";
+
+    [Fact]
+    public void PauseFreezesTheWorldPlayResumesAndExitQuits()
+    {
+        var r = Program.Run($"wait 1\npress {Embodied}PlayButton\npress {Embodied}PauseButton\ntree Player\nwait 1\ntree Player\npress {Embodied}PlayButton\nwait 1\ntree Player\npress {Embodied}ExitButton\nwait 30\n", Home, timeoutSeconds: 25);
+        var at = r.Out.Split('\n').Where(l => l.StartsWith("/root/Home/Player (Player)")).Select(At).ToList();
+        Assert.Equal(at[0], at[1]);
+        Assert.NotEqual(at[1], at[2]);
+        Assert.Contains("Exit button pressed. Quitting game...", r.Out);
+    }
+
+    [Fact]
+    public void PHidesTheInterfaceAndUnderConstructionBackArrivesHome()
+    {
+        var r = Program.Run("wait 0.5\nkey P\ntree UI\n", Home);
+        Assert.Contains("[Home] UI hidden", r.Out);
+        Assert.Contains("hidden", Program.Line(r.Out, "/Home/UI"));
+        var back = Program.Run("wait 0.2\npress CenterContainer/VBoxContainer/BackButton\nwait 1\ntree /root\n", "res://scenes/ui/UnderConstruction.tscn");
+        Assert.Contains("/root/Home (Home)", back.Out);
+    }
 }

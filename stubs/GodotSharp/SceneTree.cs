@@ -97,10 +97,11 @@ namespace Godot
 
         // ── The frame ────────────────────────────────────────────────────────
         /// <summary>One frame: physics, then process, timers and tweens, then queued work and deletions.</summary>
-        public void Step(double delta)
+        public void Step(double realDelta)
         {
             FrameCount++;
-            Time += delta;
+            Time += realDelta;
+            double delta = realDelta * Engine.TimeScale;
             MainLoopQueue.Flush();
 
             PhysicsServer3D.Step(this, delta);
