@@ -222,7 +222,8 @@ namespace LoomInterop
             using (JsonDocument doc = JsonDocument.Parse(resultJson))
             {
                 var root = doc.RootElement;
-                if (root.TryGetProperty("error", out var errorElement))
+                // The reply is an array of outputs, or an object that carries an "error".
+                if (root.ValueKind == JsonValueKind.Object && root.TryGetProperty("error", out var errorElement))
                 {
                     throw new Exception($"Forward pass failed: {errorElement.GetString()}");
                 }

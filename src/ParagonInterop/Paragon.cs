@@ -74,6 +74,7 @@ namespace ParagonInterop
 					break;
 
 				case "android":
+				{
 					libRelativePath = Path.Combine(baseRes, "android_arm64", $"teleport_android_arm64{LibExtAndroid}");
 					if (!resolveForAndroidLoad) return libRelativePath;
 					string userTarget = "user://libteleport.so";
@@ -91,6 +92,7 @@ namespace ParagonInterop
 					libFullPath = ProjectSettings.GlobalizePath(userTarget);
 					GD.Print($"[Paragon] Copied {buf.Length} bytes to {libFullPath}");
 					break;
+				}
 				case "ios":
 					libRelativePath = Path.Combine(baseRes, "ios_arm64", $"teleport_arm64_ios{LibExtiOS}");
 					libFullPath = ProjectSettings.GlobalizePath(libRelativePath);

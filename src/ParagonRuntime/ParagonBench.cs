@@ -87,13 +87,13 @@ namespace ParagonRuntime
             GD.Print($"Shape: {inDim} → {string.Join(" → ", System.Linq.Enumerable.Repeat(c.Hidden, c.HiddenLayers))} → {outDim}   (~weights {vramMB:F2} MB)");
 
             long handle = Paragon.NewNetwork(topology.ToArray(), actRaw, selfReg, true);
-            Paragon.Call(handle, "PerturbWeights", 0.1, 42);
+            Paragon.Call(handle, "PerturbWeights", new object[] { 0.1, 42 });
 
             var input = MakeInput(inDim);
 
             //cpu bench
             GD.Print("\nCPU:");
-            Paragon.Call(handle, "DisableGPU");
+            Paragon.Call(handle, "DisableGPU", Array.Empty<object>());
             // Warm-up passes are kept out of the timing so first-call setup costs don't inflate
             // the measured time.
             Warmup(handle, input, count: 10);
@@ -103,13 +103,13 @@ namespace ParagonRuntime
 
             // Output is taken after the last CPU forward pass and before the GPU is enabled, so it
             // reflects the CPU path only.
-            string cpuOutJson = Paragon.Call(handle, "ExtractOutput");
+            string cpuOutJson = Paragon.Call(handle, "ExtractOutput", Array.Empty<object>());
 
             // gpu bench
             GD.Print("\nGPU:");
             // Both halves share one handle, one set of perturbed weights and one input, so the two
             // extracted outputs can be compared element by element.
-            Paragon.Call(handle, "EnableGPU");
+            Paragon.Call(handle, "EnableGPU", Array.Empty<object>());
             Warmup(handle, input, count: 10);
             double gpuTime = Measure(handle, input, runs);
             double gpuInfPerSec = runs / gpuTime;
@@ -117,7 +117,7 @@ namespace ParagonRuntime
             GD.Print($"  time  {gpuTime:F6}s  ({gpuInfPerSec:F1} inf/s)");
             GD.Print($"  speed-up {speedup:F2}x");
 
-            string gpuOutJson = Paragon.Call(handle, "ExtractOutput");
+            string gpuOutJson = Paragon.Call(handle, "ExtractOutput", Array.Empty<object>());
             var samples = CompareOutputs(cpuOutJson, gpuOutJson);
 
             // The handle is freed only on this path; an exception above skips it.

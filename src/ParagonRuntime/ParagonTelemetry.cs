@@ -83,7 +83,7 @@ namespace ParagonRuntime
                 Source    = TelemetrySource.Native,
                 MachineID = machineID,
                 System    = info,
-                FromHost  = Environment.MachineName,
+                FromHost  = System.Environment.MachineName,
                 ModelsUsed = new(),   // keep shape; models are not collected
                 StartedAt = now,
                 EndedAt   = DateTime.UtcNow,
@@ -102,7 +102,7 @@ namespace ParagonRuntime
         {
             // The file lands directly in the user profile folder. Directory.CreateDirectory does
             // nothing if the folder already exists.
-            string home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+            string home = System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile);
             Directory.CreateDirectory(home);
             // The name depends only on MachineID, so a later report from the same machine
             // overwrites the earlier file.
@@ -123,8 +123,8 @@ public static SystemInfo CollectSystemInfo()
         GPUModel     = GetGPUModel(),
         DeviceModel  = GetDeviceModel(),
         RAMBytes     = GetTotalRAM(),
-        UserName     = Environment.UserName,
-        MachineName  = Environment.MachineName
+        UserName     = System.Environment.UserName,
+        MachineName  = System.Environment.MachineName
     };
 
     // Native GPU probe (single source only)
@@ -257,7 +257,7 @@ private static string DetectOS()
 
 private static string GetOSVersion()
 {
-    try { return Environment.OSVersion.ToString(); }
+    try { return System.Environment.OSVersion.ToString(); }
     catch { return "Unknown"; }
 }
 

@@ -381,7 +381,8 @@ namespace Godot
             Live.TryRemove(_id, out _);
         }
         internal virtual void OnFree() { }
-        public void Dispose() { }
+        public void Dispose() { Dispose(true); GC.SuppressFinalize(this); }
+        protected virtual void Dispose(bool disposing) { }
 
         public virtual void _Notification(int what) { }
         public void Notification(int what, bool reversed = false) => _Notification(what);

@@ -278,6 +278,7 @@ namespace Godot
         public Error GetError() => Error.Ok;
         public void Close() { _stream?.Dispose(); _stream = null; }
         internal override void OnFree() => Close();
+        protected override void Dispose(bool disposing) => Close();
     }
 
     public partial class DirAccess : RefCounted

@@ -390,7 +390,14 @@ char* LoomEvaluateNetwork(const char* inputsJSON, const char* expectedOutputsJSO
         json ins = json::parse(inputsJSON), exp = json::parse(expectedOutputsJSON);
         double total = 0; int correct = 0, n = std::min(ins.size(), exp.size());
         for (int s = 0; s < n; s++) {
-            auto y = g_net.Run(FromJson(ins[s])); auto t = FromJson(exp[s]);
+            auto y = g_net.Run(FromJson(ins[s]));
+            // An expected value is an output vector, or one number: the output itself for a
+            // one-output network, else the index of the class that should win.
+            std::vector<float> t = exp[s].is_array() ? FromJson(exp[s]) : std::vector<float>();
+            if (exp[s].is_number()) {
+                if (y.size() == 1) t = {exp[s].get<float>()};
+                else { t.assign(y.size(), 0.0f); int k = exp[s].get<int>(); if (k >= 0 && k < (int)y.size()) t[k] = 1.0f; }
+            }
             double se = 0;
             for (size_t i = 0; i < y.size(); i++) { double d = y[i] - (i < t.size() ? t[i] : 0); se += d * d; }
             total += y.empty() ? 0 : se / y.size();

@@ -1,0 +1,45 @@
+using System.Diagnostics;
+using Xunit;
+
+public class LibraryAndSceneScriptTests
+{
+    [Fact]
+    public void LibraryExampleRunsTheBenchmarkTelemetryPhasesAndModelBuilder()
+    {
+        string home = Program.NewUserDir();
+        var psi = new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "LibraryCalls.dll")}\"")
+        {
+            WorkingDirectory = Program.Root, RedirectStandardOutput = true, RedirectStandardError = true,
+        };
+        psi.Environment["HOME"] = home;
+        psi.Environment["GODOT_USER_DIR"] = home;
+        using var p = Process.Start(psi)!;
+        var err = p.StandardError.ReadToEndAsync();
+        string output = p.StandardOutput.ReadToEnd();
+        Assert.True(p.WaitForExit(120_000));
+        Assert.True(p.ExitCode == 0, output + err.Result);
+
+        Assert.Contains("=== Case: XL2 ===", output);
+        Assert.Matches(@"CPU:\n  time  \d+\.\d+s", output);
+        Assert.Contains("Match within 1e-4: 10/10", output);
+        var report = Directory.GetFiles(home, "telemetry_*.json").Single();
+        Assert.Contains($"Telemetry report: {report}", output);
+        Assert.Contains("\"MachineID\"", File.ReadAllText(report));
+        Assert.Contains("[\"Forward\",\"ExtractOutput\"", output);
+        Assert.Contains("\"accuracy\":1.0", output);
+        Assert.Contains("Forward 0 xor 1 = 0.9", output);
+        Assert.Contains("[LoomModelBuilder] Model loaded successfully", output);
+    }
+
+    [Theory]
+    [InlineData("res://squishy_ball.tscn", "SquishyBall script attached and ready!", "/root/SquishyBall/MeshInstance3D (MeshInstance3D)")]
+    [InlineData("res://anomalous_tower.tscn", "", "/root/AnomalousTower (AnomalousTower)")]
+    [InlineData("res://player_light.tscn", "", "/root/PlayerLight/OmniLight3D (OmniLight3D)")]
+    [InlineData("res://audio_manager.tscn", "Music file loaded and playing.", "/root/AudioManager (AudioManager)")]
+    public void SceneScriptRunsItsReadyCode(string scene, string printed, string node)
+    {
+        var r = Program.Run("wait 0.5\ntree\n", scene);
+        Assert.Contains(printed, r.Out);
+        Assert.Contains(node, r.Out);
+    }
+}
