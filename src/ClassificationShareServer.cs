@@ -103,12 +103,13 @@ public partial class ClassificationShareServer : Node
 	
 	private string GeneratePin()
 	{
-		return RandomNumberGenerator.GetInt32(100000, 999999).ToString();
+		return System.Security.Cryptography.RandomNumberGenerator.GetInt32(100000, 999999).ToString();
 	}
 	
 	private async Task BroadcastPresenceAsync(CancellationToken ct)
 	{
-		var endpoint = new IPEndPoint(IPAddress.Broadcast, UDP_PORT);
+		// SHARE_BROADCAST_ADDRESS points the presence broadcast elsewhere (127.0.0.1 keeps it on this machine).
+		var endpoint = new IPEndPoint(IPAddress.Parse(System.Environment.GetEnvironmentVariable("SHARE_BROADCAST_ADDRESS") ?? "255.255.255.255"), UDP_PORT);
 		
 		while (!ct.IsCancellationRequested && _isRunning)
 		{

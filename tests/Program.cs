@@ -35,6 +35,48 @@ public static class Program
         return new Result(stdout.Result, stderr.Result, p.ExitCode);
     }
 
+    /// <summary>A program left running, driven one command at a time while its output is read.</summary>
+    public sealed class Session : IDisposable
+    {
+        private readonly Process _p;
+        private readonly System.Text.StringBuilder _out = new();
+        public Session(Process p)
+        {
+            _p = p;
+            _p.OutputDataReceived += (_, e) => { if (e.Data != null) lock (_out) _out.AppendLine(e.Data); };
+            _p.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (_out) _out.AppendLine(e.Data); };
+            _p.BeginOutputReadLine();
+            _p.BeginErrorReadLine();
+        }
+        public string Output { get { lock (_out) return _out.ToString(); } }
+        public void Send(string commands) { _p.StandardInput.Write(commands.Replace("\r", "")); _p.StandardInput.Flush(); }
+        /// <summary>Waits until the output matches the pattern; returns the match's first group.</summary>
+        public string WaitFor(string pattern, int timeoutSeconds = 30)
+        {
+            var until = DateTime.UtcNow.AddSeconds(timeoutSeconds);
+            while (DateTime.UtcNow < until)
+            {
+                var m = System.Text.RegularExpressions.Regex.Match(Output, pattern);
+                if (m.Success) return m.Groups.Count > 1 ? m.Groups[1].Value : m.Value;
+                Thread.Sleep(100);
+            }
+            throw new TimeoutException($"'{pattern}' not seen in:\n{Output}");
+        }
+        public void Dispose() { try { _p.StandardInput.Close(); if (!_p.WaitForExit(10_000)) _p.Kill(true); } catch { } _p.Dispose(); }
+    }
+
+    public static Session Start(string args, string userDir, Dictionary<string, string> env = null)
+    {
+        var psi = new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Host.dll")}\" {args}")
+        {
+            WorkingDirectory = Root, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
+        };
+        psi.Environment["GODOT_USER_DIR"] = userDir;
+        psi.Environment["XDG_DATA_HOME"] = Directory.CreateDirectory(Path.Combine(userDir, "xdg")).FullName;
+        foreach (var (k, v) in env ?? new()) psi.Environment[k] = v;
+        return new Session(Process.Start(psi)!);
+    }
+
     /// <summary>The line of a `tree` listing for the node whose path ends so.</summary>
     public static string Line(string output, string pathEnd)
         => output.Split('\n').LastOrDefault(l => l.Split(" (")[0].EndsWith(pathEnd)) ?? "";

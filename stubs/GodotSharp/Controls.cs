@@ -279,7 +279,8 @@ namespace Godot
             set { if (_pressed == value) return; _pressed = value; if (ToggleMode) { EmitSignal(SignalName.Toggled, value); _Toggled(value); } }
         }
         public event Action Pressed { add => On(SignalName.Pressed, value); remove => Off(SignalName.Pressed, value); }
-        public event Action<bool> Toggled { add => On(SignalName.Toggled, value); remove => Off(SignalName.Toggled, value); }
+        /// <summary>A button the stand-in made whose toggled signal is wanted is a toggle button, as its scene had it.</summary>
+        public event Action<bool> Toggled { add { if (_madeByStandIn) ToggleMode = true; On(SignalName.Toggled, value); } remove => Off(SignalName.Toggled, value); }
         public event Action ButtonDown { add => On(SignalName.ButtonDown, value); remove => Off(SignalName.ButtonDown, value); }
         public event Action ButtonUp { add => On(SignalName.ButtonUp, value); remove => Off(SignalName.ButtonUp, value); }
         public virtual void _Pressed() { }

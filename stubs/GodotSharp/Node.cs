@@ -67,11 +67,12 @@ namespace Godot
         // ── Children ──────────────────────────────────────────────────────────
         private string UniqueChildName(Node child, string wanted)
         {
+            // Siblings already queued for deletion leave the tree at the frame's end; their names are free.
             string baseName = wanted.Replace("/", "_").Replace(":", "_").Replace("@", "_");
-            if (!_children.Any(c => c != child && c._name == baseName)) return baseName;
+            if (!_children.Any(c => c != child && !c._queued && c._name == baseName)) return baseName;
             string stem = baseName.TrimEnd('0', '1', '2', '3', '4', '5', '6', '7', '8', '9');
             for (int i = 2; ; i++)
-                if (!_children.Any(c => c != child && c._name == stem + i)) return stem + i;
+                if (!_children.Any(c => c != child && !c._queued && c._name == stem + i)) return stem + i;
         }
 
         public void AddChild(Node node, bool forceReadableName = false, InternalMode @internal = InternalMode.Disabled)
@@ -284,7 +285,7 @@ namespace Godot
                     if (cur == null) return null;
                     continue;
                 }
-                cur = cur._children.FirstOrDefault(c => c.Name == seg);
+                cur = cur._children.Where(c => c.Name == seg).OrderBy(c => c._queued).FirstOrDefault();
                 if (cur == null) return null;
             }
             return cur;
@@ -318,7 +319,7 @@ namespace Godot
                     next._name = name;
                     next._madeByStandIn = true;
                     // A scene's range (a port box, a slider) takes the values its screen offers.
-                    if (next is Range range) range.AllowGreater = true;
+                    if (next is Range range) { range.AllowGreater = true; range.Step = 0; }
                     next.UniqueNameInOwner = unique;
                     next.Owner = owner ?? (cur.Owner ?? cur);
                     (owner ?? cur).AddChild(next);

@@ -399,6 +399,24 @@ namespace Godot
         public FillEnum Fill { get; set; }
         public Vector2 FillFrom { get; set; }
         public Vector2 FillTo { get; set; } = new(1, 0);
+        /// <summary>The gradient drawn across the texture's size (square fill: from the centre out).</summary>
+        public override Image GetImage()
+        {
+            var img = Image.CreateEmpty(Width, Height, false, Image.Format.Rgba8);
+            for (int y = 0; y < Height; y++)
+                for (int x = 0; x < Width; x++)
+                {
+                    float u = (x + 0.5f) / Width, v = (y + 0.5f) / Height;
+                    float t = Fill switch
+                    {
+                        FillEnum.Square => Math.Max(Math.Abs(u - 0.5f), Math.Abs(v - 0.5f)) * 2f,
+                        FillEnum.Radial => new Vector2(u - 0.5f, v - 0.5f).Length() * 2f,
+                        _ => u,
+                    };
+                    img.SetPixel(x, y, Gradient?.Sample(Math.Clamp(t, 0f, 1f)) ?? Colors.Black);
+                }
+            return img;
+        }
     }
     public partial class NoiseTexture2D : Texture2D { public int Width { get; set; } = 512; public int Height { get; set; } = 512; }
     public partial class CurveTexture : Texture2D { public Curve Curve { get; set; } }
