@@ -70,14 +70,25 @@ public partial class AIManager : Node3D
 
 	public void StopAI()
 	{
+		foreach (var cube in _aiCubes) if (GodotObject.IsInstanceValid(cube)) cube.Sleeping = true;
 	}
 
 	public void ResetTrainerState()
 	{
+		foreach (var trainer in Trainers()) trainer.ResetState();
 	}
 
 	public void ResetInferenceStates()
 	{
+		foreach (var trainer in Trainers()) trainer.ResetInferenceStates();
+	}
+
+	/// <summary>Each agent's trainer is the LoomTrainer child its Player made in SetupAI.</summary>
+	private IEnumerable<LoomTrainer> Trainers()
+	{
+		foreach (var cube in _aiCubes)
+			if (GodotObject.IsInstanceValid(cube) && cube.GetNodeOrNull<LoomTrainer>("LoomTrainer") is LoomTrainer trainer)
+				yield return trainer;
 	}
 
 	public void TrainSynthetic()
@@ -133,6 +144,8 @@ public partial class AIManager : Node3D
 
 	public void SaveModel()
 	{
+		// The agents share the library's one network, so one save keeps it.
+		Trainers().FirstOrDefault()?.SaveModel();
 	}
 
 	public void ClearAI()
@@ -326,9 +339,33 @@ public partial class AIManager : Node3D
 		_aiCubes.Clear();
 	}
 
+	/// <summary>
+	/// Drives every agent that no remote player possesses from its trained network, AI_ACTIONS_PER_SECOND
+	/// times a second: the network picks a direction toward the player and MovementTraining applies it.
+	/// </summary>
 	public void UpdatePhysics(double delta, Vector3 playerPlanetCenter = default)
 	{
+		_aiTickTime += (float)delta;
+		if (_aiTickTime < AI_TICK_INTERVAL) return;
+		_aiTickTime = 0f;
+		if (!Global.IsAIEnabled || _player == null || !GodotObject.IsInstanceValid(_player)) return;
+
+		Vector3 playerPos = _player.GlobalPosition;
+		foreach (var cube in _aiCubes)
+		{
+			if (cube is not Player agent || !GodotObject.IsInstanceValid(agent) || agent.Sleeping) continue;
+			if (_possessedAt.TryGetValue(agent.PlayerUUID, out ulong at) && Time.GetTicksMsec() - at < POSSESSION_HOLD_MS) continue;
+			var trainer = agent.GetNodeOrNull<LoomTrainer>("LoomTrainer");
+			if (trainer == null || !trainer.IsModelInitialized || trainer.IsTraining) continue;
+			float[] input = MovementTraining_v0_0_1.PrepareInput(playerPos, agent.GlobalPosition, agent.LinearVelocity);
+			int action = trainer.Forward(input, agent.PlayerIndex);
+			MovementTraining_v0_0_1.ApplyAction(action, agent, playerPos, agent.GlobalPosition);
+		}
 	}
+
+	private float _aiTickTime;
+	private const ulong POSSESSION_HOLD_MS = 500;
+	private readonly Dictionary<string, ulong> _possessedAt = new();
 
 	public void ApplyPossessionInput(string uuid, float moveForward, float moveRight, float rotation, bool jump, bool crouch, bool lasso, bool shoot, bool boost, bool teleport, bool combatMode)
 	{
@@ -347,6 +384,7 @@ public partial class AIManager : Node3D
 		
 		// Ensure physics is awake so input has effect
 		target.Sleeping = false;
+		_possessedAt[uuid] = Time.GetTicksMsec();
 		
 		// Store target inputs on the Player node
 		target.InputForward = moveForward;

@@ -6,7 +6,7 @@ using System.Globalization;
 /// The player body, for the human and for every AI agent: a rigid body that builds its own
 /// PlayerVisuals, collision and PlayerActions. A user-controlled player moves under the keys (W/S
 /// or the touch joystick to move, A/D to turn); an agent moves under its Input* values when a
-/// remote player possesses it, and otherwise under its LoomTrainer's network.
+/// remote player possesses it, and otherwise AIManager drives it through its LoomTrainer.
 /// </summary>
 public partial class Player : RigidBody3D
 {
@@ -14,7 +14,6 @@ public partial class Player : RigidBody3D
     private const float TurnSpeed = 2.5f;
     private const float UpAlignRate = 5.0f;
     private const float KnockbackStunSeconds = 0.5f;
-    private const int RemoteInputTimeoutMs = 500;
 
     private readonly PlayerVisuals _visuals;
     private readonly PlayerActions _actions;
@@ -25,8 +24,6 @@ public partial class Player : RigidBody3D
     private bool _isViewerMode;
     private Transform3D? _checkpoint;
     private int _coins;
-    private ulong _remoteInputAt;
-    private float _inputForward;
 
     private PacketPeerUdp _possessionPeer;
     private string _possessedUUID;
@@ -46,8 +43,8 @@ public partial class Player : RigidBody3D
     public PhysicalLasso PhysicalLasso { get; set; }
     public Shatter ShatterEffect { get; set; }
 
-    /// <summary>Remote or AI input; setting it marks the agent as driven from outside for a moment.</summary>
-    public float InputForward { get => _inputForward; set { _inputForward = value; _remoteInputAt = Time.GetTicksMsec(); } }
+    /// <summary>Input from a remote player possessing this agent (AIManager.ApplyPossessionInput).</summary>
+    public float InputForward { get; set; }
     public float InputRotation { get; set; }
     public bool InputJump { get; set; }
     public bool InputCrouch { get; set; }
@@ -126,22 +123,7 @@ public partial class Player : RigidBody3D
             }
             return (forward, turn);
         }
-        if (Time.GetTicksMsec() - _remoteInputAt < RemoteInputTimeoutMs) return (InputForward, InputRotation);
-        DriveByNetwork();
-        return (0, 0);
-    }
-
-    /// <summary>An agent not driven from outside follows the user's player by its trained network.</summary>
-    private void DriveByNetwork()
-    {
-        if (!Global.IsAIEnabled || _trainer == null || !_trainer.IsModelInitialized || _trainer.IsTraining) return;
-        Player target = null;
-        foreach (var node in GetTree().GetNodesInGroup("player"))
-            if (node is Player p && p != this && p.IsUserControlled) { target = p; break; }
-        if (target == null) return;
-        float[] input = MovementTraining_v0_0_1.PrepareInput(target.GlobalPosition, GlobalPosition, LinearVelocity);
-        int action = _trainer.Forward(input, PlayerIndex);
-        MovementTraining_v0_0_1.ApplyAction(action, this, target.GlobalPosition, GlobalPosition);
+        return (InputForward, InputRotation);
     }
 
     private void UpdatePlanetAndGrid()
