@@ -1,0 +1,56 @@
+using System.Net;
+using System.Net.Sockets;
+using Xunit;
+
+public class PossessionTests
+{
+    private const string Home = "res://scenes/home.tscn";
+    private const string Panel = "UI/ContentArea/TrainingPanel/MarginContainer/VBox/";
+    private const string Ports = "UI/ContentArea/SettingsPanel/MarginContainer/VBox/NetworkSection/PortConfigBox/";
+    private const string Client = "UI/PossessionClient/MarginContainer/VBox/";
+
+    private static int FreePort() { var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); int p = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return p; }
+
+    [Fact]
+    public void ClientFindsTheHostPossessesAnAgentAndDrivesIt()
+    {
+        int tcp = FreePort(), udp = FreePort();
+        string setPorts = $"value {Ports}TCPInput {tcp}\nvalue {Ports}UDPInput {udp}\n";
+        using var host = Program.Start(Home, Program.NewUserDir());
+        host.Send($"wait 1\n{setPorts}press {Panel}ButtonGrid/EnableTCPPossessionButton\ntree {Panel}ButtonGrid/EnableTCPPossessionButton\n");
+        host.WaitFor("EnableTCPPossessionButton \\(Button\\)( hidden)? text=\"Stop Possession");
+
+        using var client = Program.Start(Home, Program.NewUserDir());
+        client.Send($"wait 1\n{setPorts}press {Panel}ButtonGrid/FindPossessionButton\nwait 0.3\npress {Client}ScanPanel/Header/ScanButton\nwait 2\ntree UI/PossessionClient\n");
+        client.WaitFor("ServerList/[^ ]*/Label \\(Label\\)( hidden)? text=\"127.0.0.1:" + tcp + "\"");
+        const string Slots = Client + "SelectionPanel/";
+        client.Send($"press {Client}ScanPanel/ScrollContainer/ServerList/HBoxContainer/Button\nwait 1.5\ntree {Slots}ScrollContainer\n");
+        client.WaitFor("SlotGrid/Button \\(Button\\) text=\"0\"");
+
+        host.Send($"press {Panel}ButtonGrid/ToggleAIButton\nwait 0.5\ntree /root/Global/AIManager\n");
+        string before = host.WaitFor("(/root/Global/AIManager/AICube_0 \\(Player\\) at \\([^)]*\\))");
+        client.Send($"press {Slots}ScrollContainer/SlotGrid/Button\nwait 1\ntree {Slots}StatusLabel\ntree {Slots}ScrollContainer\n");
+        client.WaitFor("StatusLabel \\(Label\\) text=\"Slots updated.\"|Possession Successful!");
+        client.WaitFor("SlotGrid/Button \\(Button\\) text=\"0\" disabled");
+        client.Send("key W down\nwait 2\nkey W up\n");
+        System.Threading.Thread.Sleep(2500);
+        host.Send("tree /root/Global/AIManager\n");
+        for (int i = 0; i < 100 && host.Output.Split('\n').Count(l => l.StartsWith("/root/Global/AIManager/AICube_0 (Player)")) < 2; i++) System.Threading.Thread.Sleep(100);
+        Assert.True(Distance(before, Last(host.Output)) > 3, $"{before} -> {Last(host.Output)}\n{host.Output[^3000..]}");
+
+        client.Send($"press {Slots}Header/DisconnectButton\n");
+        host.WaitFor("UNPOSSESS|Unpossess");
+    }
+
+    private static string Last(string output) => output.Split('\n').Last(l => l.StartsWith("/root/Global/AIManager/AICube_0 (Player)"));
+
+    private static float Distance(string a, string b)
+    {
+        Godot.Vector3 P(string l)
+        {
+            var v = l[(l.LastIndexOf(" at (") + 5)..].TrimEnd(')').Split(", ").Select(x => float.Parse(x, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+            return new Godot.Vector3(v[0], v[1], v[2]);
+        }
+        return P(a).DistanceTo(P(b));
+    }
+}
