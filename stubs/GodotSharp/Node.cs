@@ -329,6 +329,17 @@ namespace Godot
             return cur;
         }
 
+        /// <summary>The host's hook for a scene's named child that carries a script: places the node at the
+        /// path (making the layout nodes above it, as a lookup would) before the scene enters the tree.</summary>
+        public void AddSceneChild(string path, Node node)
+        {
+            int slash = path.LastIndexOf('/');
+            var parent = slash < 0 ? this : CreateAlong(path[..slash], node is Control ? typeof(Control) : node is Node3D ? typeof(Node3D) : typeof(Node));
+            node._name = slash < 0 ? path : path[(slash + 1)..];
+            node.Owner = this;
+            parent.AddChild(node);
+        }
+
         public Node GetNode(NodePath path)
         {
             var n = Resolve(path);

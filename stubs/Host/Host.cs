@@ -29,6 +29,19 @@ public static class Host
         ["res://scenes/organic.tscn"] = "OrganicBlob",
     };
 
+    /// <summary>Named children with a script that a scene's root carries and a job needs.</summary>
+    private static readonly Dictionary<string, (string path, string type)[]> SceneChildren = new()
+    {
+        ["res://scenes/home.tscn"] = new[]
+        {
+            ("UI/MobileTouchUI", "MobileTouchUI"),
+            ("UI/ContentArea/ShopPanel", "Shop"),
+            ("UI/ContentArea/StatsPanel/MarginContainer/VBox/PerformanceStats", "PerformanceStats"),
+            ("UI/FPS", "FPS"),
+            ("ToggleCanvas", "ToggleCanvas"),
+        },
+    };
+
     private static readonly Dictionary<string, Type> Classes = typeof(MainMenu).Assembly.GetTypes()
         .Where(t => typeof(Node).IsAssignableFrom(t) && !t.IsAbstract)
         .GroupBy(t => ClassKey(t.Name)).ToDictionary(g => g.Key, g => g.First());
@@ -54,10 +67,15 @@ public static class Host
         else node = (Node)Activator.CreateInstance(type);
         node.Name = type?.Name ?? Path.GetFileNameWithoutExtension(path);
         node.SceneFilePath = path;
+        foreach (var (childPath, childType) in SceneChildren.GetValueOrDefault(path, Array.Empty<(string, string)>()))
+            node.AddSceneChild(childPath, (Node)Activator.CreateInstance(Classes[ClassKey(childType)]));
         return node;
     }
 
-    public static int Main(string[] args)
+    public static int Main(string[] args) => Run(args, Console.In);
+
+    /// <summary>Runs the program on these arguments, reading typed commands from the input.</summary>
+    public static int Run(string[] args, TextReader input)
     {
         int dash = Array.IndexOf(args, "--");
         string[] engineArgs = dash < 0 ? args : args[..dash];
@@ -72,6 +90,7 @@ public static class Host
         Node.CreateMissingNodes = true;
         SceneTree.SceneFactory = MakeScene;
         var tree = new SceneTree();
+        Engine.RegisterSingleton("GodotGooglePlayBilling", new BillingStandIn());
 
         foreach (var (name, path) in Section(project, "autoload"))
         {
@@ -91,7 +110,7 @@ public static class Host
         new Thread(() =>
         {
             string line;
-            while ((line = Console.In.ReadLine()) != null) commands.Add(line);
+            while ((line = input.ReadLine()) != null) commands.Add(line);
             commands.CompleteAdding();
         }) { IsBackground = true }.Start();
 
