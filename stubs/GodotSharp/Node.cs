@@ -319,7 +319,7 @@ namespace Godot
                     next._name = name;
                     next._madeByStandIn = true;
                     // A scene's range (a port box, a slider) takes the values its screen offers.
-                    if (next is Range range) { range.AllowGreater = true; range.Step = 0; }
+                    if (next is Range range) { range.AllowGreater = range.AllowLesser = true; range.Step = 0; }
                     next.UniqueNameInOwner = unique;
                     next.Owner = owner ?? (cur.Owner ?? cur);
                     (owner ?? cur).AddChild(next);

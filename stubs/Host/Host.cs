@@ -3,7 +3,7 @@
 // its command line), steps frames at a fixed 1/60 s in real time and reads typed commands on standard
 // input, one a line:
 //   wait SECONDS | press PATH | toggle PATH on|off | text PATH TEXT | submit PATH | value PATH NUMBER
-//   select PATH INDEX | key NAME [down|up] | tree [PATH] | quit
+//   select PATH INDEX | key NAME [down|up] | touch X Y [down|up] | drag X Y | tree [PATH] | quit
 // Scenes are not written: a res:// scene path opens the project class named like the file (case and
 // `_` ignored), and SceneTable names the few whose root is named otherwise.
 using System;
@@ -201,6 +201,25 @@ public static class Host
             case "key":
                 SendKey(tree, path, rest.Trim());
                 break;
+            case "touch":
+            {
+                // touch X Y [down|up]: a finger on the screen at that position (index 0).
+                var parts = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                var at = new Vector2(float.Parse(path, CultureInfo.InvariantCulture), float.Parse(parts[0], CultureInfo.InvariantCulture));
+                string state = parts.Length > 1 ? parts[1] : "";
+                if (state != "up") tree.PushInput(new InputEventScreenTouch { Position = at, Pressed = true });
+                if (state != "down") tree.PushInput(new InputEventScreenTouch { Position = at, Pressed = false });
+                _touchAt = at;
+                break;
+            }
+            case "drag":
+            {
+                // drag X Y: the finger moves to that position.
+                var at = new Vector2(float.Parse(path, CultureInfo.InvariantCulture), float.Parse(rest, CultureInfo.InvariantCulture));
+                tree.PushInput(new InputEventScreenDrag { Position = at, Relative = at - _touchAt });
+                _touchAt = at;
+                break;
+            }
             case "tree":
                 foreach (var n in (path.Length > 0 ? Find(tree, path) : tree.Root).SelfAndDescendantsPublic()) Console.Out.WriteLine(Describe(n));
                 break;
@@ -209,6 +228,8 @@ public static class Host
         }
         return waitUntil;
     }
+
+    private static Vector2 _touchAt;
 
     private static void SendKey(SceneTree tree, string name, string state)
     {
@@ -239,6 +260,7 @@ public static class Host
         if (n is Godot.Range r2) s += " value=" + r2.Value.ToString(CultureInfo.InvariantCulture);
         if (n is BaseButton bb && bb.ToggleMode) s += bb.ButtonPressed ? " on" : " off";
         if (n is BaseButton bd && bd.Disabled) s += " disabled";
+        if (n is AudioStreamPlayer a) s += $" {(a.Playing ? "playing" : "stopped")} {a.Stream?.ResourcePath} volume_db={a.VolumeDb.ToString(CultureInfo.InvariantCulture)}";
         if (n is Node3D n3 && n is not Camera3D) s += " at " + n3.GlobalPosition;
         if (n is Camera3D cam) s += (cam.Current ? " current" : "") + " at " + cam.GlobalPosition;
         return s;

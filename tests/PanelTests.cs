@@ -1,0 +1,72 @@
+using System.Globalization;
+using Xunit;
+
+public class PanelTests
+{
+    private const string Home = "res://scenes/home.tscn";
+    private const string Music = "UI/ContentArea/MusicPlayer/";
+    private const string Teleport = "UI/ContentArea/TeleportMenu/MainVBox/HBoxContainer2/";
+
+    private static Godot.Vector3 PlayerAt(string line)
+    {
+        var p = line[(line.LastIndexOf(" at (") + 5)..].TrimEnd(')').Split(", ").Select(v => float.Parse(v, CultureInfo.InvariantCulture)).ToArray();
+        return new Godot.Vector3(p[0], p[1], p[2]);
+    }
+    private static List<Godot.Vector3> Players(string output)
+        => output.Split('\n').Where(l => l.StartsWith("/root/Home/Player (Player)")).Select(PlayerAt).ToList();
+
+    [Fact]
+    public void MusicVolumeMuteAndUnmute()
+    {
+        var r = Program.Run($"wait 0.5\nvalue {Music}MarginContainer/VBox/VolumeBox/VolumeSlider -12\ntree {Music}AudioPlayer\n"
+            + $"press {Music}MarginContainer/VBox/Controls/MuteButton\ntree {Music}\npress {Music}MarginContainer/VBox/Controls/MuteButton\ntree {Music}\n", Home);
+        var audio = r.Out.Split('\n').Where(l => l.Contains("MusicPlayer/AudioPlayer (AudioStreamPlayer) playing res://assets/audio/BioFoundry_Battle_Theme_v2.mp3")).ToList();
+        Assert.Equal(new[] { "volume_db=-12", "volume_db=-80", "volume_db=-12" }, audio.Select(l => l[l.LastIndexOf("volume_db=")..]));
+        Assert.Contains("text=\"🔇\"", r.Out);
+        Assert.Contains("text=\"🔊\"", r.Out);
+    }
+
+    [Fact]
+    public void TeleportToCoordinatesAndSlotsKeptAcrossStarts()
+    {
+        string user = Program.NewUserDir();
+        string world = Teleport + "VBoxContainer/GridContainer/";
+        var first = Program.Run($"wait 1\ntext {world}LineEdit 100\ntext {world}LineEdit2 900\ntext {world}LineEdit3 -50\npress {Teleport}VBoxContainer/Button\nwait 0.1\ntree Player\n"
+            + $"press {Teleport}VBoxContainer2/HBoxContainer/Button\npress {Teleport}VBoxContainer2/HBoxContainer2/Button2\nwait 0.1\ntree Player\n", Home, user);
+        var at = Players(first.Out);
+        Assert.True(at[0].DistanceTo(new Godot.Vector3(100, 900, -50)) < 2, at[0].ToString());
+        Assert.True(at[1].DistanceTo(at[0]) < 2, "an empty slot does not move the player");
+        Assert.Contains("\"WorldPositions\":[[99.", File.ReadAllText(Path.Combine(user, "teleport_saves.json")));
+
+        var second = Program.Run($"wait 1\ntree {Teleport}VBoxContainer2/HBoxContainer\npress {Teleport}VBoxContainer2/HBoxContainer/Button2\nwait 0.1\ntree Player\n", Home, user);
+        Assert.DoesNotContain("text=\"Empty\"", Program.Line(second.Out, "VBoxContainer2/HBoxContainer/Label"));
+        Assert.True(Players(second.Out)[0].DistanceTo(new Godot.Vector3(100, 900, -50)) < 2);
+    }
+
+    [Fact]
+    public void OverlaysShowValuesAndEscTogglesTheSplash()
+    {
+        var r = Program.Run("wait 1.5\ntree UI/ContentArea/StatsPanel\ntree UI/FPS\nkey Escape\ntree ToggleCanvas\n", Home);
+        Assert.Contains("text=\"FPS: 60", Program.Line(r.Out, "StatsGrid/FPSLabel"));
+        Assert.Matches("text=\"Nodes: \\d+\"", Program.Line(r.Out, "StatsGrid/NodesLabel"));
+        Assert.Contains("text=\"FPS: 60\"", Program.Line(r.Out, "/UI/FPS"));
+        Assert.Contains("hidden", Program.Line(r.Out, "ToggleCanvas/TextureRect"));
+    }
+}
+
+public class TouchTests
+{
+    private const string Home = "res://scenes/home.tscn";
+
+    [Fact]
+    public void JoystickMovesThePlayerAndCombatToggleSwitchesMode()
+    {
+        var r = Program.Run("wait 1\npress UI/ContentArea/StatsPanel/MarginContainer/VBox/Header/CloseButton\ntree Player\ntouch 0 0 down\ndrag 0 -80\nwait 1.5\ntouch 0 -80 up\ntree Player\n"
+            + "toggle UI/MobileTouchUI/CombatModeToggle on\nwait 0.6\ntree UI/MobileTouchUI\n", Home);
+        Assert.Contains("[MobileTouchUI] Left joystick touched!", r.Out);
+        Assert.Contains("[MobileTouchUI] Left joystick released!", r.Out);
+        var at = r.Out.Split('\n').Where(l => l.StartsWith("/root/Home/Player (Player)")).Select(l => l[(l.LastIndexOf(" at (") + 5)..]).ToList();
+        Assert.NotEqual(at[0], at[1]);
+        Assert.Contains(" on", Program.Line(r.Out, "MobileTouchUI/CombatModeToggle"));
+    }
+}
