@@ -426,6 +426,10 @@ public partial class Home : Node3D
 		_shatter = new Shatter();
 		AddChild(_shatter);
 		_shatter.Initialize(_camera, _player);
+
+		// The player was set up before these existed, so it gets them now.
+		_player.LassoIndicator = _lassoIndicator;
+		_player.ShatterEffect = _shatter;
 	}
 
 	private void TogglePanel(PanelContainer panel)

@@ -31,7 +31,10 @@ public partial class Player : RigidBody3D
     public bool IsUserControlled { get; set; }
     public bool IsInsidePlanet { get; set; }
     public bool IsPossessing => _possessionPeer != null;
-    public bool IsCombatMode { get; private set; }
+    /// <summary>The user's player is in combat mode while its touch UI's combat toggle (M) is on; an
+    /// agent follows SetCombatMode.</summary>
+    public bool IsCombatMode => IsUserControlled && MobileTouchUI != null ? MobileTouchUI.IsCombatMode() : _combatMode;
+    private bool _combatMode;
     public string PlayerUUID { get; } = Guid.NewGuid().ToString();
     public int PlayerIndex { get; set; }
     public Vector3 CurrentPlanetCenter { get; private set; }
@@ -158,7 +161,7 @@ public partial class Player : RigidBody3D
     // ── State the game sets ─────────────────────────────────────────────────
     public void SetCombatMode(bool enabled)
     {
-        IsCombatMode = enabled;
+        _combatMode = enabled;
         _visuals.SetCombatGlow(enabled);
     }
 

@@ -42,6 +42,8 @@ public partial class PulseStepVortex : Node3D
         _force = 30f + (SkillLevel - 1) * 5f;
         
         CreateVisuals();
+        // The arrival burst pushes once, after the spawner has placed the vortex.
+        if (!IsDeparture) CallDeferred(nameof(ApplyExplosionForce));
         
         // Play sound
         var audio = new AudioStreamPlayer3D();

@@ -21,8 +21,8 @@ public partial class ShockwaveEffect : Node3D
 		// 1. 创建视觉效果 (球面扩散)
 		CreateVisuals(radius);
 
-		// 2. 伤害与物理效果 (范围内冲击)
-		ApplyEffect(radius, damage, force);
+		// 2. 伤害与物理效果 (范围内冲击) — deferred, so the spawner has placed the effect first
+		Callable.From(() => ApplyEffect(radius, damage, force)).CallDeferred();
 
 		// 3. 音效
 		var soundPlayer = new AudioStreamPlayer3D();

@@ -27,9 +27,10 @@ public partial class WhiteNovaExplosion : Node3D
         // Knockback also grows with skill level
         _knockback = 60.0f + (SkillLevel - 1) * 15.0f;
 
-        // Visuals and damage read _radius, so they must run after the scaling above.
+        // Visuals and damage read _radius, so they must run after the scaling above. The damage is
+        // deferred so the spawner has set GlobalPosition first.
         CreateVisuals();
-        ApplyDamage();
+        CallDeferred(nameof(ApplyDamage));
 
         // Sound effect
         var sound = new AudioStreamPlayer3D();

@@ -3,7 +3,7 @@
 // its command line), steps frames at a fixed 1/60 s in real time and reads typed commands on standard
 // input, one a line:
 //   wait SECONDS | press PATH | toggle PATH on|off | text PATH TEXT | submit PATH | value PATH NUMBER
-//   select PATH INDEX | key NAME [down|up] | touch X Y [down|up] | drag X Y | tree [PATH] | quit
+//   select PATH INDEX | key NAME [down|up] | touch X Y [down|up] | drag X Y | drop FROM TO | tree [PATH] | quit
 // Scenes are not written: a res:// scene path opens the project class named like the file (case and
 // `_` ignored), and SceneTable names the few whose root is named otherwise.
 using System;
@@ -218,6 +218,15 @@ public static class Host
                 var at = new Vector2(float.Parse(path, CultureInfo.InvariantCulture), float.Parse(rest, CultureInfo.InvariantCulture));
                 tree.PushInput(new InputEventScreenDrag { Position = at, Relative = at - _touchAt });
                 _touchAt = at;
+                break;
+            }
+            case "drop":
+            {
+                // drop FROM TO: drags what FROM offers and drops it on TO, as a user's drag and drop does.
+                var from = (Control)Find(tree, path);
+                var to = (Control)Find(tree, rest.Trim());
+                var data = from._GetDragData(Vector2.Zero);
+                if (to._CanDropData(Vector2.Zero, data)) to._DropData(Vector2.Zero, data);
                 break;
             }
             case "tree":

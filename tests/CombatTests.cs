@@ -1,0 +1,61 @@
+using System.Text.Json;
+using Xunit;
+
+public class CombatTests
+{
+    private const string Home = "res://scenes/home.tscn";
+    private const string Menu = "UI/ContentArea/CombatMenu/MarginContainer/VBox/";
+
+    private static string UserWith(string combatJson)
+    {
+        string user = Program.NewUserDir();
+        File.WriteAllText(Path.Combine(user, "combat.json"), combatJson);
+        return user;
+    }
+
+    private static string Hold(string key) => $"key {key} down\nwait 0.1\nkey {key} up\n";
+
+    [Fact]
+    public void SkillPointsMoveAndADroppedSkillIsSavedAndUsedAfterRestart()
+    {
+        string user = UserWith("{\"AvailablePoints\":3,\"SkillLevels\":{},\"ActionMappings\":{}}");
+        string row = Menu + "ScrollContainer/SkillList/Shockwave/";
+        var r = Program.Run($"wait 1\npress {row}Button2\npress {row}Button2\ntree {Menu}Header/TotalPointsLabel\ntree {row}Label2\npress {row}Button\ntree {Menu}Header/TotalPointsLabel\n"
+            + $"press {row}Button3\ntree {Menu}Header/TotalPointsLabel\ndrop {row}DraggableSkillControl {Menu}ActionButtons/JumpButton\n", Home, user);
+        var points = r.Out.Split('\n').Where(l => l.Contains("Header/TotalPointsLabel")).ToList();
+        Assert.Contains("Available Points: 1", points[0]);
+        Assert.Contains("text=\"2\"", Program.Line(r.Out, "Shockwave/Label2"));
+        Assert.Contains("Available Points: 2", points[1]);
+        Assert.Contains("Available Points: 3", points[2]);
+        var saved = JsonDocument.Parse(File.ReadAllText(Path.Combine(user, "combat.json"))).RootElement;
+        Assert.Equal("Shockwave", saved.GetProperty("ActionMappings").GetProperty("JUMP").GetString());
+
+        var again = Program.Run($"wait 1\nkey M\n{Hold("Space")}wait 0.1\ntree UI/MobileTouchUI/JumpButton\n", Home, user);
+        Assert.Contains("[Player] Performing Skill: Shockwave", again.Out);
+        Assert.Contains("text=\"Shockwave\"", Program.Line(again.Out, "MobileTouchUI/JumpButton"));
+    }
+
+    [Fact]
+    public void EachSlotFiresItsSkillWhereThePlayerIsAndPushesBodies()
+    {
+        string user = UserWith("{\"AvailablePoints\":0,\"SkillLevels\":{},\"ActionMappings\":{\"JUMP\":\"Shockwave\",\"CROUCH\":\"Black Hole\",\"FIRE\":\"Pulse Step\",\"DASH\":\"Leap Slam\",\"BOOST\":\"White Nova\"}}");
+        var r = Program.Run($"wait 1\ntree Player\nkey M\n{Hold("Space")}{Hold("Space")}wait 0.1\n{Hold("C")}{Hold("R")}{Hold("E")}{Hold("F")}wait 0.2\ntree /root/Home\n", Home, user);
+        foreach (var skill in new[] { "Shockwave", "Black Hole", "Pulse Step", "Leap Slam", "White Nova" })
+            Assert.Contains($"[Player] Performing Skill: {skill}", r.Out);
+        Assert.Equal(1, r.Out.Split('\n').Count(l => l.Contains("Performing Skill: Shockwave")));
+        Assert.Matches(@"\[Shockwave\] Hit [1-9]\d* objects in radius 15", r.Out);
+        var player = r.Out.Split('\n').First(l => l.StartsWith("/root/Home/Player (Player)"));
+        var wave = r.Out.Split('\n').First(l => l.StartsWith("/root/Home/ShockwaveEffect (ShockwaveEffect)"));
+        Assert.Equal(player[(player.LastIndexOf(" at (") + 5)..].Split(',')[0][..3], wave[(wave.LastIndexOf(" at (") + 5)..].Split(',')[0][..3]);
+        Assert.Contains(r.Out.Split('\n'), l => l.StartsWith("/root/Home/BlackHoleEffect (BlackHoleEffect)"));
+        Assert.Matches(@"\[PulseStep\] Explosion hit \d+ objects", r.Out);
+    }
+
+    [Fact]
+    public void EnterShattersThePlayer()
+    {
+        var r = Program.Run("wait 1\nkey Enter\nwait 4.5\n", Home);
+        Assert.Contains("[Shatter] 💥 Triggering shatter effect!", r.Out);
+        Assert.Contains("[Shatter] 📷 Shatter camera sequence complete", r.Out);
+    }
+}
