@@ -208,7 +208,7 @@ public partial class LoginManager : Node
     {
         if (string.IsNullOrEmpty(Token)) return null;
 
-        using var client = new HttpClient();
+        using var client = new System.Net.Http.HttpClient();
         client.DefaultRequestHeaders.Authorization =
             new AuthenticationHeaderValue("Bearer", Token);
 

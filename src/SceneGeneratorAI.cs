@@ -31,7 +31,7 @@ public partial class SceneGeneratorAI : Node
 
 	private const string SceneDataBaseUrl = "https://scenes.example";
 
-	private static readonly HttpClient HttpClient = new HttpClient();
+	private static readonly System.Net.Http.HttpClient HttpClient = new System.Net.Http.HttpClient();
 
 	public override void _Ready()
 	{

@@ -126,7 +126,7 @@ namespace Godot
             {
                 try
                 {
-                    using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
+                    using var http = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(30) };
                     using var resp = await http.GetAsync(uri);
                     GD.Print($"[OS] Browser landed on {resp.RequestMessage?.RequestUri} ({(int)resp.StatusCode})");
                 }
