@@ -1,6 +1,7 @@
 using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
+using obvarex;
 
 /// <summary>
 /// Encapsulates a single TCP client connection. Because TCP is stream‐based,

@@ -2,6 +2,7 @@ using Godot;
 using System;
 using System.Text.Json;
 using System.Threading.Tasks;
+using obvarex;
 
 public class WebSocketNetworkClient : INetworkClient
 {

@@ -530,6 +530,8 @@ namespace Godot
 
     public abstract class RefCounted : GodotObject { }
 
+    public partial class Script : Resource { }
+
     public class Resource : RefCounted
     {
         public string ResourcePath { get; set; } = "";

@@ -104,6 +104,7 @@ namespace Godot
             double delta = realDelta * Engine.TimeScale;
             MainLoopQueue.Flush();
 
+            MultiplayerApi.Default.Poll();
             PhysicsServer3D.Step(this, delta);
             foreach (var n in Root.SelfAndDescendants().ToList())
                 if (n.IsInsideTree() && !n.IsFreed && n.IsPhysicsProcessing() && n.CanProcess()) Guard(() => n._PhysicsProcess(delta));

@@ -40,6 +40,34 @@ public static class Host
             ("UI/FPS", "FPS"),
             ("ToggleCanvas", "ToggleCanvas"),
         },
+        ["res://example.tscn"] = new[]
+        {
+            ("CanvasLayer", "CanvasLayer"),
+            ("CanvasLayer/CanvasLayer", "CanvasLayer"),
+            ("CanvasLayer/CanvasLayer/Menu", "Control"),
+            ("CanvasLayer/CanvasLayer/Menu/HostButton", "Button"),
+            ("CanvasLayer/CanvasLayer/Menu/JoinButton", "Button"),
+            ("CanvasLayer/CanvasLayer/Menu/Ip", "LineEdit"),
+            ("CanvasLayer/CanvasLayer/Menu/Panel/UDPPort", "LineEdit"),
+            ("CanvasLayer/CanvasLayer/Menu/Panel/TCPPort", "LineEdit"),
+            ("CanvasLayer/CanvasLayer/Menu/Panel/TCPWorkers", "LineEdit"),
+        },
+    };
+
+    /// <summary>Signals a scene's file connects to its root's methods (the code has no other caller for them).</summary>
+    private static readonly Dictionary<string, (string path, string signal, string method)[]> SceneConnections = new()
+    {
+        ["res://example.tscn"] = new[]
+        {
+            ("CanvasLayer/CanvasLayer/Menu/HostButton", "pressed", "OnHostPressed"),
+            ("CanvasLayer/CanvasLayer/Menu/JoinButton", "pressed", "OnJoinPressed"),
+        },
+    };
+
+    /// <summary>Scene roots whose name the code reads (a player avatar is named by its peer id).</summary>
+    private static readonly Dictionary<string, string> RootNames = new()
+    {
+        ["res://player_char_with_graity.tscn"] = "1",
     };
 
     private static readonly Dictionary<string, Type> Classes = typeof(MainMenu).Assembly.GetTypes()
@@ -67,8 +95,14 @@ public static class Host
         else node = (Node)Activator.CreateInstance(type);
         node.Name = type?.Name ?? Path.GetFileNameWithoutExtension(path);
         node.SceneFilePath = path;
+        if (RootNames.TryGetValue(path, out var rootName)) node.Name = rootName;
         foreach (var (childPath, childType) in SceneChildren.GetValueOrDefault(path, Array.Empty<(string, string)>()))
-            node.AddSceneChild(childPath, (Node)Activator.CreateInstance(Classes[ClassKey(childType)]));
+        {
+            var t = Classes.GetValueOrDefault(ClassKey(childType)) ?? typeof(Node).Assembly.GetType("Godot." + childType);
+            if (node.GetNodeOrNull(childPath) == null) node.AddSceneChild(childPath, (Node)Activator.CreateInstance(t));
+        }
+        foreach (var (childPath, signal, method) in SceneConnections.GetValueOrDefault(path, Array.Empty<(string, string, string)>()))
+            node.GetNode(childPath).Connect(signal, new Callable(node, method));
         return node;
     }
 
@@ -271,6 +305,7 @@ public static class Host
         if (n is BaseButton bd && bd.Disabled) s += " disabled";
         if (n is AudioStreamPlayer a) s += $" {(a.Playing ? "playing" : "stopped")} {a.Stream?.ResourcePath} volume_db={a.VolumeDb.ToString(CultureInfo.InvariantCulture)}";
         if (n is Node3D n3 && n is not Camera3D) s += " at " + n3.GlobalPosition;
+        if (n is Node3D scaled && !scaled.Scale.IsEqualApprox(Vector3.One)) s += " scale " + scaled.Scale;
         if (n is Camera3D cam) s += (cam.Current ? " current" : "") + " at " + cam.GlobalPosition;
         return s;
     }

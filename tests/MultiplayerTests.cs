@@ -1,0 +1,70 @@
+using System.Globalization;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using Xunit;
+
+public class MultiplayerTests
+{
+    private const string Scene = "res://example.tscn";
+    private const string Menu = "CanvasLayer/CanvasLayer/Menu/";
+
+    private static int FreePort() { var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); int p = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return p; }
+    private static string Ports(int udp, int tcp, int workers) => $"text {Menu}Panel/UDPPort {udp}\ntext {Menu}Panel/TCPPort {tcp}\ntext {Menu}Panel/TCPWorkers {workers}\n";
+
+    [Fact]
+    public void HostStartsAJoiningPeerGetsACharacterAndADroppedCubeAppears()
+    {
+        int udp = FreePort(), tcp = FreePort(), workers = FreePort();
+        using var host = Program.Start(Scene, Program.NewUserDir());
+        host.Send($"wait 1\n{Ports(udp, tcp, workers)}press {Menu}HostButton\nwait 0.5\ntree /root/Example\n");
+        host.WaitFor("/root/Example/1 \\(PlayerCharacter\\)");
+        host.WaitFor("TCP Pool Server started on port " + tcp);
+        host.WaitFor("\\[CubeSyncServer\\] Listening for cube clients on TCP " + workers);
+
+        using var client = Program.Start(Scene, Program.NewUserDir());
+        client.Send($"wait 1\n{Ports(udp, tcp, workers)}text {Menu}Ip 127.0.0.1\npress {Menu}JoinButton\nwait 1\n");
+        client.WaitFor("Connected to TCP server on port " + tcp);
+        host.Send("wait 0.5\ntree /root/Example\n");
+        host.WaitFor("/root/Example/2 \\(PlayerCharacter\\)");
+
+        // The drop message a client's Space sends over TCP: "position;rotation".
+        using (var drop = new TcpClient("127.0.0.1", tcp))
+            drop.GetStream().Write(Encoding.UTF8.GetBytes("(3, 4, 5);(0, 90, 0)"));
+        host.WaitFor("OnTcpMessage called with: \\(3, 4, 5\\);\\(0, 90, 0\\)");
+        host.Send("wait 0.2\ntree /root/Example\n");
+        host.WaitFor("Cube_1_\\d+ \\(RigidBody3D\\) at \\(3, ");
+    }
+
+    [Fact]
+    public void TheHostsCharacterMovesAndScalesThroughItsSynchronizer()
+    {
+        int udp = FreePort(), tcp = FreePort(), workers = FreePort();
+        var r = Program.Run($"wait 1\n{Ports(udp, tcp, workers)}press {Menu}HostButton\nwait 0.3\ntree 1\nkey W down\nwait 0.5\nkey W up\nkey Up\nkey Up\ntree 1\nkey R\ntree 1\n", Scene);
+        var lines = r.Out.Split('\n').Where(l => l.StartsWith("/root/Example/1 (PlayerCharacter)")).ToList();
+        Assert.Equal(3, lines.Count);
+        Assert.NotEqual(lines[0], lines[1]);
+        Assert.Contains("scale (1.21", lines[1]);
+        Assert.DoesNotContain("scale", lines[2]);
+    }
+
+    [Fact]
+    public void HeadlessHostsWithoutTheMenuAndMonitors()
+    {
+        int udp = FreePort(), tcp = FreePort(), workers = FreePort();
+        var r = Program.Run("wait 6\n", $"{Scene} -headless -UDPPort={udp} -TCPPort={tcp} -TCPWorkers={workers} -MonitorMode");
+        Assert.Contains("Starting in headless mode...", r.Out);
+        Assert.Contains($"Server started on port {udp}", r.Out);
+        Assert.Contains("[CubeSyncServer] Resource monitoring enabled", r.Out);
+        Assert.Contains("[CubeSyncServer] Monitor: memory", r.Out);
+    }
+
+    [Fact]
+    public void PlayerCharWithGraityMovesWithWasd()
+    {
+        var r = Program.Run("wait 0.5\ntree /root/1\nkey D down\nwait 0.5\nkey D up\ntree /root/1\n", "res://player_char_with_graity.tscn");
+        var at = r.Out.Split('\n').Where(l => l.StartsWith("/root/1 (PlayerCharWithGraity)")).Select(l => l[(l.LastIndexOf(" at (") + 5)..].Split(',')[0]).ToList();
+        Assert.Equal(2, at.Count);
+        Assert.True(float.Parse(at[1], CultureInfo.InvariantCulture) > float.Parse(at[0], CultureInfo.InvariantCulture) + 0.5f, string.Join(" -> ", at));
+    }
+}
