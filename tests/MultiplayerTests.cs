@@ -44,7 +44,7 @@ public class MultiplayerTests
         var lines = r.Out.Split('\n').Where(l => l.StartsWith("/root/Example/1 (PlayerCharacter)")).ToList();
         Assert.Equal(3, lines.Count);
         Assert.NotEqual(lines[0], lines[1]);
-        Assert.Contains("scale (1.21", lines[1]);
+        Assert.Contains(" scale (1.21", lines[1]);
         Assert.DoesNotContain("scale", lines[2]);
     }
 

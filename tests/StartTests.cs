@@ -31,11 +31,12 @@ public class StartTests
     }
 
     [Fact]
-    public void TestOpensTheLabAndChatReportsTheMissingScene()
+    public void TestOpensTheLabAndChatOpensTheAIChat()
     {
-        var r = Program.Run($"press {Top}MiddleSection/ChatButton\nwait 0.2\npress {Top}LeftSection/TestButton\nwait 0.2\ntree /root\n");
-        Assert.Contains("res://ai_chat.tscn", r.Err);
+        var r = Program.Run($"press {Top}LeftSection/TestButton\nwait 0.2\ntree /root\n");
         Assert.Contains("/root/Lab (Lab)", r.Out);
+        var chat = Program.Run($"press {Top}MiddleSection/ChatButton\nwait 0.2\ntree /root\n");
+        Assert.Contains("/root/AIChat (AIChat)", chat.Out);
     }
 
     [Fact]

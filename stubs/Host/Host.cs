@@ -304,8 +304,8 @@ public static class Host
         if (n is BaseButton bb && bb.ToggleMode) s += bb.ButtonPressed ? " on" : " off";
         if (n is BaseButton bd && bd.Disabled) s += " disabled";
         if (n is AudioStreamPlayer a) s += $" {(a.Playing ? "playing" : "stopped")} {a.Stream?.ResourcePath} volume_db={a.VolumeDb.ToString(CultureInfo.InvariantCulture)}";
+        if (n is Node3D scaled && scaled.Scale.DistanceTo(Vector3.One) > 1e-3f) s += " scale " + scaled.Scale;
         if (n is Node3D n3 && n is not Camera3D) s += " at " + n3.GlobalPosition;
-        if (n is Node3D scaled && !scaled.Scale.IsEqualApprox(Vector3.One)) s += " scale " + scaled.Scale;
         if (n is Camera3D cam) s += (cam.Current ? " current" : "") + " at " + cam.GlobalPosition;
         return s;
     }
