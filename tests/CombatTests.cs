@@ -59,3 +59,16 @@ public class CombatTests
         Assert.Contains("[Shatter] 📷 Shatter camera sequence complete", r.Out);
     }
 }
+
+public class HostileTests
+{
+    [Fact]
+    public void LaseringAnAnomalousTowerTurnsItsPlanetHostileAndStartsTheSwarm()
+    {
+        var r = Program.Run("wait 1.5\npress UI/ContentArea/StatsPanel/MarginContainer/VBox/Header/CloseButton\nkey R down\nwait 6\nkey R up\nwait 1\ntree /root/Home\n", "res://scenes/home.tscn");
+        Assert.Contains("[AnomalousTower] Hit by laser! Triggering swarm...", r.Out);
+        Assert.Matches(@"\[Planet\] 🔴 HOSTILE MODE ACTIVATED on \w+ planet!", r.Out);
+        Assert.Contains("[PixelWars] 🚨 STARTING INVASION", r.Out);
+        Assert.Contains(r.Out.Split('\n'), l => l.Contains("(PixelWars)"));
+    }
+}

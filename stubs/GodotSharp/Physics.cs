@@ -40,8 +40,8 @@ namespace Godot
             float r = 0;
             var scale = GlobalBasis.Scale.Abs();
             float s = MathF.Max(scale.X, MathF.Max(scale.Y, scale.Z));
-            foreach (var c in GetChildren().OfType<CollisionShape3D>())
-                if (!c.Disabled && c.Shape != null) r = MathF.Max(r, (c.Position.Length() + c.Shape.BoundingRadius * c.Scale.Abs().X) * s);
+            for (int i = 0; i < GetChildCount(); i++)
+                if (GetChild(i) is CollisionShape3D c && !c.Disabled && c.Shape != null) r = MathF.Max(r, (c.Position.Length() + c.Shape.BoundingRadius * c.Scale.Abs().X) * s);
             return r;
         }
         internal bool HasShapes => GetChildren().OfType<CollisionShape3D>().Any(c => !c.Disabled && c.Shape != null);
@@ -297,7 +297,7 @@ namespace Godot
 
         /// <summary>The gravity that acts on a body: its world's, changed by the areas it is in, in
         /// order of priority, as their override modes say.</summary>
-        internal static Vector3 GravityAt(RigidBody3D body)
+        internal static Vector3 GravityAt(RigidBody3D body, List<Area3D> areas = null)
         {
             var world = body.GetWorld3D();
             Vector3 g = Vector3.Down * 9.8f;
@@ -307,7 +307,7 @@ namespace Godot
                         g = p[AreaParameter.GravityVector].AsVector3() * p[AreaParameter.Gravity].AsSingle();
             Vector3 combined = Vector3.Zero;
             bool replaced = false;
-            foreach (var a in Objects(world).OfType<Area3D>().Where(a => a.GravitySpaceOverride != Area3D.SpaceOverride.Disabled && a.Overlaps.Contains(body)).OrderByDescending(a => a.Priority))
+            foreach (var a in (areas ?? Objects(world).OfType<Area3D>().Where(x => x.GravitySpaceOverride != Area3D.SpaceOverride.Disabled)).Where(a => a.GetWorld3D() == world && a.Overlaps.Contains(body)).OrderByDescending(a => a.Priority))
             {
                 Vector3 ag;
                 if (a.GravityPoint)
@@ -337,13 +337,14 @@ namespace Godot
         {
             float dt = (float)delta;
             var all = tree.Root.SelfAndDescendants().OfType<CollisionObject3D>().Where(o => o.IsInsideTree() && o.CanProcess()).ToList();
+            var gravityAreas = all.OfType<Area3D>().Where(a => a.GravitySpaceOverride != Area3D.SpaceOverride.Disabled).ToList();
             int active = 0;
             foreach (var body in all.OfType<RigidBody3D>())
             {
                 if (body.Freeze || body.Sleeping) { body.Force = body.Torque = Vector3.Zero; continue; }
                 active++;
                 float mass = body.Mass <= 0 ? 1 : body.Mass;
-                var g = GravityAt(body) * body.GravityScale;
+                var g = GravityAt(body, gravityAreas) * body.GravityScale;
                 body.LinearVelocity += (g + (body.Force + body.ConstantForce) / mass) * dt;
                 body.AngularVelocity += (body.Torque + body.ConstantTorque) / mass * dt;
                 body.Force = body.Torque = Vector3.Zero;
@@ -365,22 +366,22 @@ namespace Godot
             }
             ActiveBodies = active;
 
-            // Overlaps: areas with monitoring, and bodies with contact monitoring, by bounding spheres.
-            var shaped = all.Where(o => o.HasShapes).ToList();
-            foreach (var watcher in shaped)
+            // Overlaps: areas with monitoring, and bodies with contact monitoring, by bounding spheres
+            // (each object's sphere is measured once a step).
+            var shaped = all.Select(o => (o, r: o.Radius(), c: o.GlobalPosition)).Where(x => x.r > 0).ToList();
+            foreach (var (watcher, r, c) in shaped)
             {
                 bool isArea = watcher is Area3D ar && ar.Monitoring;
                 bool isBody = watcher is RigidBody3D rb && rb.ContactMonitor;
                 if (!isArea && !isBody) continue;
                 var now = new HashSet<Node3D>();
-                float r = watcher.Radius();
-                var c = watcher.GlobalPosition;
-                foreach (var other in shaped)
+                foreach (var (other, otherR, otherC) in shaped)
                 {
                     if (other == watcher || (watcher.CollisionMask & other.CollisionLayer) == 0) continue;
                     if (isBody && other is Area3D) continue;
+                    if (c.DistanceSquaredTo(otherC) > (r + otherR) * (r + otherR)) continue;
                     if (other is PhysicsBody3D pb && watcher is PhysicsBody3D wb && (wb._exceptions.Contains(other) || pb._exceptions.Contains(watcher))) continue;
-                    if (c.DistanceTo(other.GlobalPosition) <= r + other.Radius()) now.Add(other);
+                    now.Add(other);
                 }
                 var before = isArea ? ((Area3D)watcher).Overlaps : ((RigidBody3D)watcher).Contacts.OfType<Node3D>().ToHashSet();
                 var entered = now.Except(before).ToList();

@@ -40,6 +40,10 @@ public static class Host
             ("UI/FPS", "FPS"),
             ("ToggleCanvas", "ToggleCanvas"),
         },
+        // The vehicles a planet spawns carry the HostileAI that turns them on the player.
+        ["res://scenes/ship_small.tscn"] = new[] { ("HostileAI", "HostileAI") },
+        ["res://scenes/ute.tscn"] = new[] { ("HostileAI", "HostileAI") },
+        ["res://scenes/sled.tscn"] = new[] { ("HostileAI", "HostileAI") },
         ["res://example.tscn"] = new[]
         {
             ("CanvasLayer", "CanvasLayer"),
