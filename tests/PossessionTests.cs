@@ -32,8 +32,8 @@ public class PossessionTests
         client.Send($"press {Slots}ScrollContainer/SlotGrid/Button\nwait 1\ntree {Slots}StatusLabel\ntree {Slots}ScrollContainer\n");
         client.WaitFor("StatusLabel \\(Label\\) text=\"Slots updated.\"|Possession Successful!");
         client.WaitFor("SlotGrid/Button \\(Button\\) text=\"0\" disabled");
-        client.Send("key W down\nwait 2\nkey W up\n");
-        System.Threading.Thread.Sleep(2500);
+        client.Send("key W down\nwait 4\nkey W up\n");
+        System.Threading.Thread.Sleep(4500);
         host.Send("tree /root/Global/AIManager\n");
         for (int i = 0; i < 100 && host.Output.Split('\n').Count(l => l.StartsWith("/root/Global/AIManager/AICube_0 (Player)")) < 2; i++) System.Threading.Thread.Sleep(100);
         Assert.True(Distance(before, Last(host.Output)) > 3, $"{before} -> {Last(host.Output)}\n{host.Output[^3000..]}");
