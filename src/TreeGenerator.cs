@@ -18,6 +18,12 @@ public partial class TreeGenerator : Node3D
     private const float LeafMinFrac = 0.8f; // use branch end region
     private const float LeafClusterRadius = 0.3f; // spread away from branch
 
+    public override void _Ready()
+    {
+        // Nothing else initializes a tree opened as a scene of its own, so it grows from its name.
+        if (string.IsNullOrEmpty(seed)) Initialize(Name);
+    }
+
     public void Initialize(string seed)
     {
         this.seed = seed;

@@ -11,11 +11,6 @@ public class AgentTests
     private static List<string> Agents(string output, int listing)
         => output.Split("/root/Global (Global)")[listing].Split('\n').Where(l => l.StartsWith("/root/Global/AIManager/AICube_") && l.Split('/').Length == 5).ToList();
 
-    private static Godot.Vector3 At(string line)
-    {
-        var p = line[(line.LastIndexOf(" at (") + 5)..].TrimEnd(')').Split(", ").Select(v => float.Parse(v, CultureInfo.InvariantCulture)).ToArray();
-        return new Godot.Vector3(p[0], p[1], p[2]);
-    }
 
     [Fact]
     public void ApplySpawnsAndRemovesAgentsAndClearRemovesAll()
@@ -34,9 +29,9 @@ public class AgentTests
         var r = Program.Run($"wait 1\nvalue {Count} 2\npress {Apply}\npress {Panel}ButtonGrid/TrainModelButton\nwait 2\ntree {Panel}StatusPanel\ntree /root/Global\ntree Player\nwait 2\ntree /root/Global\n"
             + $"press {Panel}ButtonGrid/ToggleAIButton\ntree {Panel}ButtonGrid/ToggleAIButton\n", Home);
         Assert.Contains("text=\"Status: Training complete for all agents\"", r.Out);
-        var player = At(r.Out.Split('\n').First(l => l.StartsWith("/root/Home/Player (Player)")));
-        var before = Agents(r.Out, 1).Select(At).ToList();
-        var after = Agents(r.Out, 2).Select(At).ToList();
+        var player = Program.At(r.Out.Split('\n').First(l => l.StartsWith("/root/Home/Player (Player)")));
+        var before = Agents(r.Out, 1).Select(Program.At).ToList();
+        var after = Agents(r.Out, 2).Select(Program.At).ToList();
         for (int i = 0; i < 2; i++)
             Assert.True(after[i].DistanceTo(player) < before[i].DistanceTo(player) - 0.5f, $"agent {i}: {before[i]} -> {after[i]}, player {player}");
         Assert.Contains("[Home] AI Enabled: False", r.Out);

@@ -6,11 +6,6 @@ public class HomeTests
     private const string Home = "res://scenes/home.tscn";
     private const string Settings = "UI/ContentArea/SettingsPanel/MarginContainer/VBox/";
 
-    private static Godot.Vector3 At(string line)
-    {
-        var p = line[(line.LastIndexOf(" at (") + 5)..].TrimEnd(')').Split(", ").Select(v => float.Parse(v, CultureInfo.InvariantCulture)).ToArray();
-        return new Godot.Vector3(p[0], p[1], p[2]);
-    }
 
     [Fact]
     public void WorldIsBuiltAroundThePlayerAndItsPositionIsSavedAndRestored()
@@ -34,7 +29,7 @@ public class HomeTests
     public void MovementKeysMoveThePlayerAndThePlanetPullsIt()
     {
         var r = Program.Run("wait 1\ntree Player\nwait 1\ntree Player\nkey W down\nwait 1.5\nkey W up\ntree Player\n", Home);
-        var at = r.Out.Split('\n').Where(l => l.StartsWith("/root/Home/Player (Player)")).Select(At).ToList();
+        var at = r.Out.Split('\n').Where(l => l.StartsWith("/root/Home/Player (Player)")).Select(Program.At).ToList();
         Assert.Equal(3, at.Count);
         Assert.NotEqual(at[0], at[1]);
         Assert.True(at[1].DistanceTo(at[2]) > 10, $"W moved the player from {at[1]} to {at[2]}");
@@ -74,7 +69,7 @@ public class HomeTests
     public void PauseFreezesTheWorldPlayResumesAndExitQuits()
     {
         var r = Program.Run($"wait 1\npress {Embodied}PlayButton\npress {Embodied}PauseButton\ntree Player\nwait 1\ntree Player\npress {Embodied}PlayButton\nwait 1\ntree Player\npress {Embodied}ExitButton\nwait 30\n", Home, timeoutSeconds: 25);
-        var at = r.Out.Split('\n').Where(l => l.StartsWith("/root/Home/Player (Player)")).Select(At).ToList();
+        var at = r.Out.Split('\n').Where(l => l.StartsWith("/root/Home/Player (Player)")).Select(Program.At).ToList();
         Assert.Equal(at[0], at[1]);
         Assert.NotEqual(at[1], at[2]);
         Assert.Contains("Exit button pressed. Quitting game...", r.Out);

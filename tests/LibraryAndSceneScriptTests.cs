@@ -36,6 +36,7 @@ public class LibraryAndSceneScriptTests
     [InlineData("res://anomalous_tower.tscn", "", "/root/AnomalousTower (AnomalousTower)")]
     [InlineData("res://player_light.tscn", "", "/root/PlayerLight/OmniLight3D (OmniLight3D)")]
     [InlineData("res://audio_manager.tscn", "Music file loaded and playing.", "/root/AudioManager (AudioManager)")]
+    [InlineData("res://tree_generator.tscn", "Tree initialized with seed: TreeGenerator", "/root/TreeGenerator/MeshInstance3D (MeshInstance3D)")]
     public void SceneScriptRunsItsReadyCode(string scene, string printed, string node)
     {
         var r = Program.Run("wait 0.5\ntree\n", scene);

@@ -7,15 +7,13 @@ public class LoginTests
     private const string LoginButton = "VBoxContainer/TopBanner/MarginContainer/HBoxContainer/RightSection/GoogleLoginButton";
     private const string Status = "VBoxContainer/BottomFooter/MarginContainer/VBox/StatusLabel";
 
-    private static int FreePort() { var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); int p = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return p; }
-
     private static Program.Result RunWith(SignInServer server, string commands, string userDir, string args = "")
         => Program.Run(commands, args, userDir, env: server == null ? null : new() { ["AUTH_BASE_URL"] = server.BaseUrl });
 
     [Fact]
     public void BrowserLoginShowsTheNameAndTheNextStartWelcomesBack()
     {
-        using var server = new SignInServer(FreePort(), "ExtraordinarilyLongName");
+        using var server = new SignInServer(Program.FreePort(), "ExtraordinarilyLongName");
         string user = Program.NewUserDir();
         var r = RunWith(server, $"press {LoginButton}\nwait 3\ntree {Status}\ntree {LoginButton}\n", user);
         Assert.True(r.Out.Contains("text=\"Login successful! ✅\""), r.Out + r.Err);
@@ -31,7 +29,7 @@ public class LoginTests
     [Fact]
     public async Task LoginWithNoServiceFailsWhenItsWaitRunsOut()
     {
-        var login = new LoginManager($"http://127.0.0.1:{FreePort()}");
+        var login = new LoginManager($"http://127.0.0.1:{Program.FreePort()}");
         Assert.False(await login.LoginAsync(1500));
         Assert.False(login.IsLoggedIn());
     }
@@ -46,7 +44,7 @@ public class LoginTests
     [Fact]
     public void AccountSettingsShowsCopiesAndLogsOut()
     {
-        using var server = new SignInServer(FreePort(), "Mira");
+        using var server = new SignInServer(Program.FreePort(), "Mira");
         string user = Program.NewUserDir();
         RunWith(server, $"press {LoginButton}\nwait 2\n", user);
         const string Info = "Panel/MarginContainer/VBox/UserInfo/";
@@ -69,7 +67,7 @@ public class LoginTests
     [Fact]
     public void LoginDemoShowsWhatApiMeReturned()
     {
-        using var server = new SignInServer(FreePort(), "Demo");
+        using var server = new SignInServer(Program.FreePort(), "Demo");
         var after = RunWith(server, "wait 0.2\npress VBoxContainer/Button\nwait 2\ntree\n", Program.NewUserDir(), "res://login_demo.tscn");
         Assert.Contains("text=\"Status: Verified /api/me ✅\\n{\\\"username\\\":\\\"Demo\\\"}\"", after.Out);
     }

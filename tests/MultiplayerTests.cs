@@ -9,13 +9,12 @@ public class MultiplayerTests
     private const string Scene = "res://example.tscn";
     private const string Menu = "CanvasLayer/CanvasLayer/Menu/";
 
-    private static int FreePort() { var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); int p = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return p; }
     private static string Ports(int udp, int tcp, int workers) => $"text {Menu}Panel/UDPPort {udp}\ntext {Menu}Panel/TCPPort {tcp}\ntext {Menu}Panel/TCPWorkers {workers}\n";
 
     [Fact]
     public void HostStartsAJoiningPeerGetsACharacterAndADroppedCubeAppears()
     {
-        int udp = FreePort(), tcp = FreePort(), workers = FreePort();
+        int udp = Program.FreePort(), tcp = Program.FreePort(), workers = Program.FreePort();
         using var host = Program.Start(Scene, Program.NewUserDir());
         host.Send($"wait 1\n{Ports(udp, tcp, workers)}press {Menu}HostButton\nwait 0.5\ntree /root/Example\n");
         host.WaitFor("/root/Example/1 \\(PlayerCharacter\\)");
@@ -39,7 +38,7 @@ public class MultiplayerTests
     [Fact]
     public void TheHostsCharacterMovesAndScalesThroughItsSynchronizer()
     {
-        int udp = FreePort(), tcp = FreePort(), workers = FreePort();
+        int udp = Program.FreePort(), tcp = Program.FreePort(), workers = Program.FreePort();
         var r = Program.Run($"wait 1\n{Ports(udp, tcp, workers)}press {Menu}HostButton\nwait 0.3\ntree 1\nkey W down\nwait 0.5\nkey W up\nkey Up\nkey Up\ntree 1\nkey R\ntree 1\n", Scene);
         var lines = r.Out.Split('\n').Where(l => l.StartsWith("/root/Example/1 (PlayerCharacter)")).ToList();
         Assert.Equal(3, lines.Count);
@@ -51,7 +50,7 @@ public class MultiplayerTests
     [Fact]
     public void HeadlessHostsWithoutTheMenuAndMonitors()
     {
-        int udp = FreePort(), tcp = FreePort(), workers = FreePort();
+        int udp = Program.FreePort(), tcp = Program.FreePort(), workers = Program.FreePort();
         var r = Program.Run("wait 6\n", $"{Scene} -headless -UDPPort={udp} -TCPPort={tcp} -TCPWorkers={workers} -MonitorMode");
         Assert.Contains("Starting in headless mode...", r.Out);
         Assert.Contains($"Server started on port {udp}", r.Out);

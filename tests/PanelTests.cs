@@ -7,13 +7,8 @@ public class PanelTests
     private const string Music = "UI/ContentArea/MusicPlayer/";
     private const string Teleport = "UI/ContentArea/TeleportMenu/MainVBox/HBoxContainer2/";
 
-    private static Godot.Vector3 PlayerAt(string line)
-    {
-        var p = line[(line.LastIndexOf(" at (") + 5)..].TrimEnd(')').Split(", ").Select(v => float.Parse(v, CultureInfo.InvariantCulture)).ToArray();
-        return new Godot.Vector3(p[0], p[1], p[2]);
-    }
     private static List<Godot.Vector3> Players(string output)
-        => output.Split('\n').Where(l => l.StartsWith("/root/Home/Player (Player)")).Select(PlayerAt).ToList();
+        => output.Split('\n').Where(l => l.StartsWith("/root/Home/Player (Player)")).Select(Program.At).ToList();
 
     [Fact]
     public void MusicVolumeMuteAndUnmute()
@@ -68,5 +63,19 @@ public class TouchTests
         var at = r.Out.Split('\n').Where(l => l.StartsWith("/root/Home/Player (Player)")).Select(l => l[(l.LastIndexOf(" at (") + 5)..]).ToList();
         Assert.NotEqual(at[0], at[1]);
         Assert.Contains(" on", Program.Line(r.Out, "MobileTouchUI/CombatModeToggle"));
+    }
+
+    [Fact]
+    public void WeaponMenuSelectsAndAssignsWeaponsToSlots()
+    {
+        const string Menu = "UI/MobileTouchUI/WeaponSelectionMenu/";
+        const string Laser = Menu + "WeaponRadialMenu/MarginContainer/VBox/ScrollContainer/ButtonList/WeaponItem2/VBox/Actions/";
+        var r = Program.Run($"wait 1\npress UI/MobileTouchUI/WeaponButton\ntree {Menu}WeaponRadialMenu\npress {Laser}Slot2Button\npress {Menu}WeaponSlots/Slot2\npress {Menu}WeaponSlots/Slot3\n"
+            + $"press {Laser}PrimaryButton\ntree {Menu}WeaponSlots\n", Home);
+        Assert.Contains("[WeaponSelectionMenu] Menu opened", r.Out);
+        Assert.Contains("[WeaponSelectionMenu] Assigned Damage Laser to Slot 2", r.Out);
+        Assert.Contains("[WeaponSelectionMenu] Switched to weapon from Slot 2: Damage Laser", r.Out);
+        Assert.Contains("[WeaponSelectionMenu] Slot 3 is empty!", r.Out);
+        Assert.Contains("[WeaponSelectionMenu] Primary weapon selected: Damage Laser", r.Out);
     }
 }

@@ -9,12 +9,10 @@ public class PossessionTests
     private const string Ports = "UI/ContentArea/SettingsPanel/MarginContainer/VBox/NetworkSection/PortConfigBox/";
     private const string Client = "UI/PossessionClient/MarginContainer/VBox/";
 
-    private static int FreePort() { var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); int p = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return p; }
-
     [Fact]
     public void ClientFindsTheHostPossessesAnAgentAndDrivesIt()
     {
-        int tcp = FreePort(), udp = FreePort();
+        int tcp = Program.FreePort(), udp = Program.FreePort();
         string setPorts = $"value {Ports}TCPInput {tcp}\nvalue {Ports}UDPInput {udp}\n";
         using var host = Program.Start(Home, Program.NewUserDir());
         host.Send($"wait 1\n{setPorts}press {Panel}ButtonGrid/EnableTCPPossessionButton\ntree {Panel}ButtonGrid/EnableTCPPossessionButton\n");
@@ -38,19 +36,26 @@ public class PossessionTests
         for (int i = 0; i < 100 && host.Output.Split('\n').Count(l => l.StartsWith("/root/Global/AIManager/AICube_0 (Player)")) < 2; i++) System.Threading.Thread.Sleep(100);
         Assert.True(Distance(before, Last(host.Output)) > 3, $"{before} -> {Last(host.Output)}\n{host.Output[^3000..]}");
 
+        // Another client asking for the same agent is refused by the server.
+        string uuid = client.WaitFor("\"uuid\":\"([0-9a-f-]+)\"");
+        using (var other = new TcpClient("127.0.0.1", tcp))
+        {
+            other.GetStream().Write(System.Text.Encoding.UTF8.GetBytes("POSSESS " + uuid));
+            var buffer = new byte[256];
+            int n = other.GetStream().Read(buffer, 0, buffer.Length);
+            Assert.StartsWith("POSSESS_FAIL", System.Text.Encoding.UTF8.GetString(buffer, 0, n));
+        }
+
+        // The teleport menu sends TELEPORT for the possessed agent.
+        const string World = "UI/ContentArea/TeleportMenu/MainVBox/HBoxContainer2/VBoxContainer/";
+        client.Send($"text {World}GridContainer/LineEdit 60\ntext {World}GridContainer/LineEdit2 760\ntext {World}GridContainer/LineEdit3 30\npress {World}Button\n");
+        host.WaitFor("Teleporting possessed agent AICube_0 to \\(60, 760, 30\\)");
+
         client.Send($"press {Slots}Header/DisconnectButton\n");
         host.WaitFor("UNPOSSESS|Unpossess");
     }
 
     private static string Last(string output) => output.Split('\n').Last(l => l.StartsWith("/root/Global/AIManager/AICube_0 (Player)"));
 
-    private static float Distance(string a, string b)
-    {
-        Godot.Vector3 P(string l)
-        {
-            var v = l[(l.LastIndexOf(" at (") + 5)..].TrimEnd(')').Split(", ").Select(x => float.Parse(x, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
-            return new Godot.Vector3(v[0], v[1], v[2]);
-        }
-        return P(a).DistanceTo(P(b));
-    }
+    private static float Distance(string a, string b) => Program.At(a).DistanceTo(Program.At(b));
 }

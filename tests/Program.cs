@@ -77,6 +77,22 @@ public static class Program
         return new Session(Process.Start(psi)!);
     }
 
+    public static int FreePort()
+    {
+        var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        l.Start();
+        int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return port;
+    }
+
+    /// <summary>The global position a `tree` line shows ("... at (x, y, z)").</summary>
+    public static Godot.Vector3 At(string line)
+    {
+        var p = line[(line.LastIndexOf(" at (") + 5)..].TrimEnd(')').Split(", ").Select(v => float.Parse(v, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+        return new Godot.Vector3(p[0], p[1], p[2]);
+    }
+
     /// <summary>The line of a `tree` listing for the node whose path ends so.</summary>
     public static string Line(string output, string pathEnd)
         => output.Split('\n').LastOrDefault(l => l.Split(" (")[0].EndsWith(pathEnd)) ?? "";
