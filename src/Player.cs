@@ -17,8 +17,6 @@ public partial class Player : RigidBody3D
 
     private readonly PlayerVisuals _visuals;
     private readonly PlayerActions _actions;
-    private PlanetManager _planetManager;
-    private Camera3D _camera;
     private LoomTrainer _trainer;
     private float _stunTime;
     private bool _isViewerMode;
@@ -80,12 +78,12 @@ public partial class Player : RigidBody3D
         AddToGroup("gravity_target");
     }
 
+    /// <summary>Joins the player to the touch UI and weapons (the planet manager and camera are the
+    /// callers' own: gravity comes from the planets' areas and Home moves the camera).</summary>
     public void Setup(PlanetManager planetManager, MobileTouchUI mobileTouchUI, Weapons weapons, Camera3D camera)
     {
-        _planetManager = planetManager;
         if (mobileTouchUI != null) MobileTouchUI = mobileTouchUI;
         Weapons = weapons;
-        _camera = camera;
         _actions.LoadCombatMappings();
         ApplyVisuals();
     }
