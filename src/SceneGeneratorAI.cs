@@ -27,9 +27,10 @@ public partial class SceneGeneratorAI : Node
 
 	private RemoteSceneMeta _lastFetchedMeta;
 
-	private const string RandomSceneEndpoint = "https://scenes.example/api/scenes/random";
+	// SCENES_BASE_URL points the online scene source at another server (the stand-in on this machine).
+	private static readonly string SceneDataBaseUrl = System.Environment.GetEnvironmentVariable("SCENES_BASE_URL") ?? "https://scenes.example";
 
-	private const string SceneDataBaseUrl = "https://scenes.example";
+	private static readonly string RandomSceneEndpoint = SceneDataBaseUrl + "/api/scenes/random";
 
 	private static readonly System.Net.Http.HttpClient HttpClient = new System.Net.Http.HttpClient();
 

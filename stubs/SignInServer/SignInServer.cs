@@ -3,7 +3,10 @@
 //   GET /auth/google/start?redirect_to=URL  -> 302 to URL?token=..&username=..&refresh_token=..
 //                                              (fresh tokens for each login, for the user it was started with)
 //   GET /api/me  (Authorization: Bearer TOKEN) -> 200 {"username":..} for a token it issued, else 401
-// Run: dotnet run --project stubs/SignInServer -- --port 8790 --user NAME
+// Given a folder of scene files (--scenes DIR), it also stands in for the online scene source:
+//   GET /api/scenes/random       -> {"data","slug","url","username"} for one of the folder's *.json
+//   GET /api/scenes/SLUG/data    -> that scene's JSON
+// Run: dotnet run --project stubs/SignInServer -- --port 8790 --user NAME [--scenes DIR]
 using System.Collections.Concurrent;
 using System.Net;
 using System.Security.Cryptography;
@@ -15,11 +18,13 @@ public sealed class SignInServer : IDisposable
     private readonly HttpListener _listener = new();
     private readonly ConcurrentDictionary<string, string> _tokens = new();
     private readonly string _username;
+    private readonly string _scenesDir;
     public string BaseUrl { get; }
 
-    public SignInServer(int port, string username)
+    public SignInServer(int port, string username, string scenesDir = null)
     {
         _username = username;
+        _scenesDir = scenesDir;
         BaseUrl = $"http://127.0.0.1:{port}";
         _listener.Prefixes.Add(BaseUrl + "/");
         _listener.Start();
@@ -62,6 +67,24 @@ public sealed class SignInServer : IDisposable
             Write(res, 401, "{\"error\":\"unauthorized\"}");
             return;
         }
+        if (_scenesDir != null && req.Url?.AbsolutePath.StartsWith("/api/scenes/") == true)
+        {
+            var scenes = Directory.GetFiles(_scenesDir, "*.json").OrderBy(f => f).ToArray();
+            string path = req.Url.AbsolutePath;
+            if (path == "/api/scenes/random" && scenes.Length > 0)
+            {
+                string slug = Path.GetFileNameWithoutExtension(scenes[Random.Shared.Next(scenes.Length)]);
+                Write(res, 200, JsonSerializer.Serialize(new { data = $"/api/scenes/{slug}/data", slug, url = $"{BaseUrl}/scenes/{slug}", username = _username }));
+                return;
+            }
+            var parts = path.Split('/');
+            string file = parts.Length == 5 && parts[4] == "data" ? Path.Combine(_scenesDir, parts[3] + ".json") : null;
+            if (file != null && scenes.Contains(file))
+            {
+                Write(res, 200, File.ReadAllText(file));
+                return;
+            }
+        }
         Write(res, 404, "{\"error\":\"not found\"}");
     }
 
@@ -80,13 +103,14 @@ public sealed class SignInServer : IDisposable
     public static void Main(string[] args)
     {
         int port = 8790;
-        string user = "Player";
+        string user = "Player", scenes = null;
         for (int i = 0; i + 1 < args.Length; i++)
         {
             if (args[i] == "--port") port = int.Parse(args[i + 1]);
             if (args[i] == "--user") user = args[i + 1];
+            if (args[i] == "--scenes") scenes = Path.GetFullPath(args[i + 1]);
         }
-        using var server = new SignInServer(port, user);
+        using var server = new SignInServer(port, user, scenes);
         Console.WriteLine($"[sign-in] stand-in listening on {server.BaseUrl} for user '{user}'");
         Thread.Sleep(Timeout.Infinite);
     }
