@@ -39,6 +39,20 @@ public class PanelTests
     }
 
     [Fact]
+    public void TeleportToAGridCellBringsItsPlanetsAndFreesFarOnes()
+    {
+        string grid = Teleport + "VBoxContainer3/GridContainer/";
+        var r = Program.Run($"wait 1\ntree /root/Home/ProceduralGeneration\ntext {grid}LineEdit 4\ntext {grid}LineEdit2 1\ntext {grid}LineEdit3 0\n"
+            + $"press {Teleport}VBoxContainer3/Button\nwait 2\ntree /root/Home/ProceduralGeneration\ntree Player\n", Home);
+        var listings = r.Out.Split("/root/Home/ProceduralGeneration (ProceduralGeneration)");
+        Assert.Contains("(Planet) at (0, 800, 800)", listings[1]);
+        Assert.DoesNotContain("(Planet) at (3200, 800, 0)", listings[1]);
+        Assert.Contains("(Planet) at (3200, 800, 0)", listings[2]);
+        Assert.DoesNotContain("(Planet) at (0, 800, 800)", listings[2]);
+        Assert.True(Players(r.Out)[0].DistanceTo(new Godot.Vector3(3200, 800, 0)) < 500);
+    }
+
+    [Fact]
     public void OverlaysShowValuesAndEscTogglesTheSplash()
     {
         var r = Program.Run("wait 1.5\ntree UI/ContentArea/StatsPanel\ntree UI/FPS\nkey Escape\ntree ToggleCanvas\n", Home);
