@@ -12,7 +12,7 @@ public class MultiplayerTests
     private static string Ports(int udp, int tcp, int workers) => $"text {Menu}Panel/UDPPort {udp}\ntext {Menu}Panel/TCPPort {tcp}\ntext {Menu}Panel/TCPWorkers {workers}\n";
 
     [Fact]
-    public void HostStartsAJoiningPeerGetsACharacterAndADroppedCubeAppears()
+    public void HostStartsAJoiningPeerGetsACharacterAndItsDroppedCubeAppearsOnTheHost()
     {
         int udp = Program.FreePort(), tcp = Program.FreePort(), workers = Program.FreePort();
         using var host = Program.Start(Scene, Program.NewUserDir());
@@ -27,12 +27,14 @@ public class MultiplayerTests
         host.Send("wait 0.5\ntree /root/Example\n");
         host.WaitFor("/root/Example/2 \\(PlayerCharacter\\)");
 
-        // The drop message a client's Space sends over TCP: "position;rotation".
-        using (var drop = new TcpClient("127.0.0.1", tcp))
-            drop.GetStream().Write(Encoding.UTF8.GetBytes("(3, 4, 5);(0, 90, 0)"));
-        host.WaitFor("OnTcpMessage called with: \\(3, 4, 5\\);\\(0, 90, 0\\)");
+        // The client's own avatar arrives through the spawner; its Space sends the drop over TCP.
+        client.Send("wait 1\ntree /root/Example\n");
+        client.WaitFor("/root/Example/2 \\(PlayerCharacter\\)");
+        client.Send("key Space\nwait 0.5\n");
+        client.WaitFor("Sent TCP message: ");
+        host.WaitFor("OnTcpMessage called with: \\(");
         host.Send("wait 0.2\ntree /root/Example\n");
-        host.WaitFor("Cube_1_\\d+ \\(RigidBody3D\\) at \\(3, ");
+        host.WaitFor("Cube_1_\\d+ \\(RigidBody3D\\)");
     }
 
     [Fact]

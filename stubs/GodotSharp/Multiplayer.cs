@@ -21,7 +21,8 @@ namespace Godot
 
     public partial class ENetMultiplayerPeer : MultiplayerPeer
     {
-        private const string Hello = "ENET_HELLO", Welcome = "ENET_WELCOME ", Data = "ENET_DATA ";
+        private const string Hello = "ENET_HELLO", Welcome = "ENET_WELCOME ", Data = "ENET_DATA ", Control = "ENET_CONTROL ";
+        internal readonly Queue<string> ControlIn = new();
         private UdpClient _socket;
         private IPEndPoint _server;
         private readonly Dictionary<IPEndPoint, int> _peers = new();
@@ -46,6 +47,7 @@ namespace Godot
             return Error.Ok;
         }
         public override int GetUniqueId() => _id == 0 ? 1 : _id;
+        internal int PeerCount => _peers.Count;
         public override ConnectionStatus GetConnectionStatus() => _status;
         public void Close() { _socket?.Close(); _socket = null; _status = ConnectionStatus.Disconnected; }
 
@@ -83,6 +85,10 @@ namespace Godot
                         api.EmitSignal(MultiplayerApi.SignalName.ConnectedToServer);
                         api.EmitSignal(MultiplayerApi.SignalName.PeerConnected, 1L);
                     }
+                    else if (msg.StartsWith(Control))
+                    {
+                        ControlIn.Enqueue(msg[Control.Length..]);
+                    }
                     else if (msg.StartsWith(Data))
                     {
                         _incoming.Enqueue(Convert.FromBase64String(msg[Data.Length..]));
@@ -93,6 +99,9 @@ namespace Godot
             catch (SocketException) { }
         }
 
+        /// <summary>The stand-in's own messages (replication), to every peer.</summary>
+        internal void SendControl(string text) { if (_socket != null) foreach (var p in _peers.Keys) Send(Control + text, p); }
+
         public override int GetAvailablePacketCount() => _incoming.Count;
         public override byte[] GetPacket() => _incoming.Count > 0 ? _incoming.Dequeue() : Array.Empty<byte>();
         public override Error PutPacket(byte[] buffer)
@@ -101,6 +110,46 @@ namespace Godot
             string msg = Data + Convert.ToBase64String(buffer);
             foreach (var p in _peers.Keys) Send(msg, p);
             return Error.Ok;
+        }
+    }
+
+    /// <summary>Replicates the scenes its authority (the host) adds under the spawn path to every peer,
+    /// late joiners included, as the engine's spawner does.</summary>
+    public partial class MultiplayerSpawner : Node
+    {
+        private readonly List<string> _spawnable = new();
+        private readonly Dictionary<string, string> _spawned = new();
+        private int _knownPeers;
+        public NodePath SpawnPath { get; set; } = "";
+        public void AddSpawnableScene(string path) => _spawnable.Add(path);
+        public override void _Process(double delta)
+        {
+            if (Multiplayer.MultiplayerPeer is not ENetMultiplayerPeer peer) return;
+            var parent = GetNodeOrNull(SpawnPath);
+            if (parent == null) return;
+            if (Multiplayer.IsServer())
+            {
+                bool newPeers = peer.PeerCount != _knownPeers;
+                _knownPeers = peer.PeerCount;
+                foreach (var child in parent.GetChildren())
+                {
+                    if (!_spawnable.Contains(child.SceneFilePath) || (_spawned.ContainsKey(child.Name) && !newPeers)) continue;
+                    _spawned[child.Name] = child.SceneFilePath;
+                    newPeers = true;
+                }
+                if (newPeers) foreach (var (name, scene) in _spawned) peer.SendControl($"SPAWN {scene} {name} {parent.GetNode(name).GetMultiplayerAuthority()}");
+                return;
+            }
+            while (peer.ControlIn.Count > 0)
+            {
+                var parts = peer.ControlIn.Dequeue().Split(' ');
+                if (parts.Length != 4 || parts[0] != "SPAWN" || parent.GetNodeOrNull(parts[2]) != null) continue;
+                var node = ResourceLoader.Load<PackedScene>(parts[1])?.Instantiate();
+                if (node == null) continue;
+                node.Name = parts[2];
+                node.SetMultiplayerAuthority(int.Parse(parts[3]));
+                parent.AddChild(node);
+            }
         }
     }
 

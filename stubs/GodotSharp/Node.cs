@@ -218,7 +218,10 @@ namespace Godot
             lock (Overrides)
             {
                 if (!Overrides.TryGetValue(key, out bool o))
-                    Overrides[key] = o = GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.DeclaringType.Assembly != typeof(Node).Assembly;
+                {
+                    var m = GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                    Overrides[key] = o = m != null && m.DeclaringType != m.GetBaseDefinition().DeclaringType;
+                }
                 return o;
             }
         }

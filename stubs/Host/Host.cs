@@ -55,6 +55,7 @@ public static class Host
             ("CanvasLayer/CanvasLayer/Menu/Panel/UDPPort", "LineEdit"),
             ("CanvasLayer/CanvasLayer/Menu/Panel/TCPPort", "LineEdit"),
             ("CanvasLayer/CanvasLayer/Menu/Panel/TCPWorkers", "LineEdit"),
+            ("MultiplayerSpawner", "MultiplayerSpawner"),
         },
     };
 
@@ -65,6 +66,17 @@ public static class Host
         {
             ("CanvasLayer/CanvasLayer/Menu/HostButton", "pressed", "OnHostPressed"),
             ("CanvasLayer/CanvasLayer/Menu/JoinButton", "pressed", "OnJoinPressed"),
+        },
+    };
+
+    /// <summary>Settings a scene file gives its children: a property set, or a method called with one value.</summary>
+    private static readonly Dictionary<string, (string path, string member, string value)[]> SceneSettings = new()
+    {
+        // The example's avatars reach every peer through a spawner under the root.
+        ["res://example.tscn"] = new[]
+        {
+            ("MultiplayerSpawner", "spawn_path", ".."),
+            ("MultiplayerSpawner", "add_spawnable_scene", "res://player_character/player_character.tscn"),
         },
     };
 
@@ -104,6 +116,11 @@ public static class Host
         {
             var t = Classes.GetValueOrDefault(ClassKey(childType)) ?? typeof(Node).Assembly.GetType("Godot." + childType);
             if (node.GetNodeOrNull(childPath) == null) node.AddSceneChild(childPath, (Node)Activator.CreateInstance(t));
+        }
+        foreach (var (childPath, member, value) in SceneSettings.GetValueOrDefault(path, Array.Empty<(string, string, string)>()))
+        {
+            var child = node.GetNode(childPath);
+            if (child.HasMethod(member)) child.Call(member, value); else child.Set(member, value);
         }
         foreach (var (childPath, signal, method) in SceneConnections.GetValueOrDefault(path, Array.Empty<(string, string, string)>()))
             node.GetNode(childPath).Connect(signal, new Callable(node, method));
