@@ -35,6 +35,12 @@ public class MultiplayerTests
         host.WaitFor("OnTcpMessage called with: \\(");
         host.Send("wait 0.2\ntree /root/Example\n");
         host.WaitFor("Cube_1_\\d+ \\(RigidBody3D\\)");
+
+        // The client's avatar moves; its synchronizer carries the position to the host's copy.
+        client.Send("key W down\nwait 1\nkey W up\n");
+        Thread.Sleep(1500);
+        host.Send("tree /root/Example/2\n");
+        host.WaitFor("/root/Example/2 \\(PlayerCharacter\\) at \\((?!0, 0, 0\\))");
     }
 
     [Fact]
