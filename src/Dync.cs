@@ -261,7 +261,7 @@ public partial class Dync : Node3D
             }
             
             // Create transform that looks at target with proper up vector
-            Transform3D transform = new Transform3D().LookingAt(target, up);
+            Transform3D transform = new Transform3D(Basis.Identity, spawnPos).LookingAt(target, up);
             
             // Override position to ensure cube center is on surface
             transform.Origin = spawnPos;

@@ -479,15 +479,11 @@ public partial class Planet : Node3D
                 scene.SetBubbleContext(this, request.BubbleIndex, request.Position);
                 AddChild(scene);
 
-                // Calculate offset vector away from
-                Vector3 dirAway = (request.Position - GlobalPosition).Normalized();
-                float spawnDistance = 3.0f;
-                Vector3 spawnPos = request.Position + dirAway * spawnDistance;
-
-                scene.GlobalPosition = spawnPos;
+                // Placed at the bubble: Dync moves itself 3 units outward from there.
+                scene.GlobalPosition = request.Position;
                 scene.GlobalRotation = request.Rotation;
 
-                GD.Print($"[Planet] ✨ Dync AI scene generator spawned at {spawnPos} (offset {spawnDistance} units from bubble)");
+                GD.Print($"[Planet] ✨ Dync AI scene generator spawned at bubble {request.Position}");
             }
 
             _dyncSpawnQueue.Clear();
