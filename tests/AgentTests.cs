@@ -26,14 +26,18 @@ public class AgentTests
     [Fact]
     public void TrainedAgentsDriveTowardThePlayerAndAICanBeToggled()
     {
-        var r = Program.Run($"wait 1\nvalue {Count} 2\npress {Apply}\npress {Panel}ButtonGrid/TrainModelButton\nwait 2\ntree {Panel}StatusPanel\ntree /root/Global\ntree Player\nwait 2\ntree /root/Global\n"
-            + $"press {Panel}ButtonGrid/ToggleAIButton\ntree {Panel}ButtonGrid/ToggleAIButton\n", Home);
+        // The world starts with Play to press (Home's _isPaused); AI driving runs while playing.
+        const string Play = "UI/ContentArea/MainMenuPanel/MarginContainer/VBox/MenuGrid/EmbodiedAIPanel/MarginContainer/VBox/PlayButton";
+        const string World = "UI/ContentArea/TeleportMenu/MainVBox/HBoxContainer2/VBoxContainer/";
+        var target = new Godot.Vector3(10, 719, 25);
+        var r = Program.Run($"wait 1\npress {Play}\nvalue {Count} 2\npress {Apply}\npress {Panel}ButtonGrid/TrainModelButton\nwait 3\ntree {Panel}StatusPanel\n"
+            + $"text {World}GridContainer/LineEdit {target.X}\ntext {World}GridContainer/LineEdit2 {target.Y}\ntext {World}GridContainer/LineEdit3 {target.Z}\n"
+            + $"tree /root/Global\npress {World}Button\nwait 1.5\ntree /root/Global\npress {Panel}ButtonGrid/ToggleAIButton\ntree {Panel}ButtonGrid/ToggleAIButton\n", Home);
         Assert.Contains("text=\"Status: Training complete for all agents\"", r.Out);
-        var player = Program.At(r.Out.Split('\n').First(l => l.StartsWith("/root/Home/Player (Player)")));
         var before = Agents(r.Out, 1).Select(Program.At).ToList();
         var after = Agents(r.Out, 2).Select(Program.At).ToList();
         for (int i = 0; i < 2; i++)
-            Assert.True(after[i].DistanceTo(player) < before[i].DistanceTo(player) - 0.5f, $"agent {i}: {before[i]} -> {after[i]}, player {player}");
+            Assert.True(after[i].DistanceTo(target) < before[i].DistanceTo(target) - 2, $"agent {i}: {before[i]} -> {after[i]}, player moved to {target}");
         Assert.Contains("[Home] AI Enabled: False", r.Out);
         Assert.Contains("text=\"🤖 Enable AI\"", r.Out);
     }
