@@ -51,7 +51,6 @@ public partial class Home : Node3D
 	private bool _playGamesInitialized = false;
 	private bool _playGamesInitAttempted = false;
 	
-	
 	// Scene state
 	private bool _isPaused = true;
 	private bool _isUIHidden = false;
