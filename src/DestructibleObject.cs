@@ -259,6 +259,11 @@ public partial class DestructibleObject : Node
 		{
 			_parentBody.RemoveFromGroup("destructible");
 		}
+		// A destroyed agent no longer collects, so the coin it drops flies to a living player.
+		if (_parentBody.IsInGroup("player"))
+		{
+			_parentBody.RemoveFromGroup("player");
+		}
 		
 		// Destroy parent after a delay
 		GetTree().CreateTimer(3.0).Timeout += () =>
@@ -289,11 +294,10 @@ public partial class DestructibleObject : Node
 				// Set position with offset
 				Vector3 spawnPos = _parentBody.GlobalPosition + Vector3.Up * 2.0f;
 				
-				// Add to scene tree
+				// Placed before it enters the tree (under the root, so its position is global), so the
+				// coin's _Ready records where it was dropped and its bobbing stays there.
+				coin.Position = spawnPos;
 				GetTree().Root.AddChild(coin);
-				// GlobalPosition is set after AddChild because it needs the node to be inside the
-				// tree.
-				coin.GlobalPosition = spawnPos;
 				
 				// Add initial upward force
 				coin.LinearVelocity = Vector3.Up * 5.0f;

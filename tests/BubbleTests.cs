@@ -22,4 +22,23 @@ public class BubbleTests
         var dync = r.Out.Split('\n').First(l => l.StartsWith("/root/Home/ProceduralGeneration/PlanetManager/Planet/Dync (Dync)"));
         Assert.Equal(3f, Program.At("x at " + bubble).DistanceTo(Program.At(dync)), 2);
     }
+
+    /// <summary>From the start the camera's cone holds bubble 8 of the planet below: 5 s of laser pop it into
+    /// a display case (cached), lassoing the case's target for 5 s enters viewer mode, and Exit Scene
+    /// brings the open world back.</summary>
+    [Fact]
+    public void ALaseredBubbleBecomesADisplayCaseWhoseTargetOpensViewerMode()
+    {
+        string user = Program.NewUserDir();
+        const string Viewer = "ViewerUIContainer/";
+        var r = Program.Run($"wait 1.5\nkey R down\nwait 5.5\nkey R up\nwait 2.5\nkey Q down\nwait 0.1\nkey Q up\nwait 6\n"
+            + $"press {Viewer}HBoxContainer/Button\nwait 0.2\ntree ViewerUIContainer\npress {Viewer}Button\nwait 1\n", "res://scenes/home.tscn", user, 90);
+        Assert.Contains("[Bubble] Bubble 8 completed by Player", r.Out);
+        Assert.Contains("[Dync] 📥 Cached bubble pop to user://planet/0_0_0/bubble_8.json", r.Out);
+        Assert.True(File.Exists(Path.Combine(user, "planet", "0_0_0", "bubble_8.json")));
+        Assert.Contains("[Dync] 🚪 Lasso entry triggered!", r.Out);
+        Assert.Contains("[Home] 🚀 Switching to Viewer Mode...", r.Out);
+        Assert.Contains("/root/Home/ViewerUIContainer/HBoxContainer/Button (Button) text=\"▶ Play Physics\"", r.Out);
+        Assert.Contains("[Home] ✨ Welcome back to the Open World!", r.Out);
+    }
 }

@@ -62,13 +62,36 @@ public class CombatTests
 
 public class HostileTests
 {
+    /// <summary>After Play the agent beside the player is the laser's first target: it is destroyed, its
+    /// coin flies to the player; the laser then reaches the anomalous tower, which turns the planet hostile.</summary>
     [Fact]
-    public void LaseringAnAnomalousTowerTurnsItsPlanetHostileAndStartsTheSwarm()
+    public void TheLaserDestroysAnAgentThenTurnsTheTowersPlanetHostile()
     {
-        var r = Program.Run("wait 1.5\npress UI/ContentArea/StatsPanel/MarginContainer/VBox/Header/CloseButton\nkey R down\nwait 6\nkey R up\nwait 1\ntree /root/Home\n", "res://scenes/home.tscn");
+        const string Play = "UI/ContentArea/MainMenuPanel/MarginContainer/VBox/MenuGrid/EmbodiedAIPanel/MarginContainer/VBox/PlayButton";
+        string probes = string.Concat(Enumerable.Repeat("wait 0.25\ntree /root/KnockbackExplosion\n", 32));
+        var r = Program.Run($"wait 2\npress {Play}\nwait 2\nkey R down\nwait 10\nkey R up\n{probes}", "res://scenes/home.tscn", timeoutSeconds: 90);
+        Assert.Contains("[CombatMenu] Awarded 1 skill point(s)", r.Out);
+        Assert.Contains("[Coin] Flying to Player!", r.Out);
+        Assert.Contains("[Coin] Collected by Player! Coins: 1", r.Out);
         Assert.Contains("[AnomalousTower] Hit by laser! Triggering swarm...", r.Out);
         Assert.Matches(@"\[Planet\] 🔴 HOSTILE MODE ACTIVATED on \w+ planet!", r.Out);
+        Assert.Matches(@"\[HostileAI\] \w+ is now HOSTILE!", r.Out);
+        Assert.Contains("[MusicPlayer] Request to play: res://assets/audio/BioFoundry_Title_Screen.mp3", r.Out);
         Assert.Contains("[PixelWars] 🚨 STARTING INVASION", r.Out);
-        Assert.Contains(r.Out.Split('\n'), l => l.Contains("(PixelWars)"));
+        Assert.Contains(r.Out.Split('\n'), l => l.StartsWith("/root/KnockbackExplosion (KnockbackExplosion)"));
+    }
+
+    /// <summary>On the organic planet (grid 0, 5, 0) the laser on a blob destroys it: it splits into mini
+    /// blobs and adds a skill point.</summary>
+    [Fact]
+    public void TheLaserSplitsAnOrganicBlobIntoMiniBlobs()
+    {
+        const string Play = "UI/ContentArea/MainMenuPanel/MarginContainer/VBox/MenuGrid/EmbodiedAIPanel/MarginContainer/VBox/PlayButton";
+        const string World = "UI/ContentArea/TeleportMenu/MainVBox/HBoxContainer2/VBoxContainer/";
+        var r = Program.Run($"wait 1\npress {Play}\ntext {World}GridContainer/LineEdit -15\ntext {World}GridContainer/LineEdit2 3903\ntext {World}GridContainer/LineEdit3 20\n"
+            + $"press {World}Button\nwait 2\nkey R down\nwait 8\nkey R up\ntree /root\n", "res://scenes/home.tscn", timeoutSeconds: 90);
+        Assert.Contains("[Planet] Initialized at (0, 5, 0) with biome: Organic", r.Out);
+        Assert.Contains("[CombatMenu] Awarded 1 skill point(s)", r.Out);
+        Assert.InRange(r.Out.Split('\n').Count(l => System.Text.RegularExpressions.Regex.IsMatch(l, @"^/root/organic\d* \(RigidBody3D\) scale \(0\.4")), 3, 5);
     }
 }

@@ -15,7 +15,7 @@ public class HomeTests
         Assert.Contains("No saved position found. Using default: (10, 720, 0)", first.Out);
         var lines = first.Out.Split('\n');
         Assert.Contains(lines, l => l.StartsWith("/root/Home/Player (Player)"));
-        Assert.True(lines.Count(l => l.Contains(" (Planet) at ")) >= 5);
+        Assert.True(lines.Count(l => l.Contains(" (Planet) scale (200, 200, 200) at ")) >= 5);
         Assert.Contains("💾 Player position saved:", first.Out);
         string cfg = File.ReadAllText(Path.Combine(user, "player_position.cfg"));
         Assert.Contains("[player]", cfg);

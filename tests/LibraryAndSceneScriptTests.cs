@@ -43,4 +43,18 @@ public class LibraryAndSceneScriptTests
         Assert.Contains(printed, r.Out);
         Assert.Contains(node, r.Out);
     }
+
+    /// <summary>The lava planet beside the start lights its fire plume (FireEffect.CreateFireEffect); a player
+    /// teleported into it is launched away from the planet after 2 s of charge.</summary>
+    [Fact]
+    public void AFirePlumeLaunchesAPlayerThatStaysInItForTwoSeconds()
+    {
+        const string World = "UI/ContentArea/TeleportMenu/MainVBox/HBoxContainer2/VBoxContainer/";
+        var r = Program.Run($"wait 1\ntree /root/Home/ProceduralGeneration/PlanetManager/Planet/FireEffect\ntext {World}GridContainer/LineEdit -9.1\ntext {World}GridContainer/LineEdit2 699\n"
+            + $"text {World}GridContainer/LineEdit3 4.9\npress {World}Button\nwait 1\ntree Player\nwait 2.5\ntree Player\n", "res://scenes/home.tscn");
+        Assert.Contains("/Planet/FireEffect/FirePushArea (Area3D) at (-9.09", r.Out);
+        var heights = r.Out.Split('\n').Where(l => l.StartsWith("/root/Home/Player (Player)")).Select(l => Program.At(l).DistanceTo(new Godot.Vector3(0, 800, 0))).ToList();
+        Assert.InRange(heights[0], 100, 102);
+        Assert.True(heights[1] > 110, $"still at {heights[1]}");
+    }
 }

@@ -45,10 +45,10 @@ public class PanelTests
         var r = Program.Run($"wait 1\ntree /root/Home/ProceduralGeneration\ntext {grid}LineEdit 4\ntext {grid}LineEdit2 1\ntext {grid}LineEdit3 0\n"
             + $"press {Teleport}VBoxContainer3/Button\nwait 2\ntree /root/Home/ProceduralGeneration\ntree Player\n", Home);
         var listings = r.Out.Split("/root/Home/ProceduralGeneration (ProceduralGeneration)");
-        Assert.Contains("(Planet) at (0, 800, 800)", listings[1]);
-        Assert.DoesNotContain("(Planet) at (3200, 800, 0)", listings[1]);
-        Assert.Contains("(Planet) at (3200, 800, 0)", listings[2]);
-        Assert.DoesNotContain("(Planet) at (0, 800, 800)", listings[2]);
+        Assert.Contains("(Planet) scale (200, 200, 200) at (0, 800, 800)", listings[1]);
+        Assert.DoesNotContain("(Planet) scale (200, 200, 200) at (3200, 800, 0)", listings[1]);
+        Assert.Contains("(Planet) scale (200, 200, 200) at (3200, 800, 0)", listings[2]);
+        Assert.DoesNotContain("(Planet) scale (200, 200, 200) at (0, 800, 800)", listings[2]);
         Assert.True(Players(r.Out)[0].DistanceTo(new Godot.Vector3(3200, 800, 0)) < 500);
     }
 

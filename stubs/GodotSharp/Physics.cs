@@ -1,6 +1,7 @@
 // A plain stand-in for the Godot engine's C# API: physics bodies, areas and shapes, moved by a
 // plain step (velocity, forces, impulses, gravity, damping); overlaps are found with bounding
-// spheres and rays against the same spheres; no contacts are solved.
+// spheres and rays against the same spheres; the only contact solved is a body resting on a static
+// sphere.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -365,6 +366,20 @@ namespace Godot
                 body.GlobalTransform = gt;
             }
             ActiveBodies = active;
+
+            // Ground: a moving body that reaches a static sphere (a planet) rests on its surface.
+            var grounds = all.OfType<StaticBody3D>().Where(s => s.HasShapes && s.GetChildren().OfType<CollisionShape3D>().All(c => c.Disabled || c.Shape is SphereShape3D))
+                .Select(s => (s, r: s.Radius(), c: s.GlobalPosition)).ToList();
+            foreach (var body in all.OfType<RigidBody3D>().Where(b => !b.Freeze))
+                foreach (var (ground, r, c) in grounds)
+                {
+                    var d = body.GlobalPosition - c;
+                    float reach = r + body.Radius();
+                    if ((body.CollisionMask & ground.CollisionLayer) == 0 || d.LengthSquared() >= reach * reach || d.LengthSquared() < 1e-6f) continue;
+                    var n = d.Normalized();
+                    body.GlobalPosition = c + n * reach;
+                    body.LinearVelocity -= n * MathF.Min(0, body.LinearVelocity.Dot(n));
+                }
 
             // Overlaps: areas with monitoring, and bodies with contact monitoring, by bounding spheres
             // (each object's sphere is measured once a step).

@@ -26,7 +26,7 @@ public static class Host
         ["res://main.tscn"] = "MainMenu",
         ["res://objs/TreeGenerator.tscn"] = "Vegetation",
         ["res://scenes/bubble.tscn"] = "",
-        ["res://scenes/organic.tscn"] = "OrganicBlob",
+        ["res://scenes/organic.tscn"] = "",
     };
 
     /// <summary>Named children with a script that a scene's root carries and a job needs.</summary>
@@ -40,10 +40,17 @@ public static class Host
             ("UI/FPS", "FPS"),
             ("ToggleCanvas", "ToggleCanvas"),
         },
-        // The vehicles a planet spawns carry the HostileAI that turns them on the player.
+        // A planet's ground.
+        ["res://objs/planet.tscn"] = new[] { ("StaticBody3D", "StaticBody3D"), ("StaticBody3D/CollisionShape3D", "CollisionShape3D") },
+        // The vehicles a planet spawns carry the HostileAI that turns them on the player; an organic
+        // blob is also destructible, with its script under the name its code looks for.
         ["res://scenes/ship_small.tscn"] = new[] { ("HostileAI", "HostileAI") },
+        ["res://scenes/boulder.tscn"] = new[] { ("HostileAI", "HostileAI") },
         ["res://scenes/ute.tscn"] = new[] { ("HostileAI", "HostileAI") },
         ["res://scenes/sled.tscn"] = new[] { ("HostileAI", "HostileAI") },
+        ["res://scenes/crystal.tscn"] = new[] { ("HostileAI", "HostileAI") },
+        ["res://scenes/grapes.tscn"] = new[] { ("HostileAI", "HostileAI") },
+        ["res://scenes/organic.tscn"] = new[] { ("OrganicBlobScript", "OrganicBlob"), ("DestructibleObject", "DestructibleObject"), ("HostileAI", "HostileAI") },
         ["res://example.tscn"] = new[]
         {
             ("CanvasLayer", "CanvasLayer"),
@@ -70,10 +77,20 @@ public static class Host
     };
 
     /// <summary>Settings a scene file gives its children: a property set, or a method called with one value.</summary>
-    private static readonly Dictionary<string, (string path, string member, string value)[]> SceneSettings = new()
+    private static readonly Dictionary<string, (string path, string member, Variant value)[]> SceneSettings = new()
     {
+        // A planet is the engine's unit sphere scaled to 100 units across its radius (the code places
+        // its trees and bubbles at a local radius of 0.5 and treats the surface as 100 units out),
+        // with a sphere body for its ground.
+        ["res://objs/planet.tscn"] = new (string, string, Variant)[]
+        {
+            (".", "scale", new Vector3(200, 200, 200)),
+            ("StaticBody3D/CollisionShape3D", "shape", new SphereShape3D()),
+        },
+        // A checkpoint bubble can be lassoed, like every other target the code makes.
+        ["res://scenes/bubble.tscn"] = new (string, string, Variant)[] { (".", "add_to_group", "lasso_target") },
         // The example's avatars reach every peer through a spawner under the root.
-        ["res://example.tscn"] = new[]
+        ["res://example.tscn"] = new (string, string, Variant)[]
         {
             ("MultiplayerSpawner", "spawn_path", ".."),
             ("MultiplayerSpawner", "add_spawnable_scene", "res://player_character/player_character.tscn"),
@@ -117,7 +134,7 @@ public static class Host
             var t = Classes.GetValueOrDefault(ClassKey(childType)) ?? typeof(Node).Assembly.GetType("Godot." + childType);
             if (node.GetNodeOrNull(childPath) == null) node.AddSceneChild(childPath, (Node)Activator.CreateInstance(t));
         }
-        foreach (var (childPath, member, value) in SceneSettings.GetValueOrDefault(path, Array.Empty<(string, string, string)>()))
+        foreach (var (childPath, member, value) in SceneSettings.GetValueOrDefault(path, Array.Empty<(string, string, Variant)>()))
         {
             var child = node.GetNode(childPath);
             if (child.HasMethod(member)) child.Call(member, value); else child.Set(member, value);
