@@ -6,13 +6,19 @@ public class BubbleTests
 {
     /// <summary>A bubble popped before (its cache under user://planet/) comes back as a display case holding
     /// the cached scene, 3 units out from the bubble.</summary>
+    private static string UserWithPoppedBubble(string cell, int index)
+    {
+        string user = Program.NewUserDir();
+        string cache = Directory.CreateDirectory(Path.Combine(user, "planet", cell)).FullName;
+        string scene = File.ReadAllText(Path.Combine(Program.Root, "assets/isocard/stair_case.json"));
+        File.WriteAllText(Path.Combine(cache, $"bubble_{index}.json"), JsonSerializer.Serialize(new[] { new { BubbleIndex = index, MetaSlug = "offline_ai", SceneJson = scene } }));
+        return user;
+    }
+
     [Fact]
     public void APoppedBubbleRespawnsItsDisplayCaseFromTheCache()
     {
-        string user = Program.NewUserDir();
-        string cache = Directory.CreateDirectory(Path.Combine(user, "planet", "0_1_0")).FullName;
-        string scene = File.ReadAllText(Path.Combine(Program.Root, "assets/isocard/stair_case.json"));
-        File.WriteAllText(Path.Combine(cache, "bubble_0.json"), JsonSerializer.Serialize(new[] { new { BubbleIndex = 0, MetaSlug = "offline_ai", SceneJson = scene } }));
+        string user = UserWithPoppedBubble("0_1_0", 0);
 
         var r = Program.Run("wait 3\ntree /root/Home/ProceduralGeneration/PlanetManager/Planet/Dync\n", "res://scenes/home.tscn", user);
 
@@ -40,5 +46,37 @@ public class BubbleTests
         Assert.Contains("[Home] 🚀 Switching to Viewer Mode...", r.Out);
         Assert.Contains("/root/Home/ViewerUIContainer/HBoxContainer/Button (Button) text=\"▶ Play Physics\"", r.Out);
         Assert.Contains("[Home] ✨ Welcome back to the Open World!", r.Out);
+    }
+
+    /// <summary>With the touch UI's scene source on online, a popped bubble's case holds a random scene from
+    /// the scenes stand-in, which is cached under user://lab/ by its maker and name.</summary>
+    [Fact]
+    public void WithOnlineScenesAPoppedBubbleShowsARandomOnlineScene()
+    {
+        string scenes = Program.NewUserDir(), user = Program.NewUserDir();
+        File.Copy(Path.Combine(Program.Root, "assets/isocard/stair_case.json"), Path.Combine(scenes, "tall_stairs.json"));
+        using var server = new SignInServer(Program.FreePort(), "builder", scenes);
+        var r = Program.Run("wait 1.5\ntoggle UI/MobileTouchUI/SceneSourceToggle on\nkey R down\nwait 5.5\nkey R up\nwait 2\n", "res://scenes/home.tscn", user,
+            env: new() { ["SCENES_BASE_URL"] = server.BaseUrl });
+        Assert.Contains("[Home] Scene source set to online random scenes", r.Out);
+        Assert.Contains("[Dync] ✅ Using online scene data", r.Out);
+        Assert.Contains("[Dync] 🔍 Oriented Dync node to planet surface and scaled to 0.001", r.Out);
+        Assert.Contains("\"Step 1\"", File.ReadAllText(Path.Combine(user, "lab/builder/tall_stairs/scene.json")));
+    }
+
+    /// <summary>In viewer mode (entered from a cached case in the start camera's cone) the player stands on
+    /// the return bubble; once the laser has cleared the agent beside it, the bubble lassoed for 5 s brings
+    /// the player back to the open world.</summary>
+    [Fact]
+    public void TheReturnBubbleLassoedForFiveSecondsLeavesViewerMode()
+    {
+        string user = UserWithPoppedBubble("0_0_0", 8);
+        var r = Program.Run("wait 2.5\nkey Q down\nwait 0.1\nkey Q up\nwait 7\nkey R down\nwait 7\nkey R up\nwait 1\n"
+            + "key Q down\nwait 0.1\nkey Q up\nwait 0.5\nkey Q down\nwait 0.1\nkey Q up\nwait 6\ntree Player\n", "res://scenes/home.tscn", user, 90);
+        Assert.Contains("[Home] 🚀 Switching to Viewer Mode...", r.Out);
+        Assert.Matches(@"Rope chain created: Player -> \d+ segments -> ReturnBubbleTarget", r.Out);
+        Assert.Contains("[ReturnBubble] 🚪 Lasso exit triggered!", r.Out);
+        Assert.Contains("[Home] ✨ Welcome back to the Open World!", r.Out);
+        Assert.InRange(Program.At(Program.Line(r.Out, "/root/Home/Player")).DistanceTo(new Godot.Vector3(0, 800, 0)), 99, 103);
     }
 }

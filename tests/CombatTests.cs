@@ -58,21 +58,33 @@ public class CombatTests
         Assert.Contains("[Shatter] 💥 Triggering shatter effect!", r.Out);
         Assert.Contains("[Shatter] 📷 Shatter camera sequence complete", r.Out);
     }
+
+    /// <summary>E moves the player to the lasso target (from the start, a bubble on the planet below) with a
+    /// portal where it left and one where it arrived.</summary>
+    [Fact]
+    public void TeleportingToTheLassoTargetOpensAPortalAtBothEnds()
+    {
+        var r = Program.Run($"wait 1.5\n{Hold("E")}wait 0.1\ntree /root/Home\n", Home);
+        var portals = System.Text.RegularExpressions.Regex.Matches(r.Out, @"\[Home\] ✨ Spawned portal at (\(.*\))").Select(m => Program.At("at " + m.Groups[1].Value)).ToList();
+        Assert.Equal(2, portals.Count);
+        Assert.InRange(portals[0].DistanceTo(new Godot.Vector3(0, 800, 0)), 100, 103);
+        Assert.InRange(portals[1].DistanceTo(Godot.Vector3.Zero), 99, 101);
+        Assert.Equal(2, r.Out.Split('\n').Count(l => l.StartsWith("/root/Home/PortalEffect") && l.Contains("(PortalEffect)")));
+        Assert.True(Program.At(r.Out.Split('\n').First(l => l.StartsWith("/root/Home/Player (Player)"))).DistanceTo(portals[1]) < 3);
+    }
 }
 
 public class HostileTests
 {
-    /// <summary>After Play the agent beside the player is the laser's first target: it is destroyed, its
-    /// coin flies to the player; the laser then reaches the anomalous tower, which turns the planet hostile.</summary>
+    /// <summary>After Play the laser held at the start reaches the anomalous tower below the player, which
+    /// turns the planet hostile: its vehicles chase, the swarm starts, explosions knock the player back and the
+    /// hostile track plays.</summary>
     [Fact]
-    public void TheLaserDestroysAnAgentThenTurnsTheTowersPlanetHostile()
+    public void LaseringAnAnomalousTowerTurnsItsPlanetHostile()
     {
         const string Play = "UI/ContentArea/MainMenuPanel/MarginContainer/VBox/MenuGrid/EmbodiedAIPanel/MarginContainer/VBox/PlayButton";
         string probes = string.Concat(Enumerable.Repeat("wait 0.25\ntree /root/KnockbackExplosion\n", 32));
         var r = Program.Run($"wait 2\npress {Play}\nwait 2\nkey R down\nwait 10\nkey R up\n{probes}", "res://scenes/home.tscn", timeoutSeconds: 90);
-        Assert.Contains("[CombatMenu] Awarded 1 skill point(s)", r.Out);
-        Assert.Contains("[Coin] Flying to Player!", r.Out);
-        Assert.Contains("[Coin] Collected by Player! Coins: 1", r.Out);
         Assert.Contains("[AnomalousTower] Hit by laser! Triggering swarm...", r.Out);
         Assert.Matches(@"\[Planet\] 🔴 HOSTILE MODE ACTIVATED on \w+ planet!", r.Out);
         Assert.Matches(@"\[HostileAI\] \w+ is now HOSTILE!", r.Out);
@@ -82,16 +94,18 @@ public class HostileTests
     }
 
     /// <summary>On the organic planet (grid 0, 5, 0) the laser on a blob destroys it: it splits into mini
-    /// blobs and adds a skill point.</summary>
+    /// blobs, adds a skill point and drops a coin that flies to the player and counts.</summary>
     [Fact]
     public void TheLaserSplitsAnOrganicBlobIntoMiniBlobs()
     {
         const string Play = "UI/ContentArea/MainMenuPanel/MarginContainer/VBox/MenuGrid/EmbodiedAIPanel/MarginContainer/VBox/PlayButton";
         const string World = "UI/ContentArea/TeleportMenu/MainVBox/HBoxContainer2/VBoxContainer/";
-        var r = Program.Run($"wait 1\npress {Play}\ntext {World}GridContainer/LineEdit -15\ntext {World}GridContainer/LineEdit2 3903\ntext {World}GridContainer/LineEdit3 20\n"
+        var r = Program.Run($"wait 1\npress {Play}\ntext {World}GridContainer/LineEdit -13\ntext {World}GridContainer/LineEdit2 3902\ntext {World}GridContainer/LineEdit3 17\n"
             + $"press {World}Button\nwait 2\nkey R down\nwait 8\nkey R up\ntree /root\n", "res://scenes/home.tscn", timeoutSeconds: 90);
         Assert.Contains("[Planet] Initialized at (0, 5, 0) with biome: Organic", r.Out);
         Assert.Contains("[CombatMenu] Awarded 1 skill point(s)", r.Out);
+        Assert.Contains("[Coin] Flying to Player!", r.Out);
+        Assert.Contains("[Coin] Collected by Player! Coins: 1", r.Out);
         Assert.InRange(r.Out.Split('\n').Count(l => System.Text.RegularExpressions.Regex.IsMatch(l, @"^/root/organic\d* \(RigidBody3D\) scale \(0\.4")), 3, 5);
     }
 }

@@ -26,23 +26,3 @@ public class SceneGeneratorTests
         Assert.False(File.Exists(Path.Combine(user, "scene_gen_model.json")));
     }
 }
-
-[Collection("In-process host")]
-public class OnlineSceneTests
-{
-    /// <summary>The online scene source, through the program's own fetch, against the scenes stand-in.</summary>
-    [Fact]
-    public async Task ARandomOnlineSceneIsFetchedAndCached()
-    {
-        string scenes = Program.NewUserDir(), user = Program.NewUserDir();
-        File.Copy(Path.Combine(Program.Root, "assets/isocard/stair_case.json"), Path.Combine(scenes, "tall_stairs.json"));
-        using var server = new SignInServer(Program.FreePort(), "builder", scenes);
-        System.Environment.SetEnvironmentVariable("SCENES_BASE_URL", server.BaseUrl);
-        Godot.ProjectSettings.UserDir = user;
-
-        string json = await new SceneGeneratorAI().TryFetchOnlineSceneJsonAsync();
-
-        Assert.Contains("\"Step 1\"", json);
-        Assert.Equal(json, File.ReadAllText(Path.Combine(user, "lab/builder/tall_stairs/scene.json")));
-    }
-}

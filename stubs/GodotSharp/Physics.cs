@@ -1,7 +1,7 @@
 // A plain stand-in for the Godot engine's C# API: physics bodies, areas and shapes, moved by a
 // plain step (velocity, forces, impulses, gravity, damping); overlaps are found with bounding
 // spheres and rays against the same spheres; the only contact solved is a body resting on a static
-// sphere.
+// sphere (a static body or a frozen one).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -367,8 +367,9 @@ namespace Godot
             }
             ActiveBodies = active;
 
-            // Ground: a moving body that reaches a static sphere (a planet) rests on its surface.
-            var grounds = all.OfType<StaticBody3D>().Where(s => s.HasShapes && s.GetChildren().OfType<CollisionShape3D>().All(c => c.Disabled || c.Shape is SphereShape3D))
+            // Ground: a moving body that reaches a static sphere (a planet, a frozen body) rests on its surface.
+            var grounds = all.OfType<PhysicsBody3D>().Where(s => (s is StaticBody3D || s is RigidBody3D { Freeze: true, FreezeMode: RigidBody3D.FreezeModeEnum.Static })
+                    && s.HasShapes && s.GetChildren().OfType<CollisionShape3D>().All(c => c.Disabled || c.Shape is SphereShape3D))
                 .Select(s => (s, r: s.Radius(), c: s.GlobalPosition)).ToList();
             foreach (var body in all.OfType<RigidBody3D>().Where(b => !b.Freeze))
                 foreach (var (ground, r, c) in grounds)
