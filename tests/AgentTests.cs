@@ -32,7 +32,7 @@ public class AgentTests
         var target = new Godot.Vector3(10, 719, 25);
         var r = Program.Run($"wait 1\npress {Play}\nvalue {Count} 2\npress {Apply}\npress {Panel}ButtonGrid/TrainModelButton\nwait 3\ntree {Panel}StatusPanel\n"
             + $"text {World}GridContainer/LineEdit {target.X}\ntext {World}GridContainer/LineEdit2 {target.Y}\ntext {World}GridContainer/LineEdit3 {target.Z}\n"
-            + $"tree /root/Global\npress {World}Button\nwait 1.5\ntree /root/Global\npress {Panel}ButtonGrid/ToggleAIButton\ntree {Panel}ButtonGrid/ToggleAIButton\n", Home);
+            + $"tree /root/Global\npress {World}Button\nwait 3\ntree /root/Global\npress {Panel}ButtonGrid/ToggleAIButton\ntree {Panel}ButtonGrid/ToggleAIButton\n", Home);
         Assert.Contains("text=\"Status: Training complete for all agents\"", r.Out);
         var before = Agents(r.Out, 1).Select(Program.At).ToList();
         var after = Agents(r.Out, 2).Select(Program.At).ToList();

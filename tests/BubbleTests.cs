@@ -6,11 +6,12 @@ public class BubbleTests
 {
     /// <summary>A bubble popped before (its cache under user://planet/) comes back as a display case holding
     /// the cached scene, 3 units out from the bubble.</summary>
-    private static string UserWithPoppedBubble(string cell, int index)
+    private static string UserWithPoppedBubble(string cell, int index, string extraNode = null)
     {
         string user = Program.NewUserDir();
         string cache = Directory.CreateDirectory(Path.Combine(user, "planet", cell)).FullName;
         string scene = File.ReadAllText(Path.Combine(Program.Root, "assets/isocard/stair_case.json"));
+        if (extraNode != null) scene = "[" + extraNode + "," + scene.TrimStart()[1..];
         File.WriteAllText(Path.Combine(cache, $"bubble_{index}.json"), JsonSerializer.Serialize(new[] { new { BubbleIndex = index, MetaSlug = "offline_ai", SceneJson = scene } }));
         return user;
     }
@@ -64,16 +65,19 @@ public class BubbleTests
         Assert.Contains("\"Step 1\"", File.ReadAllText(Path.Combine(user, "lab/builder/tall_stairs/scene.json")));
     }
 
-    /// <summary>In viewer mode (entered from a cached case in the start camera's cone) the player stands on
-    /// the return bubble; once the laser has cleared the agent beside it, the bubble lassoed for 5 s brings
-    /// the player back to the open world.</summary>
+    /// <summary>In viewer mode (entered from a cached case in the start camera's cone) Switch Cam moves
+    /// between the scene's camera and the player's; the player stands on the return bubble, and once the
+    /// laser has cleared the agent beside it, the bubble lassoed for 5 s brings the player back.</summary>
     [Fact]
-    public void TheReturnBubbleLassoedForFiveSecondsLeavesViewerMode()
+    public void ViewerModeSwitchesCamerasAndTheReturnBubbleLeavesIt()
     {
-        string user = UserWithPoppedBubble("0_0_0", 8);
-        var r = Program.Run("wait 2.5\nkey Q down\nwait 0.1\nkey Q up\nwait 7\nkey R down\nwait 7\nkey R up\nwait 1\n"
+        string user = UserWithPoppedBubble("0_0_0", 8, "{ \"type\": \"camera\", \"pos\": [0, 4, 8], \"lookAt\": [0, 0, 0] }");
+        var r = Program.Run("wait 2.5\nkey Q down\nwait 0.1\nkey Q up\nwait 7\npress ViewerUIContainer/HBoxContainer/Button2\ntree ViewerUIContainer/HBoxContainer\n"
+            + "press ViewerUIContainer/HBoxContainer/Button2\ntree ViewerUIContainer/HBoxContainer\nkey R down\nwait 7\nkey R up\nwait 1\n"
             + "key Q down\nwait 0.1\nkey Q up\nwait 0.5\nkey Q down\nwait 0.1\nkey Q up\nwait 6\ntree Player\n", "res://scenes/home.tscn", user, 90);
         Assert.Contains("[Home] 🚀 Switching to Viewer Mode...", r.Out);
+        Assert.Contains("/HBoxContainer/Button2 (Button) text=\"👤 Player Cam\"", r.Out);
+        Assert.Contains("/HBoxContainer/Button2 (Button) text=\"📷 Scene Cam\"", r.Out);
         Assert.Matches(@"Rope chain created: Player -> \d+ segments -> ReturnBubbleTarget", r.Out);
         Assert.Contains("[ReturnBubble] 🚪 Lasso exit triggered!", r.Out);
         Assert.Contains("[Home] ✨ Welcome back to the Open World!", r.Out);

@@ -29,6 +29,8 @@ public class LoginTests
     [Fact]
     public async Task LoginWithNoServiceFailsWhenItsWaitRunsOut()
     {
+        // The session lives in the system's data folder: a fresh one, so a sign-in made before is not seen.
+        System.Environment.SetEnvironmentVariable("XDG_DATA_HOME", Program.NewUserDir());
         var login = new LoginManager($"http://127.0.0.1:{Program.FreePort()}");
         Assert.False(await login.LoginAsync(1500));
         Assert.False(login.IsLoggedIn());
