@@ -27,10 +27,12 @@ public class AgentTests
     public void TrainedAgentsDriveTowardThePlayerAndAICanBeToggled()
     {
         // The world starts with Play to press (Home's _isPaused); AI driving runs while playing.
+        // Each Train adds one pass over a fresh random batch; after one pass the network still steers
+        // along the wrong axis now and then, so it is trained three times, as a user would.
         const string Play = "UI/ContentArea/MainMenuPanel/MarginContainer/VBox/MenuGrid/EmbodiedAIPanel/MarginContainer/VBox/PlayButton";
         const string World = "UI/ContentArea/TeleportMenu/MainVBox/HBoxContainer2/VBoxContainer/";
         var target = new Godot.Vector3(10, 719, 25);
-        var r = Program.Run($"wait 1\npress {Play}\nvalue {Count} 2\npress {Apply}\npress {Panel}ButtonGrid/TrainModelButton\nwait 3\ntree {Panel}StatusPanel\n"
+        var r = Program.Run($"wait 1\npress {Play}\nvalue {Count} 2\npress {Apply}\npress {Panel}ButtonGrid/TrainModelButton\nwait 1\npress {Panel}ButtonGrid/TrainModelButton\nwait 1\npress {Panel}ButtonGrid/TrainModelButton\nwait 3\ntree {Panel}StatusPanel\n"
             + $"text {World}GridContainer/LineEdit {target.X}\ntext {World}GridContainer/LineEdit2 {target.Y}\ntext {World}GridContainer/LineEdit3 {target.Z}\n"
             + $"tree /root/Global\npress {World}Button\nwait 3\ntree /root/Global\npress {Panel}ButtonGrid/ToggleAIButton\ntree {Panel}ButtonGrid/ToggleAIButton\n", Home);
         Assert.Contains("text=\"Status: Training complete for all agents\"", r.Out);
