@@ -28,20 +28,29 @@ public class AgentTests
     {
         // The world starts with Play to press (Home's _isPaused); AI driving runs while playing.
         // Each Train adds one pass over a fresh random batch; after one pass the network still steers
-        // along the wrong axis now and then, so it is trained three times, as a user would.
+        // along the wrong axis now and then, so it is trained three times, as a user would, each
+        // pass after the last has ended (a press during training is turned away).
         const string Play = "UI/ContentArea/MainMenuPanel/MarginContainer/VBox/MenuGrid/EmbodiedAIPanel/MarginContainer/VBox/PlayButton";
         const string World = "UI/ContentArea/TeleportMenu/MainVBox/HBoxContainer2/VBoxContainer/";
         var target = new Godot.Vector3(10, 719, 25);
-        var r = Program.Run($"wait 1\npress {Play}\nvalue {Count} 2\npress {Apply}\npress {Panel}ButtonGrid/TrainModelButton\nwait 1\npress {Panel}ButtonGrid/TrainModelButton\nwait 1\npress {Panel}ButtonGrid/TrainModelButton\nwait 3\ntree {Panel}StatusPanel\n"
-            + $"text {World}GridContainer/LineEdit {target.X}\ntext {World}GridContainer/LineEdit2 {target.Y}\ntext {World}GridContainer/LineEdit3 {target.Z}\n"
-            + $"tree /root/Global\npress {World}Button\nwait 3\ntree /root/Global\npress {Panel}ButtonGrid/ToggleAIButton\ntree {Panel}ButtonGrid/ToggleAIButton\n", Home);
-        Assert.Contains("text=\"Status: Training complete for all agents\"", r.Out);
-        var before = Agents(r.Out, 1).Select(Program.At).ToList();
-        var after = Agents(r.Out, 2).Select(Program.At).ToList();
+        using var host = Program.Start(Home, Program.NewUserDir());
+        host.Send($"wait 1\npress {Play}\nvalue {Count} 2\npress {Apply}\n");
+        for (int pass = 1; pass <= 3; pass++)
+        {
+            host.Send($"press {Panel}ButtonGrid/TrainModelButton\n");
+            host.WaitFor($@"(?s)(✅ Training complete for all agents.*){{{pass}}}", 60);
+        }
+        host.Send($"tree {Panel}StatusPanel\ntext {World}GridContainer/LineEdit {target.X}\ntext {World}GridContainer/LineEdit2 {target.Y}\ntext {World}GridContainer/LineEdit3 {target.Z}\n"
+            + $"tree /root/Global\npress {World}Button\nwait 3\ntree /root/Global\npress {Panel}ButtonGrid/ToggleAIButton\ntree {Panel}ButtonGrid/ToggleAIButton\n");
+        host.WaitFor("text=\"🤖 Enable AI\"", 60);
+        string output = host.Output;
+        Assert.Contains("text=\"Status: Training complete for all agents\"", output);
+        var before = Agents(output, 1).Select(Program.At).ToList();
+        var after = Agents(output, 2).Select(Program.At).ToList();
         for (int i = 0; i < 2; i++)
             Assert.True(after[i].DistanceTo(target) < before[i].DistanceTo(target) - 2, $"agent {i}: {before[i]} -> {after[i]}, player moved to {target}");
-        Assert.Contains("[Home] AI Enabled: False", r.Out);
-        Assert.Contains("text=\"🤖 Enable AI\"", r.Out);
+        Assert.Contains("[Home] AI Enabled: False", output);
+        Assert.Contains("text=\"🤖 Enable AI\"", output);
     }
 
     [Fact]

@@ -94,14 +94,15 @@ public class HostileTests
     }
 
     /// <summary>On the organic planet (grid 0, 5, 0) the laser on a blob destroys it: it splits into mini
-    /// blobs, adds a skill point and drops a coin that flies to the player and counts.</summary>
+    /// blobs, adds a skill point and drops a coin that flies to the player and counts (once the player,
+    /// drifting off the planet's underside while it fires, is back within the coin's reach).</summary>
     [Fact]
     public void TheLaserSplitsAnOrganicBlobIntoMiniBlobs()
     {
         const string Play = "UI/ContentArea/MainMenuPanel/MarginContainer/VBox/MenuGrid/EmbodiedAIPanel/MarginContainer/VBox/PlayButton";
         const string World = "UI/ContentArea/TeleportMenu/MainVBox/HBoxContainer2/VBoxContainer/";
         var r = Program.Run($"wait 1\npress {Play}\ntext {World}GridContainer/LineEdit -13\ntext {World}GridContainer/LineEdit2 3902\ntext {World}GridContainer/LineEdit3 17\n"
-            + $"press {World}Button\nwait 2\nkey R down\nwait 8\nkey R up\ntree /root\n", "res://scenes/home.tscn", timeoutSeconds: 90);
+            + $"press {World}Button\nwait 2\nkey R down\nwait 8\nkey R up\ntree /root\nwait 4\n", "res://scenes/home.tscn", timeoutSeconds: 90);
         Assert.Contains("[Planet] Initialized at (0, 5, 0) with biome: Organic", r.Out);
         Assert.Contains("[CombatMenu] Awarded 1 skill point(s)", r.Out);
         Assert.Contains("[Coin] Flying to Player!", r.Out);
