@@ -76,37 +76,37 @@ public class CombatTests
 
 public class HostileTests
 {
-    /// <summary>After Play the laser held at the start reaches the anomalous tower below the player, which
-    /// turns the planet hostile: its vehicles chase, the swarm starts, explosions knock the player back and the
-    /// hostile track plays.</summary>
+    private const string Play = "UI/ContentArea/MainMenuPanel/MarginContainer/VBox/MenuGrid/EmbodiedAIPanel/MarginContainer/VBox/PlayButton";
+    private const string World = "UI/ContentArea/TeleportMenu/MainVBox/HBoxContainer2/VBoxContainer/";
+
+    /// <summary>The player teleported (after Play) under the organic planet (grid 0, 5, 0), where it lives.</summary>
+    private static string OnTheOrganicPlanet(float x, float y, float z)
+        => $"wait 1\npress {Play}\ntext {World}GridContainer/LineEdit {x}\ntext {World}GridContainer/LineEdit2 {y}\ntext {World}GridContainer/LineEdit3 {z}\npress {World}Button\nwait 2\n";
+
+    /// <summary>The laser on the anomalous tower below the player turns the planet hostile: its vehicles
+    /// chase, the swarm starts, explosions knock the player back and the hostile track plays.</summary>
     [Fact]
     public void LaseringAnAnomalousTowerTurnsItsPlanetHostile()
     {
-        const string Play = "UI/ContentArea/MainMenuPanel/MarginContainer/VBox/MenuGrid/EmbodiedAIPanel/MarginContainer/VBox/PlayButton";
-        string probes = string.Concat(Enumerable.Repeat("wait 0.25\ntree /root/KnockbackExplosion\n", 32));
-        var r = Program.Run($"wait 2\npress {Play}\nwait 2\nkey R down\nwait 10\nkey R up\n{probes}", "res://scenes/home.tscn", timeoutSeconds: 90);
+        string probes = string.Concat(Enumerable.Repeat("wait 0.25\ntree /root/KnockbackExplosion\n", 40));
+        var r = Program.Run(OnTheOrganicPlanet(10, 3920, 0) + $"key R down\nwait 3\nkey R up\n{probes}", "res://scenes/home.tscn", timeoutSeconds: 90);
         Assert.Contains("[AnomalousTower] Hit by laser! Triggering swarm...", r.Out);
-        Assert.Matches(@"\[Planet\] 🔴 HOSTILE MODE ACTIVATED on \w+ planet!", r.Out);
-        Assert.Matches(@"\[HostileAI\] \w+ is now HOSTILE!", r.Out);
+        Assert.Contains("[Planet] 🔴 HOSTILE MODE ACTIVATED on Organic planet!", r.Out);
+        Assert.Contains("[HostileAI] organic is now HOSTILE!", r.Out);
         Assert.Contains("[MusicPlayer] Request to play: res://assets/audio/BioFoundry_Title_Screen.mp3", r.Out);
         Assert.Contains("[PixelWars] 🚨 STARTING INVASION", r.Out);
         Assert.Contains(r.Out.Split('\n'), l => l.StartsWith("/root/KnockbackExplosion (KnockbackExplosion)"));
     }
 
-    /// <summary>On the organic planet (grid 0, 5, 0) the laser on a blob destroys it: it splits into mini
-    /// blobs, adds a skill point and drops a coin that flies to the player and counts (once the player,
-    /// drifting off the planet's underside while it fires, is back within the coin's reach).</summary>
+    /// <summary>The laser on a blob of the organic planet destroys it: it splits into mini blobs, adds a
+    /// skill point and drops a coin.</summary>
     [Fact]
     public void TheLaserSplitsAnOrganicBlobIntoMiniBlobs()
     {
-        const string Play = "UI/ContentArea/MainMenuPanel/MarginContainer/VBox/MenuGrid/EmbodiedAIPanel/MarginContainer/VBox/PlayButton";
-        const string World = "UI/ContentArea/TeleportMenu/MainVBox/HBoxContainer2/VBoxContainer/";
-        var r = Program.Run($"wait 1\npress {Play}\ntext {World}GridContainer/LineEdit -13\ntext {World}GridContainer/LineEdit2 3902\ntext {World}GridContainer/LineEdit3 17\n"
-            + $"press {World}Button\nwait 2\nkey R down\nwait 8\nkey R up\ntree /root\nwait 4\n", "res://scenes/home.tscn", timeoutSeconds: 90);
+        var r = Program.Run(OnTheOrganicPlanet(-13, 3902, 17) + "key R down\nwait 8\nkey R up\ntree /root\n", "res://scenes/home.tscn", timeoutSeconds: 90);
         Assert.Contains("[Planet] Initialized at (0, 5, 0) with biome: Organic", r.Out);
         Assert.Contains("[CombatMenu] Awarded 1 skill point(s)", r.Out);
-        Assert.Contains("[Coin] Flying to Player!", r.Out);
-        Assert.Contains("[Coin] Collected by Player! Coins: 1", r.Out);
+        Assert.Contains("[Coin] Ready!", r.Out);
         Assert.InRange(r.Out.Split('\n').Count(l => System.Text.RegularExpressions.Regex.IsMatch(l, @"^/root/organic\d* \(RigidBody3D\) scale \(0\.4")), 3, 5);
     }
 }

@@ -18,9 +18,9 @@ GD.Print(File.ReadAllText(reportPath));
 
 Paragon.PrintPhases();
 
-// XOR, on a 2-8-1 network.
+// XOR, on a 2-16-1 network (wide enough that a random start seldom sticks).
 string modelPath = "user://example_xor.json";
-LoomModelBuilder.CreateAndSaveDenseNetwork(new[] { 2, 8, 1 }, new[] { "tanh", "tanh", "sigmoid" }, modelPath);
+LoomModelBuilder.CreateAndSaveDenseNetwork(new[] { 2, 16, 1 }, new[] { "tanh", "tanh", "sigmoid" }, modelPath);
 float[][] inputs = { new[] { 0f, 0f }, new[] { 0f, 1f }, new[] { 1f, 0f }, new[] { 1f, 1f } };
 float[] expected = { 0f, 1f, 1f, 0f };
 var batches = new object[inputs.Length];
