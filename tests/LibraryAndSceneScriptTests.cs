@@ -27,7 +27,7 @@ public class LibraryAndSceneScriptTests
         Assert.Contains("\"MachineID\"", File.ReadAllText(report));
         Assert.Contains("[\"Forward\",\"ExtractOutput\"", output);
         Assert.Contains("\"accuracy\":1.0", output);
-        Assert.Contains("Forward 0 xor 1 = 0.9", output);
+        Assert.Contains("Forward 0 or 1 = 0.9", output);
         Assert.Contains("[LoomModelBuilder] Model loaded successfully", output);
     }
 
