@@ -372,15 +372,18 @@ namespace Godot
                     && s.HasShapes && s.GetChildren().OfType<CollisionShape3D>().All(c => c.Disabled || c.Shape is SphereShape3D))
                 .Select(s => (s, r: s.Radius(), c: s.GlobalPosition)).ToList();
             foreach (var body in all.OfType<RigidBody3D>().Where(b => !b.Freeze))
+            {
+                float bodyRadius = body.Radius();
                 foreach (var (ground, r, c) in grounds)
                 {
                     var d = body.GlobalPosition - c;
-                    float reach = r + body.Radius();
+                    float reach = r + bodyRadius;
                     if ((body.CollisionMask & ground.CollisionLayer) == 0 || d.LengthSquared() >= reach * reach || d.LengthSquared() < 1e-6f) continue;
                     var n = d.Normalized();
                     body.GlobalPosition = c + n * reach;
                     body.LinearVelocity -= n * MathF.Min(0, body.LinearVelocity.Dot(n));
                 }
+            }
 
             // Overlaps: areas with monitoring, and bodies with contact monitoring, by bounding spheres
             // (each object's sphere is measured once a step).
