@@ -30,18 +30,16 @@ public class AgentTests
         // Each Train adds one pass over a fresh random batch; after one pass the network still steers
         // along the wrong axis now and then, so it is trained three times, as a user would, each
         // pass after the last has ended (a press during training is turned away).
-        const string Play = "UI/ContentArea/MainMenuPanel/MarginContainer/VBox/MenuGrid/EmbodiedAIPanel/MarginContainer/VBox/PlayButton";
-        const string World = "UI/ContentArea/TeleportMenu/MainVBox/HBoxContainer2/VBoxContainer/";
         var target = new Godot.Vector3(10, 719, 25);
         using var host = Program.Start(Home, Program.NewUserDir());
-        host.Send($"wait 1\npress {Play}\nvalue {Count} 2\npress {Apply}\n");
+        host.Send($"wait 1\npress {Program.PlayButton}\nvalue {Count} 2\npress {Apply}\n");
         for (int pass = 1; pass <= 3; pass++)
         {
             host.Send($"press {Panel}ButtonGrid/TrainModelButton\n");
             host.WaitFor($@"(?s)(✅ Training complete for all agents.*){{{pass}}}", 60);
         }
-        host.Send($"tree {Panel}StatusPanel\ntext {World}GridContainer/LineEdit {target.X}\ntext {World}GridContainer/LineEdit2 {target.Y}\ntext {World}GridContainer/LineEdit3 {target.Z}\n"
-            + $"tree /root/Global\npress {World}Button\nwait 3\ntree /root/Global\npress {Panel}ButtonGrid/ToggleAIButton\ntree {Panel}ButtonGrid/ToggleAIButton\n");
+        host.Send($"tree {Panel}StatusPanel\ntree /root/Global\n" + Program.TeleportTo(target.X, target.Y, target.Z)
+            + $"wait 3\ntree /root/Global\npress {Panel}ButtonGrid/ToggleAIButton\ntree {Panel}ButtonGrid/ToggleAIButton\n");
         host.WaitFor("text=\"🤖 Enable AI\"", 60);
         string output = host.Output;
         Assert.Contains("text=\"Status: Training complete for all agents\"", output);

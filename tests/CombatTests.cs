@@ -76,12 +76,9 @@ public class CombatTests
 
 public class HostileTests
 {
-    private const string Play = "UI/ContentArea/MainMenuPanel/MarginContainer/VBox/MenuGrid/EmbodiedAIPanel/MarginContainer/VBox/PlayButton";
-    private const string World = "UI/ContentArea/TeleportMenu/MainVBox/HBoxContainer2/VBoxContainer/";
-
     /// <summary>The player teleported (after Play) under the organic planet (grid 0, 5, 0), where it lives.</summary>
     private static string OnTheOrganicPlanet(float x, float y, float z)
-        => $"wait 1\npress {Play}\ntext {World}GridContainer/LineEdit {x}\ntext {World}GridContainer/LineEdit2 {y}\ntext {World}GridContainer/LineEdit3 {z}\npress {World}Button\nwait 2\n";
+        => $"wait 1\npress {Program.PlayButton}\n" + Program.TeleportTo(x, y, z) + "wait 2\n";
 
     /// <summary>The laser on the anomalous tower below the player turns the planet hostile: its vehicles
     /// chase, the swarm starts, explosions knock the player back and the hostile track plays.</summary>

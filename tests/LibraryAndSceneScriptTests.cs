@@ -49,9 +49,8 @@ public class LibraryAndSceneScriptTests
     [Fact]
     public void AFirePlumeLaunchesAPlayerThatStaysInItForTwoSeconds()
     {
-        const string World = "UI/ContentArea/TeleportMenu/MainVBox/HBoxContainer2/VBoxContainer/";
-        var r = Program.Run($"wait 1\ntree /root/Home/ProceduralGeneration/PlanetManager/Planet/FireEffect\ntext {World}GridContainer/LineEdit -9.1\ntext {World}GridContainer/LineEdit2 699\n"
-            + $"text {World}GridContainer/LineEdit3 4.9\npress {World}Button\nwait 1\ntree Player\nwait 2.5\ntree Player\n", "res://scenes/home.tscn");
+        var r = Program.Run("wait 1\ntree /root/Home/ProceduralGeneration/PlanetManager/Planet/FireEffect\n" + Program.TeleportTo(-9.1f, 699, 4.9f)
+            + "wait 1\ntree Player\nwait 2.5\ntree Player\n", "res://scenes/home.tscn");
         Assert.Contains("/Planet/FireEffect/FirePushArea (Area3D) at (-9.09", r.Out);
         var heights = r.Out.Split('\n').Where(l => l.StartsWith("/root/Home/Player (Player)")).Select(l => Program.At(l).DistanceTo(new Godot.Vector3(0, 800, 0))).ToList();
         Assert.InRange(heights[0], 100, 102);

@@ -25,8 +25,7 @@ public class PanelTests
     public void TeleportToCoordinatesAndSlotsKeptAcrossStarts()
     {
         string user = Program.NewUserDir();
-        string world = Teleport + "VBoxContainer/GridContainer/";
-        var first = Program.Run($"wait 1\ntext {world}LineEdit 100\ntext {world}LineEdit2 900\ntext {world}LineEdit3 -50\npress {Teleport}VBoxContainer/Button\nwait 0.1\ntree Player\n"
+        var first = Program.Run("wait 1\n" + Program.TeleportTo(100, 900, -50) + "wait 0.1\ntree Player\n"
             + $"press {Teleport}VBoxContainer2/HBoxContainer/Button\npress {Teleport}VBoxContainer2/HBoxContainer2/Button2\nwait 0.1\ntree Player\n", Home, user);
         var at = Players(first.Out);
         Assert.True(at[0].DistanceTo(new Godot.Vector3(100, 900, -50)) < 2, at[0].ToString());

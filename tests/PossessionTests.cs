@@ -47,8 +47,7 @@ public class PossessionTests
         }
 
         // The teleport menu sends TELEPORT for the possessed agent.
-        const string World = "UI/ContentArea/TeleportMenu/MainVBox/HBoxContainer2/VBoxContainer/";
-        client.Send($"text {World}GridContainer/LineEdit 60\ntext {World}GridContainer/LineEdit2 760\ntext {World}GridContainer/LineEdit3 30\npress {World}Button\n");
+        client.Send(Program.TeleportTo(60, 760, 30));
         host.WaitFor("Teleporting possessed agent AICube_0 to \\(60, 760, 30\\)");
 
         client.Send($"press {Slots}Header/DisconnectButton\n");

@@ -86,6 +86,16 @@ public static class Program
         return port;
     }
 
+    /// <summary>The home world's Play button (the world starts paused).</summary>
+    public const string PlayButton = "UI/ContentArea/MainMenuPanel/MarginContainer/VBox/MenuGrid/EmbodiedAIPanel/MarginContainer/VBox/PlayButton";
+
+    /// <summary>The commands that move the home world's player to a world position through the teleport menu.</summary>
+    public static string TeleportTo(float x, float y, float z)
+    {
+        const string World = "UI/ContentArea/TeleportMenu/MainVBox/HBoxContainer2/VBoxContainer/";
+        return FormattableString.Invariant($"text {World}GridContainer/LineEdit {x}\ntext {World}GridContainer/LineEdit2 {y}\ntext {World}GridContainer/LineEdit3 {z}\npress {World}Button\n");
+    }
+
     /// <summary>The global position a `tree` line shows ("... at (x, y, z)").</summary>
     public static Godot.Vector3 At(string line)
     {
