@@ -602,7 +602,14 @@ private void OnCameraFeedAdded(long feedId)
 			}
 			dir.ListDirEnd();
 		}
-		
+		// A trained model's outputs follow classes.json, so the folders are listed in its order
+		// (a folder it doesn't name comes last).
+		string orderPath = ProjectSettings.GlobalizePath(_projectPath + "/classes.json");
+		if (_classNames.Count > 1 && System.IO.File.Exists(orderPath))
+		{
+			var order = JsonSerializer.Deserialize<List<string>>(System.IO.File.ReadAllText(orderPath)) ?? new List<string>();
+			_classNames = _classNames.OrderBy(n => (uint)order.IndexOf(n)).ToList();
+		}
 
 		// Fallback: if no samples found, load from classes.json (for synced projects)
 		if (_classNames.Count == 0)

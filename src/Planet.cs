@@ -157,7 +157,9 @@ public partial class Planet : Node3D
         // Generate liquid sphere if biome has liquid
         GenerateLiquidSphere();
 
-        // Register with Global for easier access by Ship
+        // Register with Global for easier access by Ship, in place of the entry PlanetManager made
+        // for this position (a planet stands once in the grid)
+        Global.PlanetsGrid.GetValueOrDefault(gridCell)?.RemoveAll(p => p.Position == planetData.Position);
         Global.AddPlanet(gridCell, planetData);
     }
 

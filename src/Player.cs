@@ -1,6 +1,7 @@
 using Godot;
 using System;
 using System.Globalization;
+using System.Linq;
 
 /// <summary>
 /// The player body, for the human and for every AI agent: a rigid body that builds its own
@@ -14,6 +15,7 @@ public partial class Player : RigidBody3D
     private const float TurnSpeed = 2.5f;
     private const float UpAlignRate = 5.0f;
     private const float KnockbackStunSeconds = 0.5f;
+    private const float BoostMultiplier = 2.0f;
 
     private readonly PlayerVisuals _visuals;
     private readonly PlayerActions _actions;
@@ -63,6 +65,8 @@ public partial class Player : RigidBody3D
         AngularDamp = 4.0f;
         ContactMonitor = true;
         MaxContactsReported = 4;
+        // The planets' pull (Planet.ApplyPlanetGravity) is the player's gravity in the open world.
+        GravityScale = 0f;
 
         var shape = new CollisionShape3D { Name = "CollisionShape3D", Shape = new SphereShape3D { Radius = 0.5f } };
         AddChild(shape);
@@ -88,6 +92,10 @@ public partial class Player : RigidBody3D
         ApplyVisuals();
     }
 
+    /// <summary>What the shop equips shows on the player at once.</summary>
+    public override void _EnterTree() => Global.OnEquippedItemsChanged += ApplyVisuals;
+    public override void _ExitTree() => Global.OnEquippedItemsChanged -= ApplyVisuals;
+
     // ── Movement ────────────────────────────────────────────────────────────
     public override void _PhysicsProcess(double delta)
     {
@@ -103,7 +111,7 @@ public partial class Player : RigidBody3D
         {
             var (forward, turn) = ReadLocomotion();
             if (turn != 0) RotateObjectLocal(Vector3.Up, -turn * TurnSpeed * dt);
-            if (forward != 0) ApplyCentralForce(-Basis.Z * forward * MoveForce * Mass);
+            if (forward != 0) ApplyCentralForce(-Basis.Z * forward * MoveForce * Mass * (_actions.IsBoosting ? BoostMultiplier : 1f));
         }
 
         _actions.HandleActions(delta);
@@ -163,7 +171,12 @@ public partial class Player : RigidBody3D
         _visuals.SetCombatGlow(enabled);
     }
 
-    public void SetViewerMode(bool enabled) => _isViewerMode = enabled;
+    /// <summary>A viewer scene has no planets: the player falls under the world's gravity there.</summary>
+    public void SetViewerMode(bool enabled)
+    {
+        _isViewerMode = enabled;
+        GravityScale = enabled ? 1f : 0f;
+    }
 
     public void TeleportTo(Vector3 position)
     {
@@ -199,12 +212,19 @@ public partial class Player : RigidBody3D
     public void SetLaserColor(Color color) => _visuals.SetLaserColor(color);
     public void Shatter() => _visuals.Shatter();
 
+    /// <summary>Shows the items Global holds as equipped (the shop's ids, or the defaults "Standard" and "None").</summary>
     public void ApplyVisuals()
     {
-        _visuals.SetSkinEffect(Global.EquippedSkin);
-        _visuals.SetAttachment(Global.EquippedAttachment);
-        _visuals.SetTrail(Global.EquippedTrail);
+        _visuals.SetSkinEffect(VisualName(Global.EquippedSkin));
+        string attachment = VisualName(Global.EquippedAttachment);
+        if (attachment == "None") _visuals.ClearAttachments(); else _visuals.SetAttachment(attachment);
+        _visuals.SetTrail(VisualName(Global.EquippedTrail));
     }
+
+    /// <summary>The name PlayerVisuals takes for a shop item id, as the shop's previews name them:
+    /// "skin_magma" is "Magma", "attach_devil_wings" "DevilWings", "attach_phones" "Headphones".</summary>
+    private static string VisualName(string id) => id == "attach_phones" ? "Headphones"
+        : string.Concat(id[(id.IndexOf('_') + 1)..].Split('_').Select(w => char.ToUpperInvariant(w[0]) + w[1..]));
 
     public void SpawnPortalEffect(Vector3 position, Color color)
     {

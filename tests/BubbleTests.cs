@@ -57,7 +57,7 @@ public class BubbleTests
         string scenes = Program.NewUserDir(), user = Program.NewUserDir();
         File.Copy(Path.Combine(Program.Root, "assets/isocard/stair_case.json"), Path.Combine(scenes, "tall_stairs.json"));
         using var server = new SignInServer(Program.FreePort(), "builder", scenes);
-        var r = Program.Run("wait 1.5\ntoggle UI/MobileTouchUI/SceneSourceToggle on\nkey R down\nwait 5.5\nkey R up\nwait 2\n", "res://scenes/home.tscn", user,
+        var r = Program.Run($"wait 1.5\n{Program.ClosePanels}toggle UI/MobileTouchUI/SceneSourceToggle on\nkey R down\nwait 5.5\nkey R up\nwait 2\n", "res://scenes/home.tscn", user,
             env: new() { ["SCENES_BASE_URL"] = server.BaseUrl });
         Assert.Contains("[Home] Scene source set to online random scenes", r.Out);
         Assert.Contains("[Dync] ✅ Using online scene data", r.Out);

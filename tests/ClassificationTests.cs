@@ -6,15 +6,21 @@ public class ClassificationTests
     private const string Scene = "res://scenes/ui/Classification.tscn";
     private const string Open = "ProjectsGrid/PanelContainer/MarginContainer/VBoxContainer/Button";
 
-    /// <summary>A camera folder showing one 64x64 picture: bright or dark stripes.</summary>
-    private static Dictionary<string, string> Camera(bool bright)
+    /// <summary>Puts a 64x64 picture into a camera folder, where the newest image is the frame: bright or dark stripes.</summary>
+    private static void Show(string folder, bool bright)
     {
-        string folder = Program.NewUserDir();
         var img = Godot.Image.CreateEmpty(64, 64, false, Godot.Image.Format.Rgba8);
         for (int y = 0; y < 64; y++)
             for (int x = 0; x < 64; x++)
                 img.SetPixel(x, y, bright ? new Godot.Color(0.95f, 0.9f, (x / 8) % 2) : new Godot.Color(0.05f, 0.1f, (y / 8) % 2 * 0.2f));
-        img.SavePng(Path.Combine(folder, "frame.png"));
+        img.SavePng(Path.Combine(folder, bright ? "bright.png" : "dark.png"));
+    }
+
+    /// <summary>A camera folder showing one picture.</summary>
+    private static Dictionary<string, string> Camera(bool bright)
+    {
+        string folder = Program.NewUserDir();
+        Show(folder, bright);
         return new() { ["CAMERA_FOLDER"] = folder };
     }
 
@@ -25,27 +31,33 @@ public class ClassificationTests
         return float.Parse(part, CultureInfo.InvariantCulture);
     }
 
+    private static string AddClass(string name) => $"press AddClassBtn\ntext AcceptDialog/LineEdit {name}\npress AcceptDialog/OkButton\nwait 0.2\n";
+    private static string Capture(string row) => string.Concat(Enumerable.Repeat($"press ClassContainer/{row}/Button2\nwait 0.1\n", 4));
+
+    /// <summary>The classes are added in an order that isn't alphabetical (the reopened project's folders
+    /// list alphabetically): the percentages still land on the class trained for each picture.</summary>
     [Fact]
     public void CaptureTrainAndInferPerClassThenTheProjectLoadsAgain()
     {
-        string user = Program.NewUserDir();
-        var cameraA = Camera(bright: true);
-        var first = Program.Run("wait 0.3\npress TrainButton\npress %CreateProjectBtn\ntext AcceptDialog/VBoxContainer/LineEdit pets\npress AcceptDialog/OkButton\nwait 0.2\n"
-            + $"press {Open}\nwait 0.2\npress AddClassBtn\ntext AcceptDialog/LineEdit cat\npress AcceptDialog/OkButton\nwait 0.2\n"
-            + "press AddClassBtn\ntext AcceptDialog/LineEdit dog\npress AcceptDialog/OkButton\nwait 0.2\npress TrainButton\n"
-            + string.Concat(Enumerable.Repeat("press ClassContainer/HBoxContainer/Button2\nwait 0.1\n", 4)), Scene, user, env: cameraA);
-        Assert.Contains("Need at least 2 samples to train!", first.Err);
-        Assert.Equal(4, Directory.GetFiles(Path.Combine(user, "projects/classification/pets/cat"), "*.png").Length);
+        string user = Program.NewUserDir(), camera = Program.NewUserDir();
+        Show(camera, bright: true);
+        using (var app = Program.Start(Scene, user, new() { ["CAMERA_FOLDER"] = camera }))
+        {
+            app.Send("wait 0.3\npress TrainButton\npress %CreateProjectBtn\ntext AcceptDialog/VBoxContainer/LineEdit food\npress AcceptDialog/OkButton\nwait 0.2\n"
+                + $"press {Open}\nwait 0.2\n{AddClass("tomato")}{AddClass("ocean")}press TrainButton\n{Capture("HBoxContainer")}tree ClassContainer\n");
+            app.WaitFor("ClassContainer/HBoxContainer2 \\(");
+            Show(camera, bright: false);
+            app.Send($"{Capture("HBoxContainer2")}value EpochsSpinBox 15\nvalue LRSpinBox 0.01\npress TrainButton\nwait 6\ntree TrainingStatusLabel\ntoggle RunToggle on\nwait 1.2\ntree InferenceLabel\n");
+            app.WaitFor("/InferenceLabel \\(Label\\)", 60);
+            Assert.Contains("Need at least 2 samples to train!", app.Output);
+            Assert.Contains("text=\"Classes: 2 | Samples: 8 | Ready\"", app.Output);
+            Assert.True(Percent(app.Output, "ocean") > Percent(app.Output, "tomato"), app.Output.Split('\n').Last(l => l.Contains("InferenceLabel")));
+        }
+        Assert.Equal(4, Directory.GetFiles(Path.Combine(user, "projects/classification/food/tomato"), "*.png").Length);
+        Assert.True(File.Exists(Path.Combine(user, "projects/classification/food/model.json")));
 
-        var second = Program.Run($"wait 0.3\npress {Open}\nwait 0.2\n"
-            + string.Concat(Enumerable.Repeat("press ClassContainer/HBoxContainer2/Button2\nwait 0.1\n", 4))
-            + "value EpochsSpinBox 15\nvalue LRSpinBox 0.01\npress TrainButton\nwait 6\ntree TrainingStatusLabel\ntoggle RunToggle on\nwait 1.2\ntree InferenceLabel\n", Scene, user, env: Camera(bright: false));
-        Assert.Contains("text=\"Classes: 2 | Samples: 8 | Ready\"", second.Out);
-        Assert.True(File.Exists(Path.Combine(user, "projects/classification/pets/model.json")));
-        Assert.True(Percent(second.Out, "dog") > Percent(second.Out, "cat"), second.Out.Split('\n').Last(l => l.Contains("InferenceLabel")));
-
-        var third = Program.Run($"wait 0.3\npress {Open}\nwait 0.2\ntoggle RunToggle on\nwait 1.2\ntree InferenceLabel\n", Scene, user, env: cameraA);
-        Assert.True(Percent(third.Out, "cat") > Percent(third.Out, "dog"), third.Out.Split('\n').Last(l => l.Contains("InferenceLabel")));
+        var again = Program.Run($"wait 0.3\npress {Open}\nwait 0.2\ntoggle RunToggle on\nwait 1.2\ntree InferenceLabel\n", Scene, user, env: Camera(bright: true));
+        Assert.True(Percent(again.Out, "tomato") > Percent(again.Out, "ocean"), again.Out.Split('\n').Last(l => l.Contains("InferenceLabel")));
     }
 
     [Fact]

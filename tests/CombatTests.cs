@@ -15,24 +15,25 @@ public class CombatTests
 
     private static string Hold(string key) => $"key {key} down\nwait 0.1\nkey {key} up\n";
 
+    /// <summary>The Black Hole row's name has a space: its paths are quoted.</summary>
     [Fact]
     public void SkillPointsMoveAndADroppedSkillIsSavedAndUsedAfterRestart()
     {
         string user = UserWith("{\"AvailablePoints\":3,\"SkillLevels\":{},\"ActionMappings\":{}}");
-        string row = Menu + "ScrollContainer/SkillList/Shockwave/";
-        var r = Program.Run($"wait 1\npress {row}Button2\npress {row}Button2\ntree {Menu}Header/TotalPointsLabel\ntree {row}Label2\npress {row}Button\ntree {Menu}Header/TotalPointsLabel\n"
-            + $"press {row}Button3\ntree {Menu}Header/TotalPointsLabel\ndrop {row}DraggableSkillControl {Menu}ActionButtons/JumpButton\n", Home, user);
+        string row = Menu + "ScrollContainer/SkillList/Black Hole/";
+        var r = Program.Run($"wait 1\npress {Program.TopBar}CombatButton\npress \"{row}Button2\"\npress \"{row}Button2\"\ntree {Menu}Header/TotalPointsLabel\ntree \"{row}Label2\"\npress \"{row}Button\"\ntree {Menu}Header/TotalPointsLabel\n"
+            + $"press \"{row}Button3\"\ntree {Menu}Header/TotalPointsLabel\ndrop \"{row}DraggableSkillControl\" {Menu}ActionButtons/JumpButton\n", Home, user);
         var points = r.Out.Split('\n').Where(l => l.Contains("Header/TotalPointsLabel")).ToList();
         Assert.Contains("Available Points: 1", points[0]);
-        Assert.Contains("text=\"2\"", Program.Line(r.Out, "Shockwave/Label2"));
+        Assert.Contains("text=\"2\"", Program.Line(r.Out, "Black Hole/Label2"));
         Assert.Contains("Available Points: 2", points[1]);
         Assert.Contains("Available Points: 3", points[2]);
         var saved = JsonDocument.Parse(File.ReadAllText(Path.Combine(user, "combat.json"))).RootElement;
-        Assert.Equal("Shockwave", saved.GetProperty("ActionMappings").GetProperty("JUMP").GetString());
+        Assert.Equal("Black Hole", saved.GetProperty("ActionMappings").GetProperty("JUMP").GetString());
 
         var again = Program.Run($"wait 1\nkey M\n{Hold("Space")}wait 0.1\ntree UI/MobileTouchUI/JumpButton\n", Home, user);
-        Assert.Contains("[Player] Performing Skill: Shockwave", again.Out);
-        Assert.Contains("text=\"Shockwave\"", Program.Line(again.Out, "MobileTouchUI/JumpButton"));
+        Assert.Contains("[Player] Performing Skill: Black Hole", again.Out);
+        Assert.Contains("text=\"Black Hole\"", Program.Line(again.Out, "MobileTouchUI/JumpButton"));
     }
 
     [Fact]
@@ -71,6 +72,18 @@ public class CombatTests
         Assert.InRange(portals[1].DistanceTo(Godot.Vector3.Zero), 99, 101);
         Assert.Equal(2, r.Out.Split('\n').Count(l => l.StartsWith("/root/Home/PortalEffect") && l.Contains("(PortalEffect)")));
         Assert.True(Program.At(r.Out.Split('\n').First(l => l.StartsWith("/root/Home/Player (Player)"))).DistanceTo(portals[1]) < 3);
+    }
+
+    /// <summary>The touch TELE button sets its flag for one frame (the reset is deferred): the player's
+    /// physics step sees it, so it teleports, and in combat mode it fires the DASH slot's skill.</summary>
+    [Fact]
+    public void TheTouchTeleButtonTeleportsAndInCombatModeFiresTheDashSkill()
+    {
+        string user = UserWith("{\"AvailablePoints\":0,\"SkillLevels\":{},\"ActionMappings\":{\"DASH\":\"Leap Slam\"}}");
+        var r = Program.Run($"wait 1.5\n{Program.ClosePanels}press UI/MobileTouchUI/TeleportButton\nwait 0.5\ntoggle UI/MobileTouchUI/CombatModeToggle on\nwait 0.6\npress UI/MobileTouchUI/TeleportButton\nwait 0.5\n", Home, user);
+        var teleport = r.Out.IndexOf("[MobileTouchUI] Teleport pressed!");
+        Assert.Equal(2, System.Text.RegularExpressions.Regex.Matches(r.Out[teleport..], @"\[Home\] ✨ Spawned portal at").Count);
+        Assert.Contains("[Player] Performing Skill: Leap Slam", r.Out[r.Out.LastIndexOf("[MobileTouchUI] Teleport pressed!")..]);
     }
 }
 

@@ -44,6 +44,15 @@ public class LibraryAndSceneScriptTests
         Assert.Contains(node, r.Out);
     }
 
+    /// <summary>The ball's mesh carries the squish shader: each physics frame eases the squish toward 0 and sets it.</summary>
+    [Fact]
+    public void TheSquishyBallSetsItsShadersSquishEachFrame()
+    {
+        var r = Program.Run("wait 0.5\n", "res://squishy_ball.tscn");
+        Assert.Contains("Squish amount set to: 0", r.Out);
+        Assert.DoesNotContain("ShaderMaterial is null!", r.Err);
+    }
+
     /// <summary>The lava planet beside the start lights its fire plume (FireEffect.CreateFireEffect); a player
     /// teleported into it is launched away from the planet after 2 s of charge.</summary>
     [Fact]

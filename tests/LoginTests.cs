@@ -16,7 +16,9 @@ public class LoginTests
         using var server = new SignInServer(Program.FreePort(), "ExtraordinarilyLongName");
         string user = Program.NewUserDir();
         var r = RunWith(server, $"press {LoginButton}\nwait 3\ntree {Status}\ntree {LoginButton}\n", user);
-        Assert.True(r.Out.Contains("text=\"Login successful! ✅\""), r.Out + r.Err);
+        // The login task's await and its deferred LoginCompleted each set the status; which runs last
+        // is the code's own order and varies, so either text says the login went through.
+        Assert.Matches("StatusLabel \\(Label\\) text=\"(Login successful! ✅|Welcome back, Extraordinar\\.\\.\\.!)\"", r.Out);
         Assert.Contains("text=\"👤 Extraordinar...\"", r.Out);
 
         var again = RunWith(server, $"wait 0.2\ntree {Status}\n", user);

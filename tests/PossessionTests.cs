@@ -13,7 +13,10 @@ public class PossessionTests
     public void ClientFindsTheHostPossessesAnAgentAndDrivesIt()
     {
         int tcp = Program.FreePort(), udp = Program.FreePort();
-        string setPorts = $"value {Ports}TCPInput {tcp}\nvalue {Ports}UDPInput {udp}\n";
+        // The ports are in the settings (opened from the main menu, showing at the start), the
+        // possession buttons in the training panel.
+        string setPorts = $"press UI/ContentArea/MainMenuPanel/MarginContainer/VBox/MenuGrid/EmbodiedAIPanel/MarginContainer/VBox/SettingsButton\n"
+            + $"value {Ports}TCPInput {tcp}\nvalue {Ports}UDPInput {udp}\npress {Program.TopBar}TrainingButton\n";
         using var host = Program.Start(Home, Program.NewUserDir());
         host.Send($"wait 1\n{setPorts}press {Panel}ButtonGrid/EnableTCPPossessionButton\ntree {Panel}ButtonGrid/EnableTCPPossessionButton\n");
         host.WaitFor("EnableTCPPossessionButton \\(Button\\)( hidden)? text=\"Stop Possession");

@@ -86,14 +86,20 @@ public static class Program
         return port;
     }
 
+    /// <summary>The home world's top bar: each button opens its panel.</summary>
+    public const string TopBar = "UI/TopBar/MarginContainer/HBox/";
+
+    /// <summary>Closes the home world's start panel (its main menu), which leaves the touch controls showing.</summary>
+    public const string ClosePanels = $"press {TopBar}StatsButton\npress UI/ContentArea/StatsPanel/MarginContainer/VBox/Header/CloseButton\n";
+
     /// <summary>The home world's Play button (the world starts paused).</summary>
     public const string PlayButton = "UI/ContentArea/MainMenuPanel/MarginContainer/VBox/MenuGrid/EmbodiedAIPanel/MarginContainer/VBox/PlayButton";
 
-    /// <summary>The commands that move the home world's player to a world position through the teleport menu.</summary>
+    /// <summary>The commands that open the home world's teleport menu and move the player to a world position.</summary>
     public static string TeleportTo(float x, float y, float z)
     {
         const string World = "UI/ContentArea/TeleportMenu/MainVBox/HBoxContainer2/VBoxContainer/";
-        return FormattableString.Invariant($"text {World}GridContainer/LineEdit {x}\ntext {World}GridContainer/LineEdit2 {y}\ntext {World}GridContainer/LineEdit3 {z}\npress {World}Button\n");
+        return FormattableString.Invariant($"press {TopBar}TeleportButton\ntext {World}GridContainer/LineEdit {x}\ntext {World}GridContainer/LineEdit2 {y}\ntext {World}GridContainer/LineEdit3 {z}\npress {World}Button\n");
     }
 
     /// <summary>The global position a `tree` line shows ("... at (x, y, z)").</summary>

@@ -96,13 +96,13 @@ namespace Godot
         public void Quit(int exitCode = 0) { QuitRequested = true; ExitCode = exitCode; }
 
         // ── The frame ────────────────────────────────────────────────────────
-        /// <summary>One frame: physics, then process, timers and tweens, then queued work and deletions.</summary>
+        /// <summary>One frame: physics, then process, timers and tweens, then queued work and deletions
+        /// (calls deferred before the frame, by input among them, run after its physics step).</summary>
         public void Step(double realDelta)
         {
             FrameCount++;
             Time += realDelta;
             double delta = realDelta * Engine.TimeScale;
-            MainLoopQueue.Flush();
 
             MultiplayerApi.Default.Poll();
             PhysicsServer3D.Step(this, delta);

@@ -139,10 +139,17 @@ namespace Godot
             get => _transforms.Length;
             set { Array.Resize(ref _transforms, value); Array.Resize(ref _colors, value); }
         }
-        public void SetInstanceTransform(int instance, Transform3D transform) => _transforms[instance] = transform;
-        public Transform3D GetInstanceTransform(int instance) => _transforms[instance];
-        public void SetInstanceColor(int instance, Color color) => _colors[instance] = color;
-        public Color GetInstanceColor(int instance) => _colors[instance];
+        // An index out of range prints the engine's error and does nothing (a getter answers the default).
+        private bool InRange(int instance)
+        {
+            if ((uint)instance < (uint)_transforms.Length) return true;
+            GD.PrintErr($"ERROR: Index p_index = {instance} is out of bounds (multimesh->instances = {_transforms.Length}).");
+            return false;
+        }
+        public void SetInstanceTransform(int instance, Transform3D transform) { if (InRange(instance)) _transforms[instance] = transform; }
+        public Transform3D GetInstanceTransform(int instance) => InRange(instance) ? _transforms[instance] : Transform3D.Identity;
+        public void SetInstanceColor(int instance, Color color) { if (InRange(instance)) _colors[instance] = color; }
+        public Color GetInstanceColor(int instance) => InRange(instance) ? _colors[instance] : default;
     }
 
     public partial class Label3D : GeometryInstance3D

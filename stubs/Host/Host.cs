@@ -5,7 +5,8 @@
 //   wait SECONDS | press PATH | toggle PATH on|off | text PATH TEXT | submit PATH | value PATH NUMBER
 //   select PATH INDEX | key NAME [down|up] | touch X Y [down|up] | drag X Y | drop FROM TO | tree [PATH] | quit
 // Scenes are not written: a res:// scene path opens the project class named like the file (case and
-// `_` ignored), and SceneTable names the few whose root is named otherwise.
+// `_` ignored), and SceneTable names the few whose root is named otherwise. A PATH with spaces is
+// quoted ("A/Leap Slam/B"); a control command on a control that isn't visible does nothing.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -36,10 +37,12 @@ public static class Host
         {
             ("UI/MobileTouchUI", "MobileTouchUI"),
             ("UI/ContentArea/ShopPanel", "Shop"),
+            ("UI/ContentArea/StorePanel/MarginContainer/VBox/ShopButton", "Button"),
             ("UI/ContentArea/StatsPanel/MarginContainer/VBox/PerformanceStats", "PerformanceStats"),
             ("UI/FPS", "FPS"),
             ("ToggleCanvas", "ToggleCanvas"),
         },
+        ["res://squishy_ball.tscn"] = new[] { ("MeshInstance3D", "MeshInstance3D") },
         // A planet's ground.
         ["res://objs/planet.tscn"] = new[] { ("StaticBody3D", "StaticBody3D"), ("StaticBody3D/CollisionShape3D", "CollisionShape3D") },
         // The vehicles a planet spawns carry the HostileAI that turns them on the player; an organic
@@ -66,14 +69,16 @@ public static class Host
         },
     };
 
-    /// <summary>Signals a scene's file connects to its root's methods (the code has no other caller for them).</summary>
-    private static readonly Dictionary<string, (string path, string signal, string method)[]> SceneConnections = new()
+    /// <summary>Signals a scene's file connects to its nodes' methods (the code has no other caller for them).</summary>
+    private static readonly Dictionary<string, (string path, string signal, string target, string method)[]> SceneConnections = new()
     {
         ["res://example.tscn"] = new[]
         {
-            ("CanvasLayer/CanvasLayer/Menu/HostButton", "pressed", "OnHostPressed"),
-            ("CanvasLayer/CanvasLayer/Menu/JoinButton", "pressed", "OnJoinPressed"),
+            ("CanvasLayer/CanvasLayer/Menu/HostButton", "pressed", ".", "OnHostPressed"),
+            ("CanvasLayer/CanvasLayer/Menu/JoinButton", "pressed", ".", "OnJoinPressed"),
         },
+        // The store panel's button opens the shop over it (the shop's own close button hides it).
+        ["res://scenes/home.tscn"] = new[] { ("UI/ContentArea/StorePanel/MarginContainer/VBox/ShopButton", "pressed", "UI/ContentArea/ShopPanel", "show") },
     };
 
     /// <summary>Settings a scene file gives its children: a property set, or a method called with one value.</summary>
@@ -86,6 +91,12 @@ public static class Host
         {
             (".", "scale", new Vector3(200, 200, 200)),
             ("StaticBody3D/CollisionShape3D", "shape", new SphereShape3D()),
+        },
+        ["res://scenes/home.tscn"] = new (string, string, Variant)[] { ("UI/ContentArea/StorePanel/MarginContainer/VBox/ShopButton", "text", "Shop") },
+        // The squishy ball's mesh carries the squish shader its script sets (as Example.cs builds it).
+        ["res://squishy_ball.tscn"] = new (string, string, Variant)[]
+        {
+            ("MeshInstance3D", "material_override", new ShaderMaterial { Shader = new Shader { Code = "shader_type spatial;\nuniform float squish_amount = 0.0;\nvoid vertex() {\n\tVERTEX.y *= 1.0 - (squish_amount * 2.0);\n\tVERTEX.xz *= 1.0 + (squish_amount * 1.5);\n}\n" } }),
         },
         // A checkpoint bubble can be lassoed, like every other target the code makes.
         ["res://scenes/bubble.tscn"] = new (string, string, Variant)[] { (".", "add_to_group", "lasso_target") },
@@ -139,8 +150,8 @@ public static class Host
             var child = node.GetNode(childPath);
             if (child.HasMethod(member)) child.Call(member, value); else child.Set(member, value);
         }
-        foreach (var (childPath, signal, method) in SceneConnections.GetValueOrDefault(path, Array.Empty<(string, string, string)>()))
-            node.GetNode(childPath).Connect(signal, new Callable(node, method));
+        foreach (var (childPath, signal, target, method) in SceneConnections.GetValueOrDefault(path, Array.Empty<(string, string, string, string)>()))
+            node.GetNode(childPath).Connect(signal, new Callable(node.GetNode(target), method));
         return node;
     }
 
@@ -194,20 +205,22 @@ public static class Host
         {
             if (tree.Time >= waitUntil && tree.FrameCount > 0)
             {
+                // One command a frame, as input: the frame's physics step then sees what it did,
+                // and the calls it deferred run after that step, as in the engine.
                 if (commands.TryTake(out var cmd))
                 {
                     try { waitUntil = Run(tree, cmd.Trim(), waitUntil); }
                     catch (Exception e) { GD.PrintErr($"host: {cmd}: {e.GetType().Name}: {e.Message}\n{e.StackTrace}"); }
-                    MainLoopQueue.Flush();
-                    continue;
                 }
-                if (commands.IsCompleted) break;
+                else if (commands.IsCompleted) break;
             }
             tree.Step(dt);
             frame++;
             double ahead = frame * dt - clock.Elapsed.TotalSeconds;
             if (ahead > 0) Thread.Sleep(TimeSpan.FromSeconds(ahead));
         }
+        // Quitting takes every node out of the tree (its _ExitTree runs), the last added first, then frees it.
+        foreach (var node in tree.Root.GetChildren().Reverse()) { tree.Root.RemoveChild(node); node.Free(); }
         tree.Root.Free();
         return tree.ExitCode;
     }
@@ -236,8 +249,18 @@ public static class Host
     private static double Run(SceneTree tree, string line, double waitUntil)
     {
         if (line.Length == 0 || line.StartsWith("#")) return waitUntil;
-        var m = Regex.Match(line, @"^(\S+)(?:\s+(\S+))?(?:\s+(.*))?$");
-        string cmd = m.Groups[1].Value, path = m.Groups[2].Value, rest = m.Groups[3].Value;
+        // A path with spaces is quoted: press "Skills/Leap Slam/Button".
+        var m = Regex.Match(line, @"^(\S+)(?:\s+(""[^""]*""|\S+))?(?:\s+(.*))?$");
+        string cmd = m.Groups[1].Value, path = m.Groups[2].Value.Trim('"'), rest = m.Groups[3].Value;
+        // A control that isn't visible in the tree (it or an ancestor hidden) can't be reached, as on screen.
+        var target = cmd is "press" or "toggle" or "text" or "submit" or "value" or "select" or "drop" ? Find(tree, path) : null;
+        var dropTo = cmd == "drop" ? Find(tree, rest.Trim().Trim('"')) : null;
+        foreach (var (node, at) in new[] { (target, path), (dropTo, rest.Trim()) })
+            if (node is CanvasItem c && !c.IsVisibleInTree() || node is Window w && !w.Visible)
+            {
+                GD.PrintErr($"host: {cmd}: '{at}' is not visible, so it can't be reached; nothing done");
+                return waitUntil;
+            }
         switch (cmd)
         {
             case "wait":
@@ -246,23 +269,23 @@ public static class Host
                 tree.Quit();
                 break;
             case "press":
-                ((BaseButton)Find(tree, path)).Click();
+                ((BaseButton)target).Click();
                 break;
             case "toggle":
-                ((BaseButton)Find(tree, path)).ButtonPressed = rest.Trim() == "on";
+                ((BaseButton)target).ButtonPressed = rest.Trim() == "on";
                 break;
             case "text":
-                switch (Find(tree, path)) { case LineEdit le: le.Type(rest); break; case TextEdit te: te.Type(rest); break; }
+                switch (target) { case LineEdit le: le.Type(rest); break; case TextEdit te: te.Type(rest); break; }
                 break;
             case "submit":
-                ((LineEdit)Find(tree, path)).Submit();
+                ((LineEdit)target).Submit();
                 break;
             case "value":
-                ((Godot.Range)Find(tree, path)).Value = double.Parse(rest, CultureInfo.InvariantCulture);
+                ((Godot.Range)target).Value = double.Parse(rest, CultureInfo.InvariantCulture);
                 break;
             case "select":
                 int index = int.Parse(rest, CultureInfo.InvariantCulture);
-                switch (Find(tree, path))
+                switch (target)
                 {
                     case OptionButton ob: ob.Choose(index); break;
                     case PopupMenu pm: pm.Choose(index); break;
@@ -295,8 +318,8 @@ public static class Host
             case "drop":
             {
                 // drop FROM TO: drags what FROM offers and drops it on TO, as a user's drag and drop does.
-                var from = (Control)Find(tree, path);
-                var to = (Control)Find(tree, rest.Trim());
+                var from = (Control)target;
+                var to = (Control)dropTo;
                 var data = from._GetDragData(Vector2.Zero);
                 if (to._CanDropData(Vector2.Zero, data)) to._DropData(Vector2.Zero, data);
                 break;
