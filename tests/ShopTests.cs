@@ -32,7 +32,7 @@ public class ShopTests
         string user = Program.NewUserDir();
         Godot.ProjectSettings.UserDir = user;
         string[] items = { $"{Skins}PanelContainer", $"{Tabs}Attach/Content/PanelContainer7", $"{Tabs}Trails/Content/PanelContainer5" };
-        string pressAll = string.Concat(items.Select(i => $"press {i}/VBoxContainer/Button2\nwait 0.3\n"));
+        string pressAll = string.Concat(items.Select((item, tab) => $"select {Tabs.TrimEnd('/')} {tab}\npress {item}/VBoxContainer/Button2\nwait 0.3\n"));
         const string Visuals = "tree /root/Home/Player/PlayerVisuals\n";
         var output = new StringWriter();
         var console = Console.Out;

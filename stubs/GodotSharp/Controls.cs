@@ -34,6 +34,7 @@ namespace Godot
             for (Node n = this; n != null; n = n.GetParent())
             {
                 if (n is CanvasItem c && !c.Visible) return false;
+                if (n is Control && n.GetParent() is TabContainer tabs && tabs.GetCurrentTabControl() != n) return false; // a tab not chosen
                 if (n is CanvasLayer l && !l.Visible) return false;
                 if (n is Window w && !w.Visible) return false;
             }
