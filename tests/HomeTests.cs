@@ -25,15 +25,12 @@ public class HomeTests
         Assert.DoesNotContain("No saved position found", second.Out);
     }
 
-    private static List<Godot.Vector3> Players(string output)
-        => output.Split('\n').Where(l => l.StartsWith("/root/Home/Player (Player)")).Select(Program.At).ToList();
-
     /// <summary>The same second of W, without and then with boost (F).</summary>
     [Fact]
     public void MovementKeysMoveThePlayerAndBoostMovesItFarther()
     {
         string w = "key W down\nwait 1\nkey W up\ntree Player\nwait 3\ntree Player\n";
-        var at = Players(Program.Run($"wait 1\npress {Program.PlayButton}\ntree Player\n{w}key F down\nwait 0.1\nkey F up\n{w}", Home).Out);
+        var at = Program.Players(Program.Run($"wait 1\npress {Program.PlayButton}\ntree Player\n{w}key F down\nwait 0.1\nkey F up\n{w}", Home).Out);
         Assert.True(at[0].DistanceTo(at[1]) > 10, $"W moved the player from {at[0]} to {at[1]}");
         Assert.True(at[2].DistanceTo(at[3]) > 1.5f * at[0].DistanceTo(at[1]), $"boosted {at[2].DistanceTo(at[3])}, not {at[0].DistanceTo(at[1])}");
     }
@@ -45,7 +42,7 @@ public class HomeTests
         var center = new Godot.Vector3(0, 800, 0);
         var r = Program.Run($"wait 1\npress {Program.PlayButton}\nwait 1\ntree Player\nkey Space down\nwait 0.1\nkey Space up\nwait 1\ntree Player\nwait 5\ntree Player\n"
             + Program.TeleportTo(0, 800, 103) + "wait 2\ntree Player\nwait 3\ntree Player\n", Home);
-        var at = Players(r.Out);
+        var at = Program.Players(r.Out);
         Assert.InRange(at[0].DistanceTo(center), 100, 101.5f);
         Assert.True(at[0].Y < 710, $"under the planet: {at[0]}");
         Assert.True(at[1].DistanceTo(center) > 105, $"jumped to {at[1].DistanceTo(center)}");
@@ -103,7 +100,7 @@ public class HomeTests
     {
         string menu = $"press {Program.TopBar}MenuButton\n";
         var r = Program.Run($"wait 1\npress {Embodied}PlayButton\nkey W down\n{menu}press {Embodied}PauseButton\ntree Player\nwait 1\ntree Player\npress {Embodied}PlayButton\nwait 1\ntree Player\n{menu}press {Embodied}ExitButton\nwait 30\n", Home, timeoutSeconds: 25);
-        var at = Players(r.Out);
+        var at = Program.Players(r.Out);
         Assert.Equal(at[0], at[1]);
         Assert.NotEqual(at[1], at[2]);
         Assert.Contains("Exit button pressed. Quitting game...", r.Out);

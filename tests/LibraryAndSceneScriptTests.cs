@@ -61,7 +61,7 @@ public class LibraryAndSceneScriptTests
         var r = Program.Run("wait 1\ntree /root/Home/ProceduralGeneration/PlanetManager/Planet/FireEffect\n" + Program.TeleportTo(-9.1f, 699, 4.9f)
             + "wait 1\ntree Player\nwait 2.5\ntree Player\n", "res://scenes/home.tscn");
         Assert.Contains("/Planet/FireEffect/FirePushArea (Area3D) at (-9.09", r.Out);
-        var heights = r.Out.Split('\n').Where(l => l.StartsWith("/root/Home/Player (Player)")).Select(l => Program.At(l).DistanceTo(new Godot.Vector3(0, 800, 0))).ToList();
+        var heights = Program.Players(r.Out).Select(p => p.DistanceTo(new Godot.Vector3(0, 800, 0))).ToList();
         Assert.InRange(heights[0], 100, 102);
         Assert.True(heights[1] > 110, $"still at {heights[1]}");
     }

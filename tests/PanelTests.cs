@@ -7,9 +7,6 @@ public class PanelTests
     private const string Music = "UI/ContentArea/MusicPlayer/";
     private const string Teleport = "UI/ContentArea/TeleportMenu/MainVBox/HBoxContainer2/";
 
-    private static List<Godot.Vector3> Players(string output)
-        => output.Split('\n').Where(l => l.StartsWith("/root/Home/Player (Player)")).Select(Program.At).ToList();
-
     [Fact]
     public void MusicVolumeMuteAndUnmute()
     {
@@ -27,14 +24,14 @@ public class PanelTests
         string user = Program.NewUserDir();
         var first = Program.Run("wait 1\n" + Program.TeleportTo(100, 900, -50) + "wait 0.1\ntree Player\n"
             + $"press {Teleport}VBoxContainer2/HBoxContainer/Button\npress {Teleport}VBoxContainer2/HBoxContainer2/Button2\nwait 0.1\ntree Player\n", Home, user);
-        var at = Players(first.Out);
+        var at = Program.Players(first.Out);
         Assert.True(at[0].DistanceTo(new Godot.Vector3(100, 900, -50)) < 2, at[0].ToString());
         Assert.True(at[1].DistanceTo(at[0]) < 2, "an empty slot does not move the player");
         Assert.Contains("\"WorldPositions\":[[99.", File.ReadAllText(Path.Combine(user, "teleport_saves.json")));
 
         var second = Program.Run($"wait 1\npress {Program.TopBar}TeleportButton\ntree {Teleport}VBoxContainer2/HBoxContainer\npress {Teleport}VBoxContainer2/HBoxContainer/Button2\nwait 0.1\ntree Player\n", Home, user);
         Assert.DoesNotContain("text=\"Empty\"", Program.Line(second.Out, "VBoxContainer2/HBoxContainer/Label"));
-        Assert.True(Players(second.Out)[0].DistanceTo(new Godot.Vector3(100, 900, -50)) < 2);
+        Assert.True(Program.Players(second.Out)[0].DistanceTo(new Godot.Vector3(100, 900, -50)) < 2);
     }
 
     [Fact]
@@ -49,7 +46,7 @@ public class PanelTests
         Assert.DoesNotContain("(Planet) scale (200, 200, 200) at (3200, 800, 0)", listings[1]);
         Assert.Contains("(Planet) scale (200, 200, 200) at (3200, 800, 0)", listings[2]);
         Assert.DoesNotContain("(Planet) scale (200, 200, 200) at (800, 0, 0)", listings[2]);
-        Assert.True(Players(r.Out)[0].DistanceTo(new Godot.Vector3(3200, 800, 0)) < 500);
+        Assert.True(Program.Players(r.Out)[0].DistanceTo(new Godot.Vector3(3200, 800, 0)) < 500);
     }
 
     [Fact]

@@ -109,6 +109,10 @@ public static class Program
         return new Godot.Vector3(p[0], p[1], p[2]);
     }
 
+    /// <summary>The home world player's positions, one per `tree` listing that shows it.</summary>
+    public static List<Godot.Vector3> Players(string output)
+        => output.Split('\n').Where(l => l.StartsWith("/root/Home/Player (Player)")).Select(At).ToList();
+
     /// <summary>The line of a `tree` listing for the node whose path ends so.</summary>
     public static string Line(string output, string pathEnd)
         => output.Split('\n').LastOrDefault(l => l.Split(" (")[0].EndsWith(pathEnd)) ?? "";
