@@ -254,8 +254,9 @@ public static class Host
         string cmd = m.Groups[1].Value, path = m.Groups[2].Value.Trim('"'), rest = m.Groups[3].Value;
         // A control that isn't visible in the tree (it or an ancestor hidden) can't be reached, as on screen.
         var target = cmd is "press" or "toggle" or "text" or "submit" or "value" or "select" or "drop" ? Find(tree, path) : null;
-        var dropTo = cmd == "drop" ? Find(tree, rest.Trim().Trim('"')) : null;
-        foreach (var (node, at) in new[] { (target, path), (dropTo, rest.Trim()) })
+        string dropPath = rest.Trim().Trim('"');
+        var dropTo = cmd == "drop" ? Find(tree, dropPath) : null;
+        foreach (var (node, at) in new[] { (target, path), (dropTo, dropPath) })
             if (node is CanvasItem c && !c.IsVisibleInTree() || node is Window w && !w.Visible)
             {
                 GD.PrintErr($"host: {cmd}: '{at}' is not visible, so it can't be reached; nothing done");
