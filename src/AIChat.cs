@@ -96,7 +96,7 @@ public partial class AIChat : Control
         _manageModelsButton.Pressed += OnManageModelsPressed;
         closeModelsButton.Pressed += () => modelsPanel.Visible = false;
         _sendButton.Pressed += OnSendMessagePressed;
-        _messageInput.TextSubmitted += (text) => OnSendMessagePressed();
+        _messageInput.TextSubmitted += (text) => { if (!_sendButton.Disabled) OnSendMessagePressed(); };
         _loadModelButton.Pressed += OnLoadModelPressed;
         
         // Setup chat directory
@@ -106,12 +106,13 @@ public partial class AIChat : Control
     }
     
     /// <summary>
-    /// Rebuilds model entries from disk and then the cards. Existing entries are not cleared first,
-    /// so keys from earlier scans stay, including the download prompt.
+    /// Rebuilds model entries from disk and then the cards. Existing entries are cleared first,
+    /// so only models found by this scan remain.
     /// </summary>
     private void InitializeModels()
     {
         GD.Print("[AIChat] Scanning for HuggingFace models...");
+        _availableModels.Clear();
         
         // First, scan user://models/ for mobile-downloaded models
         ScanUserModels();
@@ -280,8 +281,8 @@ public partial class AIChat : Control
     }
     
     /// <summary>
-    /// async void card handler. An exception rethrown by DownloadModelAsync propagates out of this
-    /// method, leaving the button disabled and the list not refreshed.
+    /// async void card handler. An exception rethrown by DownloadModelAsync is caught here; the
+    /// list is refreshed and the failure shown.
     /// </summary>
     private async void OnDownloadModelFromCard(ModelInfo model, PanelContainer card, Button button)
     {
@@ -298,7 +299,19 @@ public partial class AIChat : Control
         }
         
         // Download the model
-        await DownloadModelAsync(model.HuggingFaceRepo);
+        try
+        {
+            await DownloadModelAsync(model.HuggingFaceRepo);
+        }
+        catch (Exception)
+        {
+            RefreshModelListUI();
+            if (statusLabel != null)
+            {
+                statusLabel.Text = "Download failed";
+            }
+            return;
+        }
         
         // After download, refresh the list
         RefreshModelListUI();
@@ -704,6 +717,11 @@ public partial class AIChat : Control
     /// </summary>
     private void OnNewChatPressed()
     {
+        if (_isStreaming)
+        {
+            _modelStatusLabel.Text = "Wait for the reply to finish";
+            return;
+        }
         GD.Print("[AIChat] Creating new chat session");
         _currentSession = new ChatSession
         {
@@ -1228,6 +1246,7 @@ public partial class AIChat : Control
                 modelsPanelStatus.Text = "✓ " + model.DisplayName + " loaded successfully!";
             
             GD.Print("[AIChat] Model fully loaded: " + model.DisplayName);
+            _loadModelButton.Disabled = false;
             
         }
         catch (Exception ex)
@@ -1239,7 +1258,7 @@ public partial class AIChat : Control
             if (modelsPanelStatus != null)
                 modelsPanelStatus.Text = "Error loading model: " + ex.Message;
                 
-            // The load button is re-enabled only on failure; after success it stays disabled.
+            // The load button is re-enabled on failure as well as on success.
             _loadModelButton.Disabled = false;
             // Both flags are cleared on any failure, so a tokenizer that loaded before a failed
             // transformer still blocks sending.

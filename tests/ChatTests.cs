@@ -49,12 +49,38 @@ public class ChatTests
         Assert.NotEqual(r1[..n], r3[..n]);
     }
 
+    /// <summary>While a reply streams, Enter sends nothing more and New Chat waits, so the reply lands whole.</summary>
+    [Fact]
+    public void WhileAReplyStreamsEnterAndNewChatWait()
+    {
+        string user = Program.NewUserDir();
+        TinyModel.Write(user, "tiny-llama-a", seed: 1);
+        var r = Program.Run($"{Load}press TopBar/MarginContainer/HBox/NewChatButton\ntext {In}MessageInput hello\npress {In}SendButton\n"
+            + $"text {In}MessageInput again\nsubmit {In}MessageInput\npress TopBar/MarginContainer/HBox/NewChatButton\nwait 3\ntree MainContainer\n", Scene, user);
+        Assert.DoesNotContain("Sending message: again", r.Out);
+        Assert.DoesNotContain("Error generating response", r.Err);
+        Assert.True(Reply(r.Out).Length > 10);
+    }
+
+    /// <summary>After one model has loaded, Load loads another.</summary>
+    [Fact]
+    public void AfterAModelHasLoadedAnotherCanBeLoaded()
+    {
+        string user = Program.NewUserDir();
+        TinyModel.Write(user, "tiny-llama-a", seed: 1);
+        TinyModel.Write(user, "tiny-llama-b", seed: 2);
+        var r = Program.Run($"{Load}press TopBar/MarginContainer/HBox/ModelsButton\npress {M}ModelsScroll/ModelList/PanelContainer2/MarginContainer/HBoxContainer/Button\npress {M}ActionButtons/LoadButton\nwait 1\n", Scene, user);
+        Assert.Contains("Model fully loaded: tiny-llama-a", r.Out);
+        Assert.Contains("Model fully loaded: tiny-llama-b", r.Out);
+    }
+
     [Fact]
     public void DownloadWithoutANetworkFailsWithItsOwnMessage()
     {
         string home = Program.NewUserDir();
-        var r = Program.Run($"wait 0.5\npress {M}ModelsScroll/ModelList/PanelContainer/MarginContainer/HBoxContainer/Button\nwait 3\ntree TopBar\n", Scene, env: new() { ["HOME"] = home });
+        var r = Program.Run($"wait 0.5\npress {M}ModelsScroll/ModelList/PanelContainer/MarginContainer/HBoxContainer/Button\nwait 3\ntree TopBar\ntree {M}ModelsScroll\n", Scene, env: new() { ["HOME"] = home });
         Assert.Contains("[AIChat] Download failed", r.Err);
         Assert.Contains("text=\"Download failed\"", r.Out);
+        Assert.DoesNotContain("text=\"Downloading...\"", r.Out);
     }
 }
