@@ -87,6 +87,7 @@ public partial class BlackHoleEffect : Node3D
 			float spinDir = (i % 2 == 0) ? 1.0f : -1.0f;
 			float speed = 2.0f + i * 0.5f;
 			spinTween.TweenProperty(torus, "rotation:y", spinDir * Mathf.Pi * 2f * speed, speed / speed)
+				.AsRelative()
 				.SetTrans(Tween.TransitionType.Linear);
 		}
 
@@ -176,9 +177,6 @@ public partial class BlackHoleEffect : Node3D
 		// Emission energy rises from 4 at spawn to 10 at the end of the lifetime.
 		_coreMaterial.EmissionEnergyMultiplier = 4.0f + progress * 6.0f;
 
-		// SUCTION FORCE - The main pulling effect
-		ApplySuctionForce();
-
 		// Fade out near end
 		if (progress > 0.8f)
 		{
@@ -186,6 +184,12 @@ public partial class BlackHoleEffect : Node3D
 			float fadeProgress = (progress - 0.8f) / 0.2f;
 			_coreMaterial.AlbedoColor = new Color(_coreMaterial.AlbedoColor.R, _coreMaterial.AlbedoColor.G, _coreMaterial.AlbedoColor.B, 1.0f - fadeProgress);
 		}
+	}
+
+	public override void _PhysicsProcess(double delta)
+	{
+		// SUCTION FORCE - The main pulling effect
+		ApplySuctionForce();
 	}
 
 	private void ApplySuctionForce()
