@@ -897,6 +897,7 @@ private void OnCameraFeedAdded(long feedId)
 
 	private void OnResetModelPressed()
 	{
+		if (_isTraining) return;
 		// Delete saved model file
 		string modelPath = ProjectSettings.GlobalizePath(_projectPath + "/model.json");
 		if (System.IO.File.Exists(modelPath))
@@ -1028,6 +1029,11 @@ private void OnCameraFeedAdded(long feedId)
 	private async void StartTraining()
 	{
 		_isTraining = true;
+		if (_isInferring)
+		{
+			_isInferring = false;
+			_runToggle.ButtonPressed = false;
+		}
 		_trainButton.Disabled = true;
 		_runToggle.Disabled = true;
 		_inferenceLabel.Text = "Training...";
@@ -1461,6 +1467,7 @@ private void OnCameraFeedAdded(long feedId)
 	private void OnBackToProjectsPressed()
 	{
 		// Cleanup
+		if (_isTraining) return;
 		if (_stepState != 0)
 		{
 			LoomInterop.Loom.LoomFreeStepState(_stepState);
@@ -1475,6 +1482,7 @@ private void OnCameraFeedAdded(long feedId)
 	
 	private void OnBackToMenuPressed()
 	{
+		if (_isTraining) return;
 		if (_stepState != 0)
 		{
 			LoomInterop.Loom.LoomFreeStepState(_stepState);
