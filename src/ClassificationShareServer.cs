@@ -20,12 +20,14 @@ public partial class ClassificationShareServer : Node
 	public const int TCP_PORT = 7842;
 	public const int UDP_PORT = 7843;
 	public const string MAGIC = "OBVAREX_SHARE";
+	public const int MAX_PIN_ATTEMPTS = 5;
 	
 	private TcpListener? _tcpListener;
 	private UdpClient? _udpBroadcaster;
 	private CancellationTokenSource? _cts;
 	private bool _isRunning = false;
 	private string _pin = "";
+	private int _failedPinAttempts = 0;
 	private string _deviceName = "";
 	
 	public string Pin => _pin;
@@ -56,6 +58,7 @@ public partial class ClassificationShareServer : Node
 		
 		_sharedProjects = projects;
 		_pin = GeneratePin();
+		_failedPinAttempts = 0;
 		_cts = new CancellationTokenSource();
 		
 		try
@@ -171,8 +174,14 @@ public partial class ClassificationShareServer : Node
 				var projectName = parts[1];
 				var clientPin = parts[2];
 				
-				if (clientPin != _pin)
+				var pin = _pin;
+				if (Volatile.Read(ref _failedPinAttempts) >= MAX_PIN_ATTEMPTS || string.IsNullOrEmpty(pin) || clientPin != pin)
 				{
+					if (Interlocked.Increment(ref _failedPinAttempts) == MAX_PIN_ATTEMPTS)
+					{
+						Log("Too many invalid PIN attempts");
+						StopSharing();
+					}
 					await writer.WriteLineAsync("ERROR|Invalid PIN");
 					return;
 				}
