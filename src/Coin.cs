@@ -257,12 +257,14 @@ public partial class Coin : Node
         {
             // Bobbing animation
             float bobOffset = Mathf.Sin(_time * _bobSpeed) * _bobAmount;
+            float prevBobOffset = Mathf.Sin((_time - (float)delta) * _bobSpeed) * _bobAmount;
+
+            // Update initial position to follow the ground
+            _initialPosition = new Vector3(_parentBody.GlobalPosition.X, _parentBody.GlobalPosition.Y - prevBobOffset, _parentBody.GlobalPosition.Z);
+
             // The offset ranges over ±0.3. For example, when sin(_time * 2) = 1, the body sits 0.3
             // above the baseline.
             _parentBody.GlobalPosition = _initialPosition + new Vector3(0, bobOffset, 0);
-
-            // Update initial position to follow the ground
-            _initialPosition = new Vector3(_parentBody.GlobalPosition.X, _parentBody.GlobalPosition.Y - bobOffset, _parentBody.GlobalPosition.Z);
         }
     }
 
