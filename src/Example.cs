@@ -3,6 +3,7 @@ using System;
 using System.Net.Sockets;
 using System.Text;
 using System.Collections.Generic;
+using System.Globalization;
 
 public partial class Example : Node3D
 {
@@ -141,7 +142,7 @@ public partial class Example : Node3D
         if (_tcpClientStream != null && _tcpClientStream.CanWrite)
         {
             // Convert the position and rotation into a message
-            string msg = $"{position};{rotation}";  // The message format "position;rotation"
+            string msg = FormattableString.Invariant($"({position.X}, {position.Y}, {position.Z});({rotation.X}, {rotation.Y}, {rotation.Z})");  // The message format "position;rotation"
             
             // Convert the message into bytes to send it over TCP
             byte[] dataToSend = Encoding.UTF8.GetBytes(msg);
@@ -185,7 +186,7 @@ public partial class Example : Node3D
 	
     /// <summary>
     /// Accepts "(x, y, z)" or "x,y,z" and returns zero when the part count is not 3. float.Parse
-    /// uses the current culture and throws on text that is not a number.
+    /// uses the invariant culture and throws on text that is not a number.
     /// </summary>
     private Vector3 ParseVector3(string s)
     {
@@ -196,9 +197,9 @@ public partial class Example : Node3D
             return Vector3.Zero;
 
         // Parse each part into a float
-        float x = float.Parse(parts[0]);
-        float y = float.Parse(parts[1]);
-        float z = float.Parse(parts[2]);
+        float x = float.Parse(parts[0], CultureInfo.InvariantCulture);
+        float y = float.Parse(parts[1], CultureInfo.InvariantCulture);
+        float z = float.Parse(parts[2], CultureInfo.InvariantCulture);
 
         return new Vector3(x, y, z);
     }
