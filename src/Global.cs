@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 using Godot;
 
@@ -22,6 +23,8 @@ public partial class Global : Node
 	private System.Collections.Generic.Dictionary<int, string> _possessedSlots = new();
 	// UUID -> ClientKey (IP:Port)
 	private System.Collections.Generic.Dictionary<string, string> _possessedUUIDs = new();
+	// Client -> ClientKey (IP:Port), recorded when the connection is accepted
+	private System.Collections.Generic.Dictionary<StreamPeerTcp, string> _clientKeys = new();
 
 	public static bool UseOnlineScenes { get; set; } = false;
 	public static string TargetSceneJson { get; set; } = "";
@@ -354,6 +357,9 @@ public partial class Global : Node
 			client.DisconnectFromHost();
 		}
 		_connectedClients.Clear();
+		_clientKeys.Clear();
+		_possessedSlots.Clear();
+		_possessedUUIDs.Clear();
 		IsPossessionServerRunning = false;
 		GD.Print("[Global] 🛑 Possession Server stopped.");
 	}
@@ -367,6 +373,7 @@ public partial class Global : Node
 			{
 				StreamPeerTcp peer = _tcpServer.TakeConnection();
 				_connectedClients.Add(peer);
+				_clientKeys[peer] = $"{peer.GetConnectedHost()}:{peer.GetConnectedPort()}";
 				GD.Print($"[Global] 🔗 New Client Connected: {peer.GetConnectedHost()}:{peer.GetConnectedPort()}");
 			}
 
@@ -379,6 +386,7 @@ public partial class Global : Node
 				{
 					GD.Print("[Global] 🔌 Client Disconnected");
 					UnpossessSlot(client);
+					if (_clientKeys.Remove(client, out string storedKey)) UnpossessClient(storedKey);
 					_connectedClients.RemoveAt(i);
 					continue;
 				}
@@ -464,9 +472,9 @@ public partial class Global : Node
 			}
 
 			string uuid = parts[1];
-			float x = float.Parse(parts[2]);
-			float y = float.Parse(parts[3]);
-			float z = float.Parse(parts[4]);
+			float x = float.Parse(parts[2], CultureInfo.InvariantCulture);
+			float y = float.Parse(parts[3], CultureInfo.InvariantCulture);
+			float z = float.Parse(parts[4], CultureInfo.InvariantCulture);
 			bool j = parts[5] == "1";
 			bool s = parts[6] == "1";
 			bool d = parts[7] == "1";
@@ -557,7 +565,7 @@ public partial class Global : Node
 			string[] parts = command.Split(' ');
 			if (parts.Length == 4)
 			{
-				if (float.TryParse(parts[1], out float tx) && float.TryParse(parts[2], out float ty) && float.TryParse(parts[3], out float tz))
+				if (float.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float tx) && float.TryParse(parts[2], NumberStyles.Float, CultureInfo.InvariantCulture, out float ty) && float.TryParse(parts[3], NumberStyles.Float, CultureInfo.InvariantCulture, out float tz))
 				{
 					HandleTeleportCommand(client, new Vector3(tx, ty, tz));
 				}

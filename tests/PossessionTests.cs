@@ -41,13 +41,7 @@ public class PossessionTests
 
         // Another client asking for the same agent is refused by the server.
         string uuid = client.WaitFor("\"uuid\":\"([0-9a-f-]+)\"");
-        using (var other = new TcpClient("127.0.0.1", tcp))
-        {
-            other.GetStream().Write(System.Text.Encoding.UTF8.GetBytes("POSSESS " + uuid));
-            var buffer = new byte[256];
-            int n = other.GetStream().Read(buffer, 0, buffer.Length);
-            Assert.StartsWith("POSSESS_FAIL", System.Text.Encoding.UTF8.GetString(buffer, 0, n));
-        }
+        Assert.StartsWith("POSSESS_FAIL", Possess(tcp, uuid));
 
         // The teleport menu sends TELEPORT for the possessed agent.
         client.Send(Program.TeleportTo(60, 760, 30));
@@ -55,6 +49,21 @@ public class PossessionTests
 
         client.Send($"press {Slots}Header/DisconnectButton\n");
         host.WaitFor("UNPOSSESS|Unpossess");
+
+        // A controller that leaves without unpossessing frees its agent for the next one.
+        Assert.StartsWith("POSSESS_OK", Possess(tcp, uuid));
+        System.Threading.Thread.Sleep(1000);
+        Assert.StartsWith("POSSESS_OK", Possess(tcp, uuid));
+    }
+
+    /// <summary>A plain controller connects, asks for the agent, reads the answer and leaves.</summary>
+    private static string Possess(int port, string uuid)
+    {
+        using var controller = new TcpClient("127.0.0.1", port);
+        controller.GetStream().Write(System.Text.Encoding.UTF8.GetBytes("POSSESS " + uuid));
+        var buffer = new byte[256];
+        int n = controller.GetStream().Read(buffer, 0, buffer.Length);
+        return System.Text.Encoding.UTF8.GetString(buffer, 0, n);
     }
 
     private static string Last(string output) => output.Split('\n').Last(l => l.StartsWith("/root/Global/AIManager/AICube_0 (Player)"));

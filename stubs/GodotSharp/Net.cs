@@ -69,7 +69,7 @@ namespace Godot
                 }
                 else if (_status == Status.Connected && _socket.Poll(0, SelectMode.SelectRead) && _socket.Available == 0)
                 {
-                    _status = Status.None;
+                    DisconnectFromHost();
                 }
             }
             catch (Exception) { _status = Status.Error; }
@@ -84,6 +84,8 @@ namespace Godot
             _socket?.Close();
             _socket = null;
             _status = Status.None;
+            _host = "";
+            _port = 0;
         }
         public void SetNoDelay(bool enabled) { if (_socket != null) _socket.NoDelay = enabled; }
         public override Error PutData(byte[] data)
