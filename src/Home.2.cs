@@ -8,8 +8,7 @@ public partial class Home : Node3D
 
 	/// <summary>
 	/// Builds every UI reference and connects its handlers. Paths fetched with GetNode must exist
-	/// or the call fails; those fetched with GetNodeOrNull are optional and are checked before use,
-	/// with the exception of the AI chat and back buttons.
+	/// or the call fails; those fetched with GetNodeOrNull are optional and are checked before use.
 	/// </summary>
 	private void SetupUI()
 	{
@@ -107,7 +106,8 @@ public partial class Home : Node3D
 		if (_combatMenuPanel != null)
 			_combatMenuPanel.OnClose += CloseAllPanels;
 			
-		GetNode<Button>("UI/ContentArea/StorePanel/MarginContainer/VBox/Header/CloseButton").Pressed += CloseAllPanels;
+		var storeCloseButton = GetNodeOrNull<Button>("UI/ContentArea/StorePanel/MarginContainer/VBox/Header/CloseButton");
+		if (storeCloseButton != null) storeCloseButton.Pressed += CloseAllPanels;
 		GetNode<Button>("UI/ContentArea/TrainingPanel/MarginContainer/VBox/Header/CloseButton").Pressed += CloseAllPanels;
 		GetNode<Button>("UI/ContentArea/StatsPanel/MarginContainer/VBox/Header/CloseButton").Pressed += CloseAllPanels;
 		if (_musicPlayer != null) {
@@ -187,8 +187,8 @@ public partial class Home : Node3D
 		AddChild(_aiSplitScreenManager);
 
 		// AI Chat
-		_aiChatButton.Pressed += OnAIChatPressed;
-		_aiBackButton.Pressed += () => {
+		if (_aiChatButton != null) _aiChatButton.Pressed += OnAIChatPressed;
+		if (_aiBackButton != null) _aiBackButton.Pressed += () => {
 			_aiScenesPanel.Visible = false;
 			_mainMenuPanel.Visible = true;
 		};
