@@ -432,9 +432,9 @@ public partial class Home : Node3D
 			Global.Instance.AIManager.SetPlanetData(closestPlanet, closestPlanet.GetPlanetCenter());
 			Global.Instance.AIManager.SpawnAI();
 			
-			// Placement only continues when at least one AI was spawned; a valid player with zero
-			// AI is treated as a failed spawn.
-			if (_player != null && Global.Instance.AIManager.ActiveAICount > 0)
+			// Placement only continues when the player was spawned; it does not depend on how many
+			// AI were spawned.
+			if (_player != null)
 			{
 				// Store planet data using the GLOBAL coordinates to ensure movement logic 
 				// starts from the same "unshifted" world state as the AI
