@@ -252,8 +252,8 @@ public partial class LassoTargetIndicator : Node3D
         }
         else
         {
-            // Check if current target is still valid
-            if (_currentTarget != null && !GodotObject.IsInstanceValid(_currentTarget))
+            // No candidate in view or range - clear the current target
+            if (_currentTarget != null)
             {
                 _currentTarget = null;
                 UpdateIndicatorAppearance();
