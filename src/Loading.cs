@@ -1,6 +1,7 @@
 using Godot;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text.Json;
@@ -270,7 +271,7 @@ public partial class Loading : Control
 		var vals = new List<float>();
 		// Very naive: grab all floats in first array until n found
 		foreach (var tok in json.Split(new[] { '[', ']', ',', ' ' }, StringSplitOptions.RemoveEmptyEntries))
-			if (float.TryParse(tok, out var f))
+			if (float.TryParse(tok, NumberStyles.Float, CultureInfo.InvariantCulture, out var f))
 			{
 				vals.Add(f);
 				if (vals.Count >= n)
