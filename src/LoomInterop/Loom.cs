@@ -331,7 +331,7 @@ namespace LoomInterop
             if (ptr == IntPtr.Zero) return "";
             try
             {
-                return Marshal.PtrToStringAnsi(ptr) ?? "";
+                return Marshal.PtrToStringUTF8(ptr) ?? "";
             }
             finally
             {
@@ -539,8 +539,8 @@ namespace LoomInterop
                 return "{\"success\":true,\"ids\":[]}";
             }
 
-            // Pass the string through a stable ANSI marshal.
-            IntPtr textPtr = Marshal.StringToHGlobalAnsi(text);
+            // Pass the string through a stable UTF-8 marshal.
+            IntPtr textPtr = Marshal.StringToCoTaskMemUTF8(text);
             try
             {
                 IntPtr result = ENCODE_TEXT.Value(textPtr, addSpecialTokens);
@@ -548,7 +548,7 @@ namespace LoomInterop
             }
             finally
             {
-                Marshal.FreeHGlobal(textPtr);
+                Marshal.FreeCoTaskMem(textPtr);
             }
         }
 
@@ -580,7 +580,7 @@ namespace LoomInterop
         {
             // The prompt buffer lives only for this call. maxTokens and temperature are passed
             // through unchecked.
-            IntPtr promptPtr = Marshal.StringToHGlobalAnsi(prompt);
+            IntPtr promptPtr = Marshal.StringToCoTaskMemUTF8(prompt);
             try
             {
                 IntPtr result = GENERATE_TEXT.Value(promptPtr, maxTokens, temperature);
@@ -588,7 +588,7 @@ namespace LoomInterop
             }
             finally
             {
-                Marshal.FreeHGlobal(promptPtr);
+                Marshal.FreeCoTaskMem(promptPtr);
             }
         }
 
