@@ -379,7 +379,7 @@ public partial class LoomTrainer : Node
                 OnStepsUpdated?.Invoke(_steps);
                 
                 // Per-batch autosave to ensure checkpoints persist even if the app restarts or crashes.
-                if (_steps % _autosaveEverySteps == 0)
+                if ((_steps - xBatch.Count) / _autosaveEverySteps != _steps / _autosaveEverySteps)
                 {
                     Log($"[LoomTrainer] 💾 Autosaving model at step {_steps}...");
                     SaveModel();
@@ -620,6 +620,7 @@ public partial class LoomTrainer : Node
     // === Reset State ===
     public void ResetState()
     {
+        if (_trainingInFlight) { Log("[LoomTrainer] ⚠️ Training already in progress!"); return; }
         _steps = 0;
         _trainingInFlight = false;
         // The training state is freed so the next training or pretrain starts from a freshly

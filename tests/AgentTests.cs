@@ -30,10 +30,11 @@ public class AgentTests
         // The world starts with Play to press (Home's _isPaused); AI driving runs while playing.
         // Each Train adds one pass over a fresh random batch; after one pass the network still steers
         // along the wrong axis now and then, so it is trained three times, as a user would, each
-        // pass after the last has ended (a press during training is turned away).
+        // pass after the last has ended (a press during training is turned away). F10 shows the
+        // trainers' logs: the second pass (steps 256 to 512) autosaves.
         var target = new Godot.Vector3(10, 719, 25);
         using var host = Program.Start(Home, Program.NewUserDir());
-        host.Send($"wait 1\npress {Program.PlayButton}\n{Open}value {Count} 2\npress {Apply}\n");
+        host.Send($"wait 1\nkey F10\npress {Program.PlayButton}\n{Open}value {Count} 2\npress {Apply}\n");
         for (int pass = 1; pass <= 3; pass++)
         {
             host.Send($"press {Panel}ButtonGrid/TrainModelButton\n");
@@ -44,6 +45,7 @@ public class AgentTests
         host.WaitFor("text=\"🤖 Enable AI\"", 60);
         string output = host.Output;
         Assert.Contains("text=\"Status: Training complete for all agents\"", output);
+        Assert.Contains("[LoomTrainer] 💾 Autosaving model at step", output);
         var before = Agents(output, 1).Select(Program.At).ToList();
         var after = Agents(output, 2).Select(Program.At).ToList();
         for (int i = 0; i < 2; i++)
