@@ -31,7 +31,7 @@ namespace ParagonRuntime
         {
             get
             {
-                var options = new JsonSerializerOptions { WriteIndented = true };
+                var options = new JsonSerializerOptions { WriteIndented = true, IncludeFields = true };
                 return JsonSerializer.Serialize(Results, options);
             }
         }
