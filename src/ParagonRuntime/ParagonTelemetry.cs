@@ -144,7 +144,7 @@ public static SystemInfo CollectSystemInfo()
             else
             {
                 // Last resort – raw string
-                if (string.IsNullOrWhiteSpace(info.GPUModel)) info.GPUModel = native.Trim();
+                if (string.IsNullOrWhiteSpace(info.GPUModel) || info.GPUModel == "Unknown GPU") info.GPUModel = native.Trim();
             }
         }
     }
