@@ -323,6 +323,10 @@ public partial class PixelWars : Node3D
                         bd.Body.QueueFree();
                     }
                 }
+                else
+                {
+                    bd.Body.QueueFree();
+                }
             }
         }
     }
@@ -568,7 +572,11 @@ public partial class PixelWars : Node3D
             for (int i = 0; i < AmbientCount; i++)
             {
                 var ab = _ambientBalls[i];
-                if (!GodotObject.IsInstanceValid(ab.Tower)) continue;
+                if (!GodotObject.IsInstanceValid(ab.Tower))
+                {
+                    ab.CurrentRadius = Mathf.Lerp(ab.CurrentRadius, ab.TargetRadius, dt * 1.0f);
+                    continue;
+                }
 
                 // Smoothly lerp the radius (The "Infection" / injection effect)
                 ab.CurrentRadius = Mathf.Lerp(ab.CurrentRadius, ab.TargetRadius, dt * 1.0f);
