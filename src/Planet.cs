@@ -683,6 +683,7 @@ public partial class Planet : Node3D
             liquidOverlay.Name = "LiquidOverlay";
             liquidOverlay.MouseFilter = Control.MouseFilterEnum.Ignore;
             liquidOverlay.SetAnchorsPreset(Control.LayoutPreset.FullRect);
+            liquidOverlay.Color = new Color(0, 0, 0, 0);
 
             // Color with transparency for effect
             if (BiomeRegistry.BiomeConfigs.ContainsKey(biomeType))
@@ -690,7 +691,7 @@ public partial class Planet : Node3D
                 var config = BiomeRegistry.BiomeConfigs[biomeType];
                 if (config.LiquidType != "none")
                 {
-                    // On surface planets the overlay keeps the ColorRect's default color.
+                    // On surface planets the overlay stays fully transparent.
                     liquidOverlay.Color = config.LiquidColor;
                 }
             }
@@ -1046,10 +1047,10 @@ public partial class Planet : Node3D
         var childrenToFree = new List<Node>();
         foreach (Node child in GetChildren())
         {
-            // Every child except one named PlanetMesh is freed, including the liquid area, towers
-            // and spawned objects; the lists still hold references and later code filters them
+            // Every child except the planet mesh is freed, including the liquid area, towers
+            // and spawned objects; some lists still hold references and later code filters them
             // with IsInstanceValid.
-            if (child.Name != "PlanetMesh") // Keep mesh
+            if (child.Name != "PlanetMesh" && child != planetMeshInstance) // Keep mesh
                 childrenToFree.Add(child);
         }
 
@@ -1057,6 +1058,14 @@ public partial class Planet : Node3D
         {
             child.QueueFree();
         }
+
+        _pixelWars = null;
+        _checkpointBubbles.Clear();
+        _checkpointPositions.Clear();
+        _checkpointBubbleBodies.Clear();
+        _trees.Clear();
+        fireEffects.Clear();
+        _dyncSpawnQueue.Clear();
 
         // IsInitialized resets, but _isInitializing is only cleared at the end of Initialize.
         IsInitialized = false;
