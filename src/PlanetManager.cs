@@ -182,6 +182,10 @@ public partial class PlanetManager : Node3D
         if (shouldRegen)
         {
             GenerateDistantPlanets(playerPos, playerForward);
+            foreach (var active in _activePlanets.Keys)
+            {
+                SetDistantPlanetVisible(active, false);
+            }
         }
     }
 
