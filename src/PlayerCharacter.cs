@@ -70,6 +70,7 @@ public partial class PlayerCharacter : MeshInstance3D
         {
             // Movement logic for local player
             Vector3 velocity = Vector3.Zero;
+            Vector3 pinchOffset = Vector3.Zero;
 
             Transform3D cameraTransform = _camera.GlobalTransform;
             var forward = -cameraTransform.Basis.Z.Normalized();
@@ -95,21 +96,21 @@ public partial class PlayerCharacter : MeshInstance3D
                 Vector2 averageDelta = (delta1 + delta2) * 0.5f;
 
                 // Apply forward/backward movement based on vertical touch movement
-                velocity += forward * (averageDelta.Y * 0.05f) * Speed * (float)delta;
+                pinchOffset += forward * (averageDelta.Y * 0.05f) * Speed * (float)delta;
 
                 // Apply left/right movement based on horizontal touch movement
-                velocity += right * (averageDelta.X * 0.05f) * Speed * (float)delta;
+                pinchOffset += right * (averageDelta.X * 0.05f) * Speed * (float)delta;
 
                 // Update previous positions for the next frame
                 _previousTouchPosition1 = _touchPosition1;
                 _previousTouchPosition2 = _touchPosition2;
             }
 
-            if (velocity != Vector3.Zero)
+            if (velocity != Vector3.Zero || pinchOffset != Vector3.Zero)
             {
                 // Normalizing keeps diagonal key movement at the same speed as a single key, e.g.
                 // W+D moves Speed units per second, not about 1.41 times that.
-                GlobalPosition += velocity.Normalized() * Speed * (float)delta;
+                GlobalPosition += velocity.Normalized() * Speed * (float)delta + pinchOffset;
 
                 // The synchronizer carries the position to other peers, so it is set after every
                 // local move.
