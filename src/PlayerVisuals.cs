@@ -1753,6 +1753,7 @@ void fragment() {
                         // sharing that loaded stream loops from then on.
                         if (stream is AudioStreamWav wav) wav.LoopMode = AudioStreamWav.LoopModeEnum.Forward;
                         else if (stream is AudioStreamMP3 mp3) mp3.Loop = true;
+                        _laserLoopSound.Play();
                     }
                 };
             }
