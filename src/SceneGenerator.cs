@@ -67,6 +67,10 @@ public class SceneGenerator
             // Clear dynamic bodies list for new scene
             _dynamicBodies.Clear();
             
+            // A camera freed since the last load is no longer usable
+            if (_mainCamera != null && !GodotObject.IsInstanceValid(_mainCamera))
+                _mainCamera = null;
+            
             // Reset scene bounds
             _sceneBounds = new Aabb();
             _hasBounds = false;
@@ -444,7 +448,9 @@ public class SceneGenerator
             if (isPhysicsAllowed)
             {
                 var collisionShape = new CollisionShape3D();
-                var colShape = CreateCollisionShape(shape, shapeType);
+                var colShape = (shapeType == "plane" || shapeType == "torus") && motionType == "static"
+                    ? godotMesh.CreateTrimeshShape()
+                    : CreateCollisionShape(shape, shapeType);
                 if (colShape != null)
                 {
                     collisionShape.Shape = colShape;
@@ -515,10 +521,9 @@ public class SceneGenerator
                 Transform3D transform = Transform3D.Identity;
                 transform.Origin = parentNode.Position;
                 transform.Basis = Basis.FromEuler(parentNode.Rotation);
-                // Scaled() applies the scale after the rotation and translation, which also scales
-                // the origin. With scale 2 and position (1,0,0), the corners end up around x=2,
-                // not x=1.
-                transform = transform.Scaled(parentNode.Scale);
+                // ScaledLocal() applies the scale before the rotation and translation, so the
+                // origin stays at the node's position.
+                transform = transform.ScaledLocal(parentNode.Scale);
                 
                 // Transform AABB corners to world space
                 Vector3 pos = meshAABB.Position;
@@ -613,8 +618,8 @@ public class SceneGenerator
                     return cylinderShape;
                     
                 default:
-                    // Unrecognised shapes, including torus and plane, collide as a unit sphere
-                    // regardless of their visual size.
+                    // Unrecognised shapes, including torus and plane on dynamic bodies, collide as a
+                    // unit sphere regardless of their visual size.
                     return new SphereShape3D { Radius = 1.0f }; // Safe fallback
             }
         }
@@ -647,6 +652,7 @@ public class SceneGenerator
                 case "sphere":
                     var sphereMesh = new SphereMesh();
                     sphereMesh.Radius = 1.0f;
+                    sphereMesh.Height = 2.0f;
                     if (shapeObj.TryGetPropertyValue("radius", out var radius)) {
                         sphereMesh.Radius = (float)(double)radius.AsValue();
                         // Height is kept at twice the radius so the SphereMesh stays round.

@@ -477,6 +477,7 @@ namespace Godot
         public Transform3D LookingAt(Vector3 target, Vector3? up = null, bool useModelFront = false)
             => new(Basis.LookingAt(target - Origin, up, useModelFront), Origin);
         public Transform3D Scaled(Vector3 scale) => new(Basis.Scaled(scale), Origin * scale);
+        public Transform3D ScaledLocal(Vector3 scale) => new(Basis * Basis.FromScale(scale), Origin);
         public Transform3D Translated(Vector3 offset) => new(Basis, Origin + offset);
         public Transform3D TranslatedLocal(Vector3 offset) => new(Basis, Origin + Basis * offset);
         public Transform3D Rotated(Vector3 axis, float angle) { var r = new Basis(axis, angle); return new(r * Basis, r * Origin); }

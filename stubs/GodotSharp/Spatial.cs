@@ -308,6 +308,7 @@ namespace Godot
         public virtual int GetSurfaceCount() => 1;
         public Material SurfaceGetMaterial(int surface) => _materials.TryGetValue(surface, out var m) ? m : null;
         public void SurfaceSetMaterial(int surface, Material material) => _materials[surface] = material;
+        public ConcavePolygonShape3D CreateTrimeshShape() => new();
     }
     public abstract partial class PrimitiveMesh : Mesh
     {
