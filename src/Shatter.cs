@@ -57,7 +57,7 @@ public partial class Shatter : Node
                 _targetPos = playerPos + offset;
                 
                 // Calculate rotation to look at the shattered pieces
-                Transform3D t = _camera.GlobalTransform.LookingAt(playerPos, Vector3.Up);
+                Transform3D t = new Transform3D(Basis.Identity, _targetPos).LookingAt(playerPos, Vector3.Up);
                 _targetRot = t.Basis.GetRotationQuaternion();
                 
                 _isAnimating = true;
