@@ -40,7 +40,7 @@ public partial class TreeGenerator : Node3D
         }
 
         // Reproducible RNG from the seed
-        var rng = new Random(seed.GetHashCode());
+        var rng = new Random(Planet.StableHash(seed));
 
         // Every random draw comes from one rng in a fixed order (per branch: height, yaw, axis,
         // tilt, then its leaves), so inserting or reordering a draw changes every later branch for
@@ -138,7 +138,7 @@ public partial class TreeGenerator : Node3D
         AddChild(branch);
 
         // Leaves are placed in the shifted transform's frame, whose origin is the branch centre,
-        // not its base.
+        // so their positions along the branch are measured from its base and then shifted.
         CreateLeafCluster(rng, transform);
     }
 
@@ -164,7 +164,7 @@ public partial class TreeGenerator : Node3D
 
             // Random spot near the end of the branch
             float leafFraction = (float)rng.NextDouble() * (1f - LeafMinFrac) + LeafMinFrac;
-            float positionAlongOuter = leafFraction * BranchLength;
+            float positionAlongOuter = leafFraction * BranchLength - BranchLength / 2f;
 
             // Random offset around the branch
             float angleAround = (float)rng.NextDouble() * Mathf.Tau;
@@ -195,6 +195,7 @@ public partial class TreeGenerator : Node3D
             Size = new Vector3(1.25f, TrunkHeight + BranchLength, 1.25f)
         };
         collision.Shape = boxShape;
+        collision.Position = new Vector3(0, (TrunkHeight + BranchLength) / 2f, 0);
         AddChild(collision);
     }
 }
