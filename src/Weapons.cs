@@ -12,6 +12,7 @@ public partial class Weapons : Node // Inherit Node
     // Laser state tracking
     private bool _isLaserActive = false;
     private Bubble _currentTargetedBubble = null;
+    private Node _laserTarget = null;
 
     public void Setup(Home home, Player player)
     {
@@ -61,6 +62,17 @@ public partial class Weapons : Node // Inherit Node
 
                 if (target != null && GodotObject.IsInstanceValid(target))
                 {
+                    // A new lock target while firing restarts activation on that target
+                    if (_isLaserActive && target != _laserTarget)
+                    {
+                        if (_currentTargetedBubble != null)
+                        {
+                            _currentTargetedBubble.StopProgress();
+                            _currentTargetedBubble = null;
+                        }
+                        _isLaserActive = false;
+                    }
+
                     // Proper laser activation logic
                     if (!_isLaserActive)
                     {
@@ -68,8 +80,8 @@ public partial class Weapons : Node // Inherit Node
                         if (_player != null)
                         {
                             // The bubble is looked up only when the laser turns on. Switching
-                            // targets while the laser stays active keeps progressing the first
-                            // bubble.
+                            // targets while the laser stays active stops the first bubble and
+                            // turns the laser on again for the new target.
                             Bubble targetedBubble = null;
                             if (target.HasMeta("bubble_index"))
                             {
@@ -107,6 +119,7 @@ public partial class Weapons : Node // Inherit Node
                             // bubble.
                             _player.SetLaserActive(true, target);
                             _isLaserActive = true;
+                            _laserTarget = target;
                         }
                     }
 
