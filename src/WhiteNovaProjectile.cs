@@ -30,6 +30,10 @@ public partial class WhiteNovaProjectile : RigidBody3D
         // 设置连续碰撞检测避免穿透
         ContinuousCd = true;
         
+        // 启用接触监测，使碰撞信号生效
+        ContactMonitor = true;
+        MaxContactsReported = 1;
+        
         // Skill level scaling - 技能等级影响速度和追踪力
         _speed = 25f + (SkillLevel - 1) * 5f;
         _homingStrength = 15f + (SkillLevel - 1) * 3f;

@@ -52,6 +52,15 @@ public class CombatTests
         Assert.Matches(@"\[PulseStep\] Explosion hit \d+ objects", r.Out);
     }
 
+    /// <summary>On the planet E brings it to, White Nova bursts on the ground it hits, before its lifetime ends.</summary>
+    [Fact]
+    public void WhiteNovaBurstsOnWhatItHits()
+    {
+        string user = UserWith("{\"AvailablePoints\":0,\"SkillLevels\":{},\"ActionMappings\":{\"BOOST\":\"White Nova\"}}");
+        var r = Program.Run($"wait 1.5\n{Hold("E")}wait 0.5\nkey M\n{Hold("F")}wait 1\n", Home, user);
+        Assert.Contains("[WhiteNova] Hit ", r.Out);
+    }
+
     [Fact]
     public void EnterShattersThePlayer()
     {
