@@ -424,7 +424,7 @@ public partial class PossessionClient : PanelContainer
 	{
 		if (_client != null && _client.GetStatus() == StreamPeerTcp.Status.Connected)
 		{
-			string cmd = $"TELEPORT {targetPos.X} {targetPos.Y} {targetPos.Z}";
+			string cmd = FormattableString.Invariant($"TELEPORT {targetPos.X} {targetPos.Y} {targetPos.Z}");
 			_client.PutData(cmd.ToUtf8Buffer());
 			GD.Print($"[PossessionClient] Sent teleport command: {cmd}");
 		}
