@@ -86,7 +86,7 @@ public partial class BlackHoleEffect : Node3D
 			// Adjacent rings spin in opposite directions.
 			float spinDir = (i % 2 == 0) ? 1.0f : -1.0f;
 			float speed = 2.0f + i * 0.5f;
-			spinTween.TweenProperty(torus, "rotation:y", spinDir * Mathf.Pi * 2f * speed, speed / speed)
+			spinTween.TweenProperty(torus, "rotation:y", spinDir * Mathf.Pi * 2f * speed, 1.0f)
 				.AsRelative()
 				.SetTrans(Tween.TransitionType.Linear);
 		}
