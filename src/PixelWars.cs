@@ -572,14 +572,10 @@ public partial class PixelWars : Node3D
             for (int i = 0; i < AmbientCount; i++)
             {
                 var ab = _ambientBalls[i];
-                if (!GodotObject.IsInstanceValid(ab.Tower))
-                {
-                    ab.CurrentRadius = Mathf.Lerp(ab.CurrentRadius, ab.TargetRadius, dt * 1.0f);
-                    continue;
-                }
-
-                // Smoothly lerp the radius (The "Infection" / injection effect)
+                // Smoothly lerp the radius (The "Infection" / injection effect), also for an orb
+                // whose tower is gone, so a retreat still brings it to zero
                 ab.CurrentRadius = Mathf.Lerp(ab.CurrentRadius, ab.TargetRadius, dt * 1.0f);
+                if (!GodotObject.IsInstanceValid(ab.Tower)) continue;
 
                 // Tower info
                 Vector3 towerPos = ab.Tower.GlobalPosition;
