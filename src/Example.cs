@@ -132,9 +132,8 @@ public partial class Example : Node3D
 	
 	
 	/// <summary>
-	/// Writes "position;rotation" using Vector3's text form, for example "(1, 2, 3);(0, 0, 0)";
-	/// there is no delimiter between messages, so the reader relies on each write arriving as its
-	/// own read.
+	/// Writes "position;rotation" using Vector3's text form, for example "(1, 2, 3);(0, 0, 0)",
+	/// ended by a newline so the reader can tell messages apart however TCP joins them.
 	/// </summary>
 	public void SendTcpMessage(Vector3 position, Vector3 rotation)
     {
@@ -145,7 +144,7 @@ public partial class Example : Node3D
             string msg = FormattableString.Invariant($"({position.X}, {position.Y}, {position.Z});({rotation.X}, {rotation.Y}, {rotation.Z})");  // The message format "position;rotation"
             
             // Convert the message into bytes to send it over TCP
-            byte[] dataToSend = Encoding.UTF8.GetBytes(msg);
+            byte[] dataToSend = Encoding.UTF8.GetBytes(msg + "\n");
 
             // Send the message over the TCP stream
             _tcpClientStream.Write(dataToSend, 0, dataToSend.Length);

@@ -1,6 +1,7 @@
 using Godot;
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -66,14 +67,14 @@ public class TcpPoolServer
         try
         {
             NetworkStream stream = client.GetStream();
-            byte[] buffer = new byte[1024];
+            // One message per line, however the stream splits or joins them; the reader keeps a
+            // multibyte character whole across reads.
+            var reader = new StreamReader(stream, Encoding.UTF8);
             while (_running)
             {
-                // A single read returns up to 1024 bytes of whatever has arrived.
-                int bytesRead = stream.Read(buffer, 0, buffer.Length);
-                // Zero bytes means the peer closed the connection.
-                if (bytesRead <= 0) break;
-                string msg = Encoding.UTF8.GetString(buffer, 0, bytesRead);
+                string msg = reader.ReadLine();
+                // Null means the peer closed the connection.
+                if (msg == null) break;
                 GD.Print($"[TCP Pool Server] Received: {msg}");
                 // Forward message to Godot main thread
                 _owner?.CallDeferred("OnTcpMessage", msg);

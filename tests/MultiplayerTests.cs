@@ -36,6 +36,13 @@ public class MultiplayerTests
         host.Send("wait 0.2\ntree /root/Example\n");
         host.WaitFor("Cube_1_\\d+ \\(RigidBody3D\\)");
 
+        // Two drops that reach the host in one read still make two cubes.
+        using (var raw = new TcpClient("127.0.0.1", tcp))
+            raw.GetStream().Write(Encoding.UTF8.GetBytes("(1, 2, 3);(0, 0, 0)\n(4, 5, 6);(0, 90, 0)\n"));
+        host.Send("wait 0.3\n");
+        host.WaitFor("Cube Cube_1_\\d+ created at \\(1, 2, 3\\)");
+        host.WaitFor("Cube Cube_1_\\d+ created at \\(4, 5, 6\\)");
+
         // The client's avatar moves; its synchronizer carries the position to the host's copy.
         client.Send("key W down\nwait 1\nkey W up\n");
         Thread.Sleep(1500);
