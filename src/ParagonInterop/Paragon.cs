@@ -230,7 +230,8 @@ namespace ParagonInterop
 
 
 		public static string Call(long handle, string method, object args) {
-			var nameUtf8 = Encoding.UTF8.GetBytes(method);
+			// NUL-terminated, like the JSON, so the native side reads the name as a C string.
+			var nameUtf8 = Encoding.UTF8.GetBytes(method + "\0");
 			var jsonUtf8 = Json(args);
 			return Steal(CALL.Value(handle, nameUtf8, jsonUtf8));
 		}

@@ -39,13 +39,6 @@ void Flatten(const json& j, std::vector<float>& out) {
     else if (j.is_array()) for (const auto& x : j) Flatten(x, out);
 }
 
-// The method name arrives without a terminating NUL: it ends at the first byte that can't be part of an identifier.
-std::string MethodName(const char* p) {
-    std::string s;
-    while (p && ((*p >= 'a' && *p <= 'z') || (*p >= 'A' && *p <= 'Z') || (*p >= '0' && *p <= '9') || *p == '_')) s += *p++;
-    return s;
-}
-
 const char* kMethods[] = {"Forward", "ExtractOutput", "PerturbWeights", "EnableGPU", "DisableGPU", "GetAllGPUInfo", "GetphaseMethodsJSON"};
 
 }  // namespace
@@ -85,7 +78,7 @@ const char* Paragon_NewNetworkFloat32(const char* layersJSON, const char* activa
 
 const char* Paragon_Call(int64_t handle, const char* method, const char* argsJSON) {
     std::lock_guard<std::mutex> lock(g_lock);
-    std::string m = MethodName(method);
+    std::string m = method ? method : "";
     try {
         json args = json::parse(argsJSON ? argsJSON : "[]");
         if (m == "GetAllGPUInfo") return Reply("[]");
