@@ -1223,10 +1223,10 @@ public class SceneGenerator
                 case JsonValue value:
                     if (value.TryGetValue<string>(out var text))
                     {
-                        if (TryParseHexColor(text, out var colorFromHex, a))
+                        // A string of digits alone is a packed decimal RGB integer, not hex. For
+                        // example, "16711680" is 0xFF0000, which is red.
+                        if (!text.Trim().All(char.IsAsciiDigit) && TryParseHexColor(text, out var colorFromHex, a))
                             return colorFromHex;
-                        // A numeric string that is not valid hex is read as a packed decimal RGB
-                        // integer. For example, "16711680" is 0xFF0000, which is red.
                         if (long.TryParse(text, out var parsedNumber))
                         {
                             // Casting to uint keeps only the low 32 bits, and the masks then pick
